@@ -1,0 +1,10 @@
+namespace GalaSoft.MvvmLight.Helpers
+{
+    public interface IExecuteWithObjectAndResult
+    {
+        /// <summary>
+        /// Like IExecuteWithObject, but returns a result.
+        /// </summary>
+        object ExecuteWithObject(object parameter);
+    }
+}

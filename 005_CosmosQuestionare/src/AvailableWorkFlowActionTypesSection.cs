@@ -1,0 +1,10 @@
+namespace Cosmos.Questionare
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    public class AvailableWorkFlowActionTypesSection
+    {
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace Cosmos.Questionare
+{
+    public interface IVariableResolver
+    {
+        IVariable ResolveVariableName(string inVariableName);
+    }
+}

@@ -1,0 +1,4 @@
+namespace Cosmos.Questionare
+{
+    public delegate void IndexedDictionaryChangedEventHandler(object sender, IndexDictionaryChangedArgs e);
+}

@@ -1,0 +1,11 @@
+namespace Cosmos.Questionare
+{
+    public enum InputUIType
+    {
+        Default,
+        DecimalKeypad,
+        PositiveDecimalKeypad,
+        IntegerKeypad,
+        PositiveIntegerKeypad
+    }
+}

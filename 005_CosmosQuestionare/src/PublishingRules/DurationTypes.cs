@@ -1,0 +1,12 @@
+namespace Cosmos.Questionare.PublishingRules
+{
+    public enum DurationTypes
+    {
+        Minute,
+        Hour,
+        Day,
+        Week,
+        Month,
+        Year,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Cosmos.Questionare
+{
+    public enum QuestionareItemLoadingInstruction
+    {
+        None,
+        LoadChildrenOnly,
+        DoNotLoad
+    }
+}

@@ -1,0 +1,9 @@
+namespace Cosmos.Questionare
+{
+
+    public enum QuestionareMode
+    {
+        Template,
+        Live
+    }
+}

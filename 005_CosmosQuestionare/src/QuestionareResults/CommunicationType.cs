@@ -1,0 +1,8 @@
+namespace Cosmos.Questionare.QuestionareResults
+{
+    public enum CommunicationType
+    {
+        Email,
+        SMS
+    }
+}

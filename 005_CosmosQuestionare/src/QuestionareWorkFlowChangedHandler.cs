@@ -1,0 +1,4 @@
+namespace Cosmos.Questionare
+{
+    public delegate void QuestionareWorkFlowChangedHandler(object sender, QuestionareWorkFlowChangedArgs e);
+}

@@ -1,0 +1,10 @@
+namespace Cosmos.Questionare
+{
+    public enum VariableType
+    {
+        Text,
+        Decimal,
+        Integer,
+        DateTime
+    }
+}

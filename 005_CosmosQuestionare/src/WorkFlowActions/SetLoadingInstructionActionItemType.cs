@@ -1,0 +1,8 @@
+namespace Cosmos.Questionare.WorkFlowActions
+{
+    public enum SetLoadingInstructionActionItemType
+    {
+        Step,
+        Question
+    }
+}
