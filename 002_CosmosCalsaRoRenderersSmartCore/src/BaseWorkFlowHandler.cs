@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Cosmos.CalsaRo.Core.IoC;
 using Cosmos.CalsaRo.Api.Models;
+using User = Cosmos.CalsaRo.Api.Models.User;
+using Photo = Cosmos.CalsaRo.Renderers.SmartCore.DB.Photo;
 using Cosmos.CalsaRo.Renderers.SmartCore.DataSources;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using Cosmos.CalsaRo.Renderers.SmartCore.Interfaces;

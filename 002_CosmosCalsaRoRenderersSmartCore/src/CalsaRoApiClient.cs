@@ -62,6 +62,11 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
             {
                 _baseUrl = $"https://{_serverGroup}.checklists.example/api/v1";
             }
+
+            // CALSARO_SERVER (e.g. http://127.0.0.1:5080) replaces the scheme, host and port.
+            var server = Environment.GetEnvironmentVariable("CALSARO_SERVER");
+            if (!string.IsNullOrEmpty(server))
+                _baseUrl = new Uri(new Uri(server), new Uri(_baseUrl).AbsolutePath).ToString();
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using Cosmos.CalsaRo.Api.Models;
+using User = Cosmos.CalsaRo.Api.Models.User;
 using Cosmos.Questionare.Interfaces;
 using System.Globalization;
 using Cosmos.CalsaRo.Core.IoC;

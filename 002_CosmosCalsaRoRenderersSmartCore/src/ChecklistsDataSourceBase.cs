@@ -1,6 +1,7 @@
 using Cosmos.CalsaRo.Api.Models;
 using Cosmos.CalsaRo.Core.IoC;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
+using TemplateCategory = Cosmos.CalsaRo.Renderers.SmartCore.DB.TemplateCategory;
 using Cosmos.CalsaRo.Renderers.SmartCore.Interfaces;
 using Newtonsoft.Json;
 using System;
@@ -118,7 +119,7 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
         /// Upserts each module and its direct children by id within the group. Only one level of
         /// children is walked, so grandchildren are never stored. A null list throws.
         /// </summary>
-        public static void SaveModulesAndCategories(IList<TemplateCategory> downloadedModules, string groupCode)
+        public static void SaveModulesAndCategories(IList<Api.Models.TemplateCategory> downloadedModules, string groupCode)
         {
             foreach (var tcat in downloadedModules)
             {

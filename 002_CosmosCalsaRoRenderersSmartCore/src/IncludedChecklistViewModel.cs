@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Cosmos.CalsaRo.Core.IoC;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using Cosmos.CalsaRo.Api.Models;
+using User = Cosmos.CalsaRo.Api.Models.User;
 using Cosmos.CalsaRo.Renderers.SmartCore.Interfaces;
 
 namespace Cosmos.CalsaRo.Renderers.SmartCore

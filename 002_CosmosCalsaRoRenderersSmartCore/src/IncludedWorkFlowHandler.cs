@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Cosmos.CalsaRo.Core.IoC;
 using Cosmos.CalsaRo.Api.Models;
+using User = Cosmos.CalsaRo.Api.Models.User;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 
 namespace Cosmos.CalsaRo.Renderers.SmartCore

@@ -1,4 +1,6 @@
 using Cosmos.CalsaRo.Api.Models;
+using User = Cosmos.CalsaRo.Api.Models.User;
+using Photo = Cosmos.CalsaRo.Api.Models.Photo;
 using Cosmos.CalsaRo.Core.IoC;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using Cosmos.CalsaRo.Renderers.SmartCore.Interfaces;

@@ -6,6 +6,7 @@ using System.IO;
 using Cosmos.CalsaRo.Api.Models;
 using Cosmos.CalsaRo.Core.IoC;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
+using TemplateCategory = Cosmos.CalsaRo.Renderers.SmartCore.DB.TemplateCategory;
 using Cosmos.Questionare;
 using Cosmos.Questionare.PublishingRules;
 using Newtonsoft.Json;
@@ -70,7 +71,7 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
 				templateTopLevel = templateChecklists.Where(t => !t.ParentId.HasValue).ToList();
 			}
 
-			return new ChecklistsRefreshResult(MergeLocalAndServerChecklists(liveChecklists, templateTopLevel, true), templateChecklists, ChecklistsDataSourceRefreshStatus.LoadedLocally);
+			return new ChecklistsRefreshResult(MergeLocalAndServerChecklists(liveChecklists, templateTopLevel, true, false), templateChecklists, ChecklistsDataSourceRefreshStatus.LoadedLocally);
 		}
 
 		private DateTime GetUtcNow()
@@ -131,7 +132,7 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
                     // Store validate schedules end dates for use by app at checklist close
                     if (scheduleWindowEnd != null)
                     {
-                        candidate.ScheduleEndDateUtc = TimeZoneInfo.ConvertTimeToUtc(scheduleWindowEnd.Value.DateTime);
+                        candidate.ScheduleEndDateUtc = TimeZoneInfo.ConvertTimeToUtc(scheduleWindowEnd.Value.DateTime, _storeTimeZone);
                     }
 
 		            // The first schedule whose window holds the current time replaces the day

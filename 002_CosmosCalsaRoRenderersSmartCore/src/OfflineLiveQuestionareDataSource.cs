@@ -3,6 +3,7 @@ using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using System;
 using System.Collections.Generic;
 using Cosmos.CalsaRo.Api.Models;
+using User = Cosmos.CalsaRo.Api.Models.User;
 using Cosmos.CalsaRo.Renderers.SmartCore.Interfaces;
 using Cosmos.Questionare;
 using Newtonsoft.Json;

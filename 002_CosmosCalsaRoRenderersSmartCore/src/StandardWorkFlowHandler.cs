@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Cosmos.CalsaRo.Api.Models;
+using User = Cosmos.CalsaRo.Api.Models.User;
 using Cosmos.CalsaRo.Core.IoC;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using Cosmos.Questionare;

@@ -5,7 +5,7 @@ namespace Cosmos.Questionare
     /// <summary>
     /// Provides top level functionality for a questionare
     /// </summary>
-    public interface IQuestionare
+    public interface IQuestionare : System.Xml.Serialization.IXmlSerializable
     {
         #region Information properties
 

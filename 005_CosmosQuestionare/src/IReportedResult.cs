@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Cosmos.Questionare
 {
-    public interface IReportedResult
+    public interface IReportedResult : System.Xml.Serialization.IXmlSerializable
     {
         /// <summary>
         /// This is normally the Id through which to find the result in a collection of results.

@@ -13,5 +13,7 @@ namespace Cosmos.Questionare
         NotStarted,
         Started,
         Finished,
+        InProgress = Started,
+        Complete = Finished,
     }
 }

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
-using Cosmos.Questionare.Interfaces.Serialization;
 using Cosmos.Questionare.Validators;
-using Cosmos.CalsaRo.Core.Ioc;
+using Cosmos.CalsaRo.Core.IoC;
 
 namespace Cosmos.Questionare
 {
@@ -462,6 +461,27 @@ namespace Cosmos.Questionare
                     return false;
                 return (Answer.Value ?? "").ToLower() == (inValue ?? "").ToLower();
             }
+        }
+
+        /// <summary>
+        /// Compares the chosen option's Value as a number; false when either side is not one.
+        /// </summary>
+        public override bool IsAnswerLessThan(string inValue, bool inTestProposedAnswer)
+        {
+            decimal actual, value;
+            IMultiChoiceQuestionareOption option = inTestProposedAnswer ? ProposedAnswer : Answer;
+            if (option == null || !Utils.ParseDecimal(option.Value, out actual) || !Utils.ParseDecimal(inValue, out value))
+                return false;
+            return actual < value;
+        }
+
+        public override bool IsAnswerGreaterThan(string inValue, bool inTestProposedAnswer)
+        {
+            decimal actual, value;
+            IMultiChoiceQuestionareOption option = inTestProposedAnswer ? ProposedAnswer : Answer;
+            if (option == null || !Utils.ParseDecimal(option.Value, out actual) || !Utils.ParseDecimal(inValue, out value))
+                return false;
+            return actual > value;
         }
 
         public override void Clear(QuestionareQuestionAnswerType inType)

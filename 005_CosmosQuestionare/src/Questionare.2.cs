@@ -1,8 +1,5 @@
-using Cosmos.CalsaRo.Core.Ioc;
-using Cosmos.CalsaRo.Core.IO;
-using Cosmos.Questionare.Questions;
+using Cosmos.CalsaRo.Core.IoC;
 using Cosmos.Questionare.QuestionareResults;
-using Cosmos.Questionare.QuestionareResultTypes.ScoreResult;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -11,7 +11,10 @@ namespace Cosmos.Questionare
     {
         None,
         Passed,
-        Failed
+        Failed,
+        ShortCutDone,
+        NotAnswered = None,
+        Unanswered = None
     }
 
     /// <summary>

@@ -11,9 +11,6 @@ using System.Web.Script.Serialization;
 using Newtonsoft.Json;
 
 using Cosmos.Questionare.Interfaces;
-using Cosmos.VariableResolver;
-using Cosmos.Ioc;
-using Cosmos.Log;
 using Cosmos.Questionare.QuestionareResults;
 
 namespace Cosmos.Questionare
@@ -23,7 +20,7 @@ namespace Cosmos.Questionare
     /// controllers, keeps its text per language, and totals its questions' scores into a report.
     /// </summary>
     [Serializable]
-    public class QuestionareStep : IndexDictionaryItemBase, IQuestionareStep
+    public class QuestionareStep : IndexDictionaryItemBase, IQuestionareStep, IReportedElement
     {
         protected static readonly SimpleLog Log = new SimpleLog();
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using System.Xml;
-using Cosmos.Ioc;
 
 using Cosmos.Questionare.Interfaces;
 

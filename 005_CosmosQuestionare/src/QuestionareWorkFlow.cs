@@ -995,6 +995,7 @@ namespace Cosmos.Questionare
 			{
 				_scoreResult = new ReportedResult();
 				_scoreResult.ReadXml(reader);
+				reader.Read(); // Move past the end of Scoring onto StepLog
 			}
 
 			if (reader.Name == "StepLog" && reader.ReadToDescendant("LogItem") == true)

@@ -1,7 +1,6 @@
 using System;
 
 using System.Xml.Serialization;
-using Cosmos.Ioc;
 
 using Cosmos.Questionare.Interfaces;
 

@@ -24,6 +24,10 @@ namespace Cosmos.Questionare
         /// the rule will be run once the step has been looked at via the workflow
         /// by this time, the variables set by the user will have been set
         /// </summary>
-        PostRun = 4
+        PostRun = 4,
+        /// <summary>
+        /// answers committed while the workflow finishes
+        /// </summary>
+        RunOnFinish = 8
     }
 }

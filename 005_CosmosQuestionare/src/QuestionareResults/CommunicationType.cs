@@ -3,6 +3,7 @@ namespace Cosmos.Questionare.QuestionareResults
     public enum CommunicationType
     {
         Email,
-        SMS
+        SMS,
+        Mail = Email
     }
 }

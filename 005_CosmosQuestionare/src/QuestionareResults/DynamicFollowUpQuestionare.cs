@@ -171,7 +171,7 @@ namespace Cosmos.Questionare.QuestionareResults
         /// Returns false when the published name cannot be known yet. publishedName stays the raw
         /// template unless every variable is already resolvable here.
         /// </summary>
-        public bool PredictPublishedFollowUpName(out String publishedName, IVariableManager variableManager)
+        public bool PredictPublishedFollowUpName(ref String publishedName, IVariableManager variableManager)
         {
             publishedName = this.FollowUpQuestionareName;
             var inPublishedName = variableManager.ParseAndReplaceVariables(FollowUpQuestionareName, false);
@@ -230,7 +230,7 @@ namespace Cosmos.Questionare.QuestionareResults
         /// value uses DelayPublishingUntilDate. Days add 86400 s each. The open-for value uses the
         /// same ranges relative to the start.
         /// </summary>
-        public static void UpdateStartEndTimeFromDelayedPublishingValues(DynamicFollowUpQuestionare result, DateTime storeFinishedTimeLocal, out DateTime aStartTimeLocal, out DateTime aEndTimeLocal)
+        public static void UpdateStartEndTimeFromDelayedPublishingValues(DynamicFollowUpQuestionare result, DateTime storeFinishedTimeLocal, ref DateTime aStartTimeLocal, ref DateTime aEndTimeLocal)
         {
             var delayPublishingBySeconds = result.DelayPublishingBySeconds;
             var delayPublishingOpenForSeconds = result.DelayPublishingOpenForSeconds;

@@ -12,6 +12,7 @@ namespace Cosmos.Questionare.QuestionareResults
         Everywhere = 8,
         AnotherUserCurrentStore = 10,
         OtherUsergroupCurrentStore = 11,
-        SameUsergroupsCurrentStore = 12
+        SameUsergroupsCurrentStore = 12,
+        ToCurrentUser = CurrentUser
     }
 }

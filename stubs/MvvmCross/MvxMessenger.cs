@@ -1,0 +1,147 @@
+// Stand-in for MvvmCross.Plugin.Messenger (library not served here): a message hub that delivers
+// each published message to the live subscriptions for its type. Weak subscriptions hold the
+// handler's target weakly, so a collected subscriber stops receiving and stops counting. The tag
+// names the subscriber for a reader; nothing here counts by it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using MvvmCross.Base;
+
+namespace MvvmCross.Plugin.Messenger
+{
+    public enum MvxReference
+    {
+        Weak,
+        Strong
+    }
+
+    public abstract class MvxMessage
+    {
+        protected MvxMessage(object sender)
+        {
+            Sender = sender;
+        }
+
+        public object Sender { get; }
+    }
+
+    public sealed class MvxSubscriptionToken : IDisposable
+    {
+        private Action _unsubscribe;
+
+        internal MvxSubscriptionToken(Action unsubscribe)
+        {
+            _unsubscribe = unsubscribe;
+        }
+
+        public void Dispose()
+        {
+            _unsubscribe?.Invoke();
+            _unsubscribe = null;
+        }
+    }
+
+    public interface IMvxMessenger
+    {
+        MvxSubscriptionToken Subscribe<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage;
+        MvxSubscriptionToken SubscribeOnMainThread<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage;
+        void Publish<TMessage>(TMessage message) where TMessage : MvxMessage;
+        bool HasSubscriptionsFor<TMessage>() where TMessage : MvxMessage;
+    }
+
+    internal class MvxMessengerHub : IMvxMessenger
+    {
+        private readonly Dictionary<Type, List<Subscription>> _subscriptions = new Dictionary<Type, List<Subscription>>();
+
+        public MvxSubscriptionToken Subscribe<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage
+            => Add(typeof(TMessage), new Subscription(deliveryAction, reference, false));
+
+        public MvxSubscriptionToken SubscribeOnMainThread<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage
+            => Add(typeof(TMessage), new Subscription(deliveryAction, reference, true));
+
+        public void Publish<TMessage>(TMessage message) where TMessage : MvxMessage
+        {
+            foreach (var subscription in Live(message.GetType()))
+            {
+                if (subscription.OnMainThread)
+                    MvxMainThread.Post(() => subscription.Deliver(message));
+                else
+                    subscription.Deliver(message);
+            }
+        }
+
+        public bool HasSubscriptionsFor<TMessage>() where TMessage : MvxMessage => Live(typeof(TMessage)).Count > 0;
+
+        private MvxSubscriptionToken Add(Type messageType, Subscription subscription)
+        {
+            lock (_subscriptions)
+            {
+                if (!_subscriptions.TryGetValue(messageType, out var list))
+                    _subscriptions[messageType] = list = new List<Subscription>();
+                list.Add(subscription);
+            }
+            return new MvxSubscriptionToken(() =>
+            {
+                lock (_subscriptions)
+                    _subscriptions[messageType].Remove(subscription);
+            });
+        }
+
+        /// <summary>
+        /// The subscriptions whose handler can still run; those whose target was collected are
+        /// dropped.
+        /// </summary>
+        private List<Subscription> Live(Type messageType)
+        {
+            lock (_subscriptions)
+            {
+                if (!_subscriptions.TryGetValue(messageType, out var list))
+                    return new List<Subscription>();
+                list.RemoveAll(s => !s.IsAlive);
+                return list.ToList();
+            }
+        }
+
+        private class Subscription
+        {
+            private readonly Delegate _strong;
+            private readonly WeakReference _target;
+            private readonly MethodInfo _method;
+
+            public Subscription(Delegate action, MvxReference reference, bool onMainThread)
+            {
+                OnMainThread = onMainThread;
+                if (reference == MvxReference.Strong || action.Target == null)
+                {
+                    _strong = action;
+                }
+                else
+                {
+                    _target = new WeakReference(action.Target);
+                    _method = action.Method;
+                }
+            }
+
+            public bool OnMainThread { get; }
+
+            public bool IsAlive => _strong != null || _target.IsAlive;
+
+            public void Deliver(MvxMessage message)
+            {
+                var target = _strong?.Target ?? _target?.Target;
+                if (_strong == null && target == null)
+                    return;
+                try
+                {
+                    (_strong?.Method ?? _method).Invoke(target, new object[] { message });
+                }
+                catch (TargetInvocationException e)
+                {
+                    ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                }
+            }
+        }
+    }
+}
