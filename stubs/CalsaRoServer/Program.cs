@@ -63,10 +63,7 @@ foreach (var prefix in new[] { "/v1/groups/{group}", "/api/v1" })
     var api = app.MapGroup(prefix).AddEndpointFilter(async (ctx, next) =>
     {
         if (!state.Seed.Groups.ContainsKey(GroupOf(ctx.HttpContext))) return Results.NotFound();
-        var caller = Caller(ctx.HttpContext.Request);
-        if (caller == null) return Results.Unauthorized();
-        ctx.HttpContext.Items["user"] = caller;
-        return await next(ctx);
+        return Caller(ctx.HttpContext.Request) == null ? Results.Unauthorized() : await next(ctx);
     });
 
     open.MapGet("application/appconfig", (HttpContext ctx) => state.Seed.Groups[GroupOf(ctx)]);
@@ -123,27 +120,18 @@ foreach (var prefix in new[] { "/v1/groups/{group}", "/api/v1" })
         lock (S) return state.FindRun(liveid) is { } r ? Results.Ok(state.Live(r, req.Query["source"] != "status")) : Results.NotFound();
     });
 
-    api.MapPost("checklists/live/{liveid:guid}/save", async (Guid liveid, HttpRequest req) =>
-    {
-        var xml = await BodyString(req);
-        lock (S)
+    // Save part-way or finish: the body is the zipped questionnaire XML as a JSON string.
+    foreach (var (verb, finish) in new[] { ("save", false), ("finish", true) })
+        api.MapPost("checklists/live/{liveid:guid}/" + verb, async (Guid liveid, HttpRequest req) =>
         {
-            if (state.FindRun(liveid) is not { } r) return Results.NotFound();
-            state.Store(r, xml, false);
-            return Results.Ok();
-        }
-    });
-
-    api.MapPost("checklists/live/{liveid:guid}/finish", async (Guid liveid, HttpRequest req) =>
-    {
-        var xml = await BodyString(req);
-        lock (S)
-        {
-            if (state.FindRun(liveid) is not { } r) return Results.NotFound();
-            state.Store(r, xml, true);
-            return Results.Ok();
-        }
-    });
+            var xml = await BodyString(req);
+            lock (S)
+            {
+                if (state.FindRun(liveid) is not { } r) return Results.NotFound();
+                state.Store(r, xml, finish);
+                return Results.Ok();
+            }
+        });
 
     // Finish of a run started offline: recorded even if its start never reached the server.
     api.MapPost("checklists/live/{liveid:guid}/finishoffline", async (Guid liveid, HttpRequest req) =>
@@ -180,7 +168,7 @@ foreach (var prefix in new[] { "/v1/groups/{group}", "/api/v1" })
             state.Store(parent, body.ChecklistData, false);
             var child = state.IncludedTemplate(parent.Xml, body.StepId, body.QuestionId, body.IncludedQuestionItemId);
             if (child == null) return Results.NotFound();
-            var run = state.NewChildRun(parent, child, body.StepId, body.QuestionId, body.IncludedQuestionItemId);
+            var run = state.NewChildRun(parent, child);
             return Results.Ok(new StartIncludedChecklistResponse { ParentLiveHeader = state.Live(parent, false), ChildLiveHeader = state.Live(run, true) });
         }
     });
@@ -214,7 +202,7 @@ foreach (var prefix in new[] { "/v1/groups/{group}", "/api/v1" })
             {
                 var child = state.IncludedTemplate(parent.Xml, body.StepId, body.QuestionId, body.IncludedQuestionItemId);
                 if (child == null) return Results.NotFound();
-                r = state.NewChildRun(parent, child, body.StepId, body.QuestionId, body.IncludedQuestionItemId, liveid, ServerState.ParseUtc(body.LiveDateUtc));
+                r = state.NewChildRun(parent, child, liveid, ServerState.ParseUtc(body.LiveDateUtc));
             }
             state.Store(r, body.ChecklistData, finish);
             return Results.Ok();

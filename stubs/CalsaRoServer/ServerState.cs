@@ -59,7 +59,6 @@ namespace CalsaRoServer
         public DateTime LiveDateUtc;
         public DateTime? FinishedUtc;
         public Guid? ParentLiveId;
-        public Guid StepId, QuestionId, ItemId;
     }
 
     public class ServerState
@@ -241,11 +240,10 @@ namespace CalsaRoServer
             return ToXml(doc);
         }
 
-        public Run NewChildRun(Run parent, SeedChecklist child, Guid stepId, Guid questionId, Guid itemId, Guid? liveId = null, DateTime? liveDateUtc = null)
+        public Run NewChildRun(Run parent, SeedChecklist child, Guid? liveId = null, DateTime? liveDateUtc = null)
         {
             var run = NewRun(child, parent.UserId, parent.StoreId, liveId, liveDateUtc);
             run.ParentLiveId = parent.LiveId;
-            run.StepId = stepId; run.QuestionId = questionId; run.ItemId = itemId;
             run.Xml = ChildXml(child, parent.LiveId);
             return run;
         }
@@ -279,7 +277,8 @@ namespace CalsaRoServer
                 }).ToList()
         };
 
-        public static DateTime ParseUtc(string s) =>
-            DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+        /// <summary>The app's "u" dates ("2024-05-01 09:00:00Z"); now when it sent none.</summary>
+        public static DateTime ParseUtc(string s) => string.IsNullOrEmpty(s) ? DateTime.UtcNow
+            : DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
     }
 }
