@@ -10,6 +10,12 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
         Unknown = 0,
         Thermocouple = 1,
         Ir = 2,
+        Bluetooth,
+        Jack,
+        Bluetooth2,
+        Blue,
+        Thermapen,
+        Immediate,
     }
 
     /// <summary>
@@ -106,9 +112,9 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
 
     public class ProbeConnectedEventArgs : EventArgs
     {
-        public ProbeConnectedEventArgs(int batteryLevel, string deviceName, string deviceId)
+        public ProbeConnectedEventArgs(int batteryLevel, string deviceName, string id)
         {
-            DeviceId = deviceId;
+            DeviceId = id;
             DeviceName = deviceName;
 			BatteryLevel = batteryLevel;
         }
@@ -121,11 +127,11 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
 
     public class ProbeDisconnectedEventArgs : EventArgs
     {
-        public ProbeDisconnectedEventArgs(bool willReconnect, string deviceName, string deviceId)
+        public ProbeDisconnectedEventArgs(bool reconnecting, string deviceName, string id)
         {
-            DeviceId = deviceId;
+            DeviceId = id;
             DeviceName = deviceName;
-            WillReconnect = willReconnect;
+            WillReconnect = reconnecting;
         }
 
         public bool WillReconnect { get; private set; }

@@ -1,7 +1,6 @@
 using Cosmos.CalsaRo.Api.Models;
 using Cosmos.CalsaRo.Renderers.XForms.Data;
 using Cosmos.CalsaRo.Renderers.XForms.Helpers;
-using Cosmos.Questionare.Netstandard.Interfaces;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,4 +1,3 @@
-using Cosmos.CalsaRo.Renderers.XForms.Shared.Attributes;
 using Cosmos.CalsaRo.Renderers.XForms.ViewModels;
 using MvvmCross.Forms.Base;
 using MvvmCross.Forms.Views;

@@ -6,7 +6,6 @@ using Cosmos.CalsaRo.Renderers.XForms.Views;
 using MvvmCross.Forms.Presenters.Attributes;
 using MvvmCross.Forms.Views;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 
 namespace Cosmos.CalsaRo.Renderers.XForms
 {

@@ -19,6 +19,7 @@ using MvvmCross.Presenters.Hints;
 using MvvmCross.ViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using User = Cosmos.CalsaRo.Api.Models.User;
 
 namespace Cosmos.CalsaRo.Renderers.XForms
 {
@@ -92,7 +93,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
 
                     // Assumes the parent has not moved off the step holding this question; if it
                     // had, the lookup by question id would fail or the cast would throw.
-                    IncludeChecklistQuestionareQuestion parentQuestion = (IncludeChecklistQuestionareQuestion)parentWorkflow.CurrentStep.Questions[QuestionId];
+                    IncludeChecklistQuestionareQuestion parentQuestion = (IncludeChecklistQuestionareQuestion)parentWorkflow.CurrentStep.Questions.Values.First(q => q.Id == QuestionId);
                     foreach (IncludeChecklistQuestionareQuestionItem item in parentQuestion.Items.Values)
                     {
                         // Items are matched by live header id, so only the item that launched this
@@ -267,8 +268,16 @@ namespace Cosmos.CalsaRo.Renderers.XForms
             QuestionareWorkFlow workFlow = workFlowHandler.GetLiveQuestionare();
             workFlow.Changed += HandleChanged;
             workFlow.Validation += HandleValidation;
+            // A top-level checklist is sent from its finished page; an included one first hands
+            // its result to the parent item, then is sent here.
             workFlow.Finished += async delegate (object sender, EventArgs e)
             {
+                if (workFlowHandler is StandardWorkFlowHandler)
+                {
+                    await _nav.Navigate<ChecklistFinishedViewModel, ChecklistFinishedViewModelParams>(new ChecklistFinishedViewModelParams { User = workFlowHandler.User, StoreId = workFlowHandler.StoreId, WorkFlowManager = this });
+                    return;
+                }
+                QuestionareStackManager.Current.FinishQuestionare(true);
                 await HandleFinished(sender, e);
             };
             workFlowHandler.FinishComplete += ExitCurrentQuestionare;
@@ -553,14 +562,14 @@ namespace Cosmos.CalsaRo.Renderers.XForms
         }
 
         /// <summary>
-        /// With the hud shown, the handler's default finish is used; otherwise the caller gets
-        /// progress messages instead of the hud.
+        /// With the hud shown, the progress messages go to the hud; otherwise the caller gets them
+        /// instead of the hud.
         /// </summary>
         public async  Task<bool> TriggerSendAsync(bool showHud, Action<string> currentProgressDetailMessage)
         {
             if (showHud == true)
             {
-                return await CurrentHandler.FinishLiveQuestionare();
+                return await CurrentHandler.FinishLiveQuestionare(_hud.SetStatus, true);
             }
             else
             {
@@ -737,7 +746,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
             {
                 await _oilQualityProbeManager.DisconnectAsync();
             }
-            CurrentHandler.FinishLiveQuestionare();
+            CurrentHandler.FinishLiveQuestionare(_hud.SetStatus, true);
         }
 
         /// <summary>

@@ -712,7 +712,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
             switch (bleStatus)
             {
                 case AdapterStatus.Unauthorized:
-                    result = Cosmos.CalsaRo.Renderers.SmartCore.BluetoothAdapterStatus.Unauthorised;
+                    result = Cosmos.CalsaRo.Renderers.SmartCore.BluetoothAdapterStatus.Unauthorized;
                     break;
                 case AdapterStatus.Unsupported:
                     result = Cosmos.CalsaRo.Renderers.SmartCore.BluetoothAdapterStatus.Unsupported;

@@ -1,5 +1,7 @@
 using System;
 using Cosmos.CalsaRo.Renderers.XForms.Converters;
+using Cosmos.CalsaRo.Renderers.XForms.Data;
+using Cosmos.CalsaRo.Renderers.XForms.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms.Internals;

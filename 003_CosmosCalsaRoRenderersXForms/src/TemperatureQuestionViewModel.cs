@@ -747,7 +747,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                 // state. Unknown operation strings leave the message as it is.
                 if (string.IsNullOrEmpty(args.OperationStatus))
                 {
-                    if (args.AdapterStatus == BluetoothAdapterStatus.NotPermitted || 
+                    if (args.AdapterStatus == BluetoothAdapterStatus.Unauthorized || 
                         args.AdapterStatus == BluetoothAdapterStatus.Unknown ||
                         args.AdapterStatus == BluetoothAdapterStatus.Unsupported)
                     {
@@ -976,11 +976,11 @@ namespace Cosmos.CalsaRo.Renderers.XForms
         {
             switch (btSource)
             {
-                case TemperatureProbeReadingSource.SmartCoreProbe:
+                case TemperatureProbeReadingSource.Thermocouple:
                     // Every source except infrared is recorded as "probe".
                     _currentTempSensorSourceType = "probe";
                     break;
-                case TemperatureProbeReadingSource.SmartCoreProbeInfrared:
+                case TemperatureProbeReadingSource.Ir:
                     _currentTempSensorSourceType = "ir";
                     break;
                 default:

@@ -13,6 +13,11 @@ namespace Microsoft.AppCenter
         {
             Log.Information("AppCenter started with {Services}", string.Join(", ", services.Select(s => s.Name)));
         }
+
+        public static void SetUserId(string userId)
+        {
+            Log.Information("AppCenter user {UserId}", userId);
+        }
     }
 }
 

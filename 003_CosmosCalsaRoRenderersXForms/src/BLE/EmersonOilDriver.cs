@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Cosmos.CalsaRo.Renderers.SmartCore;
-using Cosmos.Questionare.Netstandard;
 using Plugin.BluetoothLE;
 
 namespace Cosmos.CalsaRo.Renderers.XForms.BLE

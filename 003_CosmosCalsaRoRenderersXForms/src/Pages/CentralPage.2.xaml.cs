@@ -41,7 +41,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages {
             stackLayout1.GestureRecognizers.Add(tapGestureRecognizer);
 
             var titleStack = new StackLayout { Orientation = StackOrientation.Horizontal };
-            titleStack.SetValue(Layout.PaddingProperty, new Thickness(8, 0, 6, 6));
+            titleStack.SetValue(Xamarin.Forms.Layout.PaddingProperty, new Thickness(8, 0, 6, 6));
             titleStack.SetValue(View.HorizontalOptionsProperty, LayoutOptions.FillAndExpand);
             var lblTitle = new Label();
             lblTitle.SetBinding(Label.TextProperty, "Title");
@@ -169,13 +169,6 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages {
             if (Application.Current?.Resources != null && Application.Current.Resources.TryGetValue(key, out value))
                 return value;
             return null;
-        }
-
-        static string Translate(string key)
-        {
-            // The extension is called directly with no service provider, so it must not depend on
-            // one to resolve the key.
-            return (string)((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null);
         }
 	}
 }

@@ -64,7 +64,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
             // headers appear; the all-locations section is always present.
             if (ViewModel.RecentLocations.Any())
             {
-                var section = new TableSection(Resources.AppResource.Main_RecentLocations);
+                var section = new TableSection(XForms.Resources.AppResource.Main_RecentLocations);
 
                 foreach (var item in ViewModel.RecentLocations)
                 {
@@ -82,7 +82,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
 
             if (ViewModel.InProgressLocations.Any())
             {
-                var section = new TableSection(Resources.AppResource.Main_InProgress);
+                var section = new TableSection(XForms.Resources.AppResource.Main_InProgress);
 
                 foreach (var item in ViewModel.InProgressLocations)
                 {
@@ -105,11 +105,11 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
             {
 
                 Command = ViewModel.AllLocationsCommand,
-                BindingContext = new LocationViewModel { Name = Resources.AppResource.Main_AllLocations },
+                BindingContext = new LocationViewModel { Name = XForms.Resources.AppResource.Main_AllLocations },
                 StyleId = "disclosure"
             };
 
-            table.Root.Add(new TableSection(Resources.AppResource.Main_Locations)
+            table.Root.Add(new TableSection(XForms.Resources.AppResource.Main_Locations)
             {
                 allLocations
             });

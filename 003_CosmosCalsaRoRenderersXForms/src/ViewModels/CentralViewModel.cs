@@ -22,6 +22,8 @@ using MvvmCross.Navigation;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using CacheStatus = Cosmos.CalsaRo.Renderers.SmartCore.DB.CacheStatus;
+using MvvmCross.ViewModels;
+using User = Cosmos.CalsaRo.Api.Models.User;
 
 namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 {
@@ -440,12 +442,12 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 					// onError returns whether to continue; caching goes on only while the device
 					// still has internet.
 					await cacheSvc.FillOfflineCache(userId, storeId, groupCode, apiClient, cancelToken,
-						onGetChecklist: (int cacheIndex, int numToCache) =>
+						progressCallback: (int cacheIndex, int numToCache) =>
 						{
 							toCacheNum = numToCache;
 							LoadingMessage = string.Format(AppResource.Hud_CachingXofY, cacheIndex, numToCache);
 						}, 
-						onError: (Exception cacheEx) =>
+						errorCallback: (Exception cacheEx) =>
 						{
 							errorCount++;
 							return Connectivity.NetworkAccess == NetworkAccess.Internet;

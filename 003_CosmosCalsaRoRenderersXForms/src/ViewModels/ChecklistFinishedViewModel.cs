@@ -2,11 +2,9 @@ using Acr.UserDialogs;
 using MvvmCross.Forms.Presenters.Attributes;
 using Cosmos.Questionare.Interfaces;
 using Cosmos.CalsaRo.Api.Models;
-using Cosmos.CalsaRo.BusinessLogic;
 using Cosmos.CalsaRo.Renderers.SmartCore;
 using Cosmos.CalsaRo.Renderers.SmartCore.DataSources;
 using Cosmos.CalsaRo.Renderers.XForms.Messaging;
-using Cosmos.Questionare.Tools;
 using MvvmCross;
 using MvvmCross.Base;
 using MvvmCross.Forms.Presenters;
@@ -128,7 +126,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                     {
                         foreach (var question in step.Questions.Values)
                         {
-                            if (question.IsActionPlan && question.AnswerStatus == QuestionareQuestionAnswerStatus.ShortCutDone)
+                            if (question.IsActionPlan && question.AnswerStatus == Cosmos.Questionare.QuestionareQuestionAnswerStatus.ShortCutDone)
                                 a++;
                         }
                     }

@@ -9,6 +9,7 @@ using MvvmCross.Navigation;
 using Cosmos.CalsaRo.Api.Models;
 using Cosmos.CalsaRo.Renderers.XForms.Resources;
 using System.Globalization;
+using User = Cosmos.CalsaRo.Api.Models.User;
 
 namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 {

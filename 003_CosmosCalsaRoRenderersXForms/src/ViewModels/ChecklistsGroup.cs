@@ -8,6 +8,8 @@ using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using Cosmos.CalsaRo.Renderers.XForms.Resources;
 using Cosmos.Questionare.Interfaces;
 using MvvmCross;
+using User = Cosmos.CalsaRo.Api.Models.User;
+using TemplateCategory = Cosmos.CalsaRo.Renderers.SmartCore.DB.TemplateCategory;
 
 namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 {

@@ -5,6 +5,7 @@ using Cosmos.CalsaRo.Api.Models;
 using Cosmos.CalsaRo.Renderers.SmartCore;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using Xamarin.Forms;
+using TemplateCategory = Cosmos.CalsaRo.Renderers.SmartCore.DB.TemplateCategory;
 
 namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 {

@@ -4,7 +4,6 @@ using Cosmos.CalsaRo.Renderers.SmartCore;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using Cosmos.CalsaRo.Renderers.SmartCore.Interfaces;
 using Cosmos.CalsaRo.Renderers.XForms.Extensions;
-using Cosmos.CalsaRo.Renderers.XForms.Intefaces;
 using Cosmos.CalsaRo.Renderers.XForms.Messaging;
 using Cosmos.CalsaRo.Renderers.XForms.Resources;
 
@@ -31,6 +30,8 @@ using System.Timers;
 
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using User = Cosmos.CalsaRo.Api.Models.User;
+using TemplateCategory = Cosmos.CalsaRo.Renderers.SmartCore.DB.TemplateCategory;
 
 namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 {
@@ -83,7 +84,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 		private IMvxAsyncCommand _finishedCountTappedCommand;
 
 		public ChecklistsViewModel(IMvxLogProvider logProvider, IMvxNavigationService navigationService)
-			: base(logProvider, navigationService, disableIdleTimer: true)
+			: base(logProvider, navigationService, registerForIdleSessionMessages: true)
 		{
 		}
 
@@ -460,7 +461,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 						// Only a raised FinishComplete counts as success. A checklist that is
 						// missing or fails still counts toward doneCount, but it stays in the
 						// list.
-						await wf.FinishLiveQuestionare((string progressDetail) => { }, hidePopover: true);
+						await wf.FinishLiveQuestionare((string progressDetail) => { }, sendToServer: true);
 					}
 					doneCount++;
 

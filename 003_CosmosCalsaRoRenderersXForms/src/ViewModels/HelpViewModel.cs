@@ -14,6 +14,7 @@ using MvvmCross.Logging;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using Xamarin.Essentials;
+using User = Cosmos.CalsaRo.Api.Models.User;
 
 namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 {

@@ -3,7 +3,6 @@ using Cosmos.CalsaRo.Api.Models;
 using Cosmos.CalsaRo.Renderers.SmartCore;
 using Cosmos.CalsaRo.Renderers.SmartCore.DB;
 using Cosmos.CalsaRo.Renderers.SmartCore.Interfaces;
-using Cosmos.CalsaRo.Renderers.XForms.Dialogs;
 using Cosmos.Questionare;
 using MvvmCross.Logging;
 using MvvmCross.Navigation;

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using User = Cosmos.CalsaRo.Api.Models.User;
 
 namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 {

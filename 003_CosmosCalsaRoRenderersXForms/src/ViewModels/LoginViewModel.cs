@@ -280,8 +280,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                 if (ssoType == ServerWebAuthLogin && !gc.StartsWith("briberix-uk"))
                 {
                     var canSwitch = await userDialogs.ConfirmAsync(new ConfirmConfig()
-                                                                   .SetMessage(AppResource.Login_SwitchToBriberixLoginPrompt)
-                                                                   .SetOkText(AppResource.Login_SwitchToBriberixLoginYes)
+                                                                   .SetMessage(AppResource.Login_SwitchToEvdeviasLoginPrompt)
+                                                                   .SetOkText(AppResource.Login_SwitchToEvdeviasLoginYes)
                                                                    .SetCancelText(AppResource.Dlg_No));
                     if (canSwitch)
                     {

@@ -78,7 +78,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 
         private void TemperatureReadingObtained(TemperatureProbeReadingEventArgs args)
         {
-            Temperature = args.Reading;
+            // The probe managers raise the structured form, which carries no text.
+            Temperature = args.Reading ?? args.ReadingData?.TemperatureInCelsius?.ToString("0.0");
         }
 
         public override void ViewDisappearing()
@@ -95,6 +96,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 
         private void HandleOnProbeConnected(ProbeConnectedEventArgs e)
         {
+            BatteryLevel = $"{e.BatteryLevel}%";
             if (_connectDialog != null)
             {
                 _connectDialog.Hide();

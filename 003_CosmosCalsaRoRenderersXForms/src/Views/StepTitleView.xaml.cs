@@ -2,7 +2,6 @@ using System;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Cosmos.CalsaRo.Renderers.XForms.Views.Questions;
 using MvvmCross.ViewModels;
 using MvvmCross.Plugin.Messenger;
 using Cosmos.CalsaRo.Renderers.XForms.Messaging;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Cosmos.CalsaRo.Api.BrandTechProperties;
 using Cosmos.CalsaRo.Renderers.SmartCore;
 using Cosmos.CalsaRo.Renderers.SmartCore.Interfaces;
 using Plugin.BluetoothLE;
@@ -321,7 +320,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
 
         public Task SoftDisconnectAync()
         {
-            return Task.CompletedTask;
+            return SoftDisconnectAsync();
         }
 
         public async Task SoftDisconnectAsync()

@@ -350,7 +350,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels.QuestionViewModels
                 castQ.ProposedAnswer = string.Empty;
                 castQ.AnswerSource = source;
             }
-            OnPropertyChanged(nameof(_question.ProposedAnswer));
+            OnPropertyChanged(nameof(ProposedAnswer));
         }
 
         /// <summary>
@@ -546,7 +546,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels.QuestionViewModels
 
                 if (string.IsNullOrEmpty(args.OperationStatus))
                 {
-                    if ((args.AdapterStatus == BluetoothAdapterStatus.Off) || (args.AdapterStatus == BluetoothAdapterStatus.NoBluetooth) || (args.AdapterStatus == BluetoothAdapterStatus.NoPermissions))
+                    if ((args.AdapterStatus == BluetoothAdapterStatus.PoweredOff) || (args.AdapterStatus == BluetoothAdapterStatus.Unsupported) || (args.AdapterStatus == BluetoothAdapterStatus.Unauthorized))
                     {
                         this.StatusMessage = Cosmos.CalsaRo.Renderers.XForms.Resources.AppResource.Probe_Bluetooth_Unavailable;
                     }

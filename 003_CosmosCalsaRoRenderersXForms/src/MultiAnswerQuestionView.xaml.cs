@@ -1,0 +1,17 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Cosmos.CalsaRo.Renderers.XForms
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MultiAnswerQuestionView : ContentView
+    {
+        /// <summary>
+        /// The binding context is the option group; each option gets a check box.
+        /// </summary>
+        public MultiAnswerQuestionView()
+        {
+            InitializeComponent();
+        }
+    }
+}
