@@ -8,12 +8,12 @@ namespace Cosmos.CalsaRo.Renderers.XForms
     {
         /// <summary>
         /// As the ContentProperty, child XAML fills the answer slot instead of replacing the whole
-        /// card.
+        /// card; the card itself, from this view's own XAML, comes first and becomes the content.
         /// </summary>
         public View ContainerContent
         {
             get => QuestionBodyContentView.Content;
-            set => QuestionBodyContentView.Content = value;
+            set { if (Content == null) Content = value; else QuestionBodyContentView.Content = value; }
         }
 
         /// <summary>

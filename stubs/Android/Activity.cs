@@ -108,7 +108,11 @@ namespace Android.App
     /// <summary>What the system calls on an activity; the launcher and tests use it.</summary>
     public class Instrumentation
     {
-        public void CallActivityOnCreate(Activity activity, Bundle icicle) => activity.Create(icicle);
+        public void CallActivityOnCreate(Activity activity, Bundle icicle)
+        {
+            Application.PrepareFilesDir();
+            activity.Create(icicle);
+        }
 
         public void CallActivityOnResume(Activity activity)
         {

@@ -1,7 +1,7 @@
 // Stand-in for Android's application context (Android.App.Application, Android.Content.Context,
 // PackageManager, Resources, RestrictionsManager, Bundle): the app's package is the android/
 // folder that the Droid build puts next to the program (AndroidManifest.xml, res/, R.txt), and its
-// data folder holds the shared preferences.
+// data folder holds the shared preferences and the app's files (files/, .NET's personal folder).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,6 +34,18 @@ namespace Android.App
             get => _dataDir ?? Environment.GetEnvironmentVariable("ANDROID_APP_DATA") ??
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppPackage.Manifest.Package);
             set => _dataDir = value;
+        }
+
+        /// <summary>
+        /// The app's own files folder (DATADIR/files), which .NET on Android calls the personal
+        /// folder (SpecialFolder.Personal, MyDocuments): made ready before the app's first
+        /// activity is created, and named to .NET here through XDG_DOCUMENTS_DIR.
+        /// </summary>
+        internal static void PrepareFilesDir()
+        {
+            var files = Path.Combine(DataDir, "files");
+            Directory.CreateDirectory(files);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", files);
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the Android views, graphics and AndroidX widgets that the Droid head names
 // (Android.Views, Android.Graphics(.Drawables), Android.Util, Android.Webkit, AndroidX): nothing is
 // drawn off a phone, so these only hold what is set on them; a web view writes the address it
-// loads to the program's output and tells its client the page started and finished.
+// loads to the program's output and tells its client the page started and finished; the cookie
+// manager keeps the web views' cookies.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -151,6 +152,36 @@ namespace Android.Webkit
 
         public virtual void OnPageFinished(WebView view, string url)
         {
+        }
+    }
+
+    public interface IValueCallback
+    {
+        void OnReceiveValue(Java.Lang.Object value);
+    }
+
+    /// <summary>The cookies of the app's web views, in memory.</summary>
+    public sealed class CookieManager : Java.Lang.Object
+    {
+        public static CookieManager Instance { get; } = new CookieManager();
+
+        // The launcher uses this: the cookies its web view sends and keeps.
+        public System.Net.CookieContainer Cookies { get; } = new System.Net.CookieContainer();
+
+        public void RemoveAllCookies(IValueCallback callback) => Remove(cookie => true);
+
+        public void RemoveSessionCookies(IValueCallback callback) => Remove(cookie => cookie.Expires == DateTime.MinValue);
+
+        // Nothing is kept on disk, so there is nothing to write.
+        public void Flush()
+        {
+        }
+
+        void Remove(Func<System.Net.Cookie, bool> which)
+        {
+            foreach (System.Net.Cookie cookie in Cookies.GetAllCookies())
+                if (which(cookie))
+                    cookie.Expired = true;
         }
     }
 

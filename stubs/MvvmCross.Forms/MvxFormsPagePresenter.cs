@@ -64,12 +64,14 @@ namespace MvvmCross.Forms.Presenters
             {
                 if (_formsApplication != null)
                 {
+                    _formsApplication.ModalPushed -= OnModalPushed;
                     _formsApplication.ModalPopped -= OnModalPopped;
                     _formsApplication.DescendantRemoved -= OnDescendantRemoved;
                 }
                 _formsApplication = value;
                 if (value != null)
                 {
+                    value.ModalPushed += OnModalPushed;
                     value.ModalPopped += OnModalPopped;
                     value.DescendantRemoved += OnDescendantRemoved;
                 }
@@ -404,6 +406,13 @@ namespace MvvmCross.Forms.Presenters
                 if (--_operations == 0)
                     Settle();
             }
+        }
+
+        // A page that pushes a modal itself covers the page on top, as the presenter's own do.
+        private void OnModalPushed(object sender, ModalPushedEventArgs e)
+        {
+            if (_operations == 0)
+                Settle();
         }
 
         private void OnModalPopped(object sender, ModalPoppedEventArgs e) => PageRemoved(e.Modal);

@@ -70,7 +70,8 @@ namespace MvvmCross.Commands
             remove => _helper.CanExecuteChanged -= value;
         }
 
-        public void RaiseCanExecuteChanged() => _helper.RaiseCanExecuteChanged(this);
+        // Raised on the UI thread, as MvvmCross does, since the bound views are changed there.
+        public void RaiseCanExecuteChanged() => MvvmCross.Base.MvxMainThread.Post(() => _helper.RaiseCanExecuteChanged(this));
 
         protected static T Cast<T>(object parameter) => parameter is T typed ? typed : default;
     }

@@ -16,6 +16,7 @@ namespace MvvmCross.IoC
         void RegisterSingleton<TInterface>(Func<TInterface> constructor) where TInterface : class;
         void RegisterType<TFrom, TTo>() where TFrom : class where TTo : class, TFrom;
         T Resolve<T>() where T : class;
+        object Resolve(Type type);
     }
 
     internal class MvxIoCContainer : IMvxIoCProvider
@@ -55,11 +56,13 @@ namespace MvvmCross.IoC
             Register(typeof(TFrom), () => IoCConstruct(typeof(TTo)));
         }
 
-        public T Resolve<T>() where T : class
+        public T Resolve<T>() where T : class => (T)Resolve(typeof(T));
+
+        public object Resolve(Type type)
         {
-            if (!TryResolve(typeof(T), out var instance))
-                throw new MvxException($"Failed to resolve type {typeof(T).FullName}: nothing is registered for it");
-            return (T)instance;
+            if (!TryResolve(type, out var instance))
+                throw new MvxException($"Failed to resolve type {type.FullName}: nothing is registered for it");
+            return instance;
         }
 
         /// <summary>

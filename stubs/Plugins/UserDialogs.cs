@@ -1,9 +1,11 @@
 // Stand-in for Acr.UserDialogs (library not served here): each dialog is written to the program's
 // output when shown and stays open until the person answers it; the answer comes from the launcher
-// (UserDialogs.OpenDialogs, UserDialogs.Answer). Toasts are only written.
+// (UserDialogs.OpenDialogs, UserDialogs.Answer). Toasts are only written; the loading dialog is
+// open until hidden and has no button.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Acr.UserDialogs
@@ -29,6 +31,8 @@ namespace Acr.UserDialogs
         IDisposable ActionSheet(ActionSheetConfig config);
         IDisposable Toast(string message);
         IProgressDialog Progress(ProgressDialogConfig config);
+        void ShowLoading(string title = null, MaskType? maskType = null);
+        void HideLoading();
     }
 
     public class ConfirmConfig
@@ -191,6 +195,19 @@ namespace Acr.UserDialogs
         public IProgressDialog Progress(ProgressDialogConfig config)
         {
             return new ProgressDialog(config);
+        }
+
+        OpenDialog _loading;
+
+        // One loading dialog at a time: showing it again replaces the open one.
+        public void ShowLoading(string title = null, MaskType? maskType = null)
+        {
+            Interlocked.Exchange(ref _loading, UserDialogs.Show("Loading", null, title))?.Dispose();
+        }
+
+        public void HideLoading()
+        {
+            Interlocked.Exchange(ref _loading, null)?.Dispose();
         }
     }
 

@@ -876,5 +876,11 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Resources {
                 return ResourceManager.GetString("Dlg_Remove", resourceCulture);
             }
         }
+        
+        internal static string Extras_Thermometer {
+            get {
+                return ResourceManager.GetString("Extras_Thermometer", resourceCulture);
+            }
+        }
     }
 }

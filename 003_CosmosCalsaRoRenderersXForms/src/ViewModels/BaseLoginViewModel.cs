@@ -52,7 +52,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 
         /// <summary>
         /// The group's config from the server, or null when it cannot be had (no group code, no
-        /// connection, an error).
+        /// connection, an error). A fetched config is kept in the group's settings, where the login
+        /// pages look up whether the group signs in with single sign-on.
         /// </summary>
         protected async Task<AppConfig> AttemptAppConfigFetch(string groupCode)
         {
@@ -60,7 +61,15 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
             {
                 var client = Mvx.IoCProvider.Resolve<ICalsaRoApiClient>();
                 client.SetGroupCode(groupCode);
-                return await client.GetAppConfig();
+                var appConfig = await client.GetAppConfig();
+                if (appConfig != null)
+                {
+                    var appSettings = Mvx.IoCProvider.Resolve<IAppSettings>();
+                    var groupAppConfigs = appSettings.GroupAppConfigs ?? new Dictionary<string, AppConfig>();
+                    groupAppConfigs[groupCode] = appConfig;
+                    appSettings.GroupAppConfigs = groupAppConfigs;
+                }
+                return appConfig;
             }
             catch (Exception e)
             {

@@ -2,6 +2,7 @@ using Cosmos.CalsaRo.Api.Models;
 using Cosmos.CalsaRo.Renderers.SmartCore;
 using Cosmos.CalsaRo.Renderers.SmartCore.Interfaces;
 using Cosmos.CalsaRo.Renderers.XForms.Messaging;
+using Cosmos.CalsaRo.Renderers.XForms.Resources;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Logging;
@@ -62,9 +63,15 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
         {
             await base.Initialize();
 
-            // The menu is replaced with an empty collection before loading, so it stays empty if
+            // The menu is replaced with an empty collection before loading, so it holds no links if
             // loading fails.
             Menu = new ObservableCollection<ExtrasMenuItem>();
+
+            // The handheld thermometer is offered only when a probe type is set.
+            if (Mvx.IoCProvider.Resolve<IAppSettings>().ProbeType != "temperature_probetype_none")
+            {
+                Menu.Add(new ExtrasMenuItem(AppResource.Extras_Thermometer, "digitalprobe"));
+            }
 
             // A failure fetching links is swallowed so the page still opens, just without links.
             try
