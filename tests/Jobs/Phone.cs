@@ -1,0 +1,87 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace CalsaRo.Tests.Jobs
+{
+    /// <summary>
+    /// A phone with the app installed, and the checklist server stand-in on a free loopback port,
+    /// for one test: each Run starts the launcher (stubs/Launcher) in a process of its own, as the
+    /// start command does, feeds it a script of launcher commands and returns what it printed. The
+    /// app's data stays between runs, so a second Run is the next launch.
+    /// </summary>
+    public sealed class Phone : IDisposable
+    {
+        public const string SignIn = "type Group code demo\ntype User name alice\ntype Password alice123\ntap Sign in\ntap OK\n";
+
+        readonly Process _server;
+        readonly string _dataDir = Path.Combine(Path.GetTempPath(), "calsaro-phone-" + Guid.NewGuid().ToString("N"));
+        public readonly string Server;
+
+        public Phone()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Server = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+            listener.Stop();
+            _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Dll("CalsaRoServer")}\" --urls {Server}")
+                                    { UseShellExecute = false, RedirectStandardOutput = true });
+            _server.OutputDataReceived += (s, e) => { };
+            _server.BeginOutputReadLine();
+            using var http = new HttpClient();
+            for (var tries = 0; ; tries++)
+            {
+                try
+                {
+                    if (http.GetAsync(Server + "/v1/groups/demo/application/appconfig").Result.IsSuccessStatusCode) break;
+                }
+                catch (AggregateException) when (tries < 300 && !_server.HasExited) { }
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>One launch of the app: the commands, one a line; returns all the launcher printed.</summary>
+        public string Run(string script)
+        {
+            var start = new ProcessStartInfo("dotnet", $"\"{Dll("Launcher")}\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            start.Environment["CALSARO_SERVER"] = Server;
+            start.Environment["ANDROID_APP_DATA"] = _dataDir;
+            using var launcher = Process.Start(start);
+            var error = launcher.StandardError.ReadToEndAsync();
+            launcher.StandardInput.Write(script.Replace("\r", "") + "\nquit\n");
+            launcher.StandardInput.Close();
+            var output = launcher.StandardOutput.ReadToEnd();
+            launcher.WaitForExit();
+            return output + error.Result;
+        }
+
+        public void Dispose()
+        {
+            _server.Kill(true);
+            _server.WaitForExit();
+            if (Directory.Exists(_dataDir))
+                Directory.Delete(_dataDir, true);
+        }
+
+        static string Dll(string project)
+        {
+            var here = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
+            // Built with --artifacts-path: <artifacts>/bin/<project>/<configuration>/.
+            var artifacts = Path.Combine(here.Parent.Parent.FullName, project, here.Name, project + ".dll");
+            if (File.Exists(artifacts))
+                return artifacts;
+            // The default layout: <project folder>/bin/<Configuration>/net10.0/.
+            var root = here;
+            while (!File.Exists(Path.Combine(root.FullName, "CalsaRo.sln")))
+                root = root.Parent;
+            return Path.Combine(root.FullName, "stubs", project, "bin", here.Parent.Name, here.Name, project + ".dll");
+        }
+    }
+}
