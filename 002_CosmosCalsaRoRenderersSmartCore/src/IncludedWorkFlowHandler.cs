@@ -97,8 +97,10 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
         {
             var liveId = this.GetLiveQuestionare().LiveHeaderId;
             var checklist = Checklist.GetByLiveHeaderId(liveId);
-            // Completed is set only on this in-memory object, and nothing here persists it.
+            // Kept completed locally, so that a child not sent here (started offline, or the send
+            // failed) is sent with its parent rather than dropped as unfinished.
             checklist.Completed = true;
+            checklist.Replace();
 
             this.StoreVariablesDataSource.SaveWorkflowChangedVariables(this.GetLiveQuestionare(), this.StoreId, this.User.GroupCode);
 

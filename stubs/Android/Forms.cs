@@ -54,7 +54,7 @@ namespace Xamarin.Forms
                 {
                     if (callback())
                         StartTimer(interval, callback);
-                }, interval);
+                }, interval, true);
             }
 
             public Ticker CreateTicker() => new LooperTicker();

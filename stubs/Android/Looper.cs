@@ -18,6 +18,7 @@ namespace Android.OS
         readonly object _gate = new object();
         // Actions by the time they are due; equal times run in the order they were posted.
         readonly SortedDictionary<(long Due, long Seq), Action> _queue = new SortedDictionary<(long, long), Action>();
+        readonly HashSet<long> _ticks = new HashSet<long>();
         readonly Stopwatch _clock = Stopwatch.StartNew();
         readonly SynchronizationContext _context;
         long _seq;
@@ -40,11 +41,17 @@ namespace Android.OS
 
         public void Post(Action action) => PostDelayed(action, TimeSpan.Zero);
 
-        public void PostDelayed(Action action, TimeSpan delay)
+        public void PostDelayed(Action action, TimeSpan delay) => PostDelayed(action, delay, false);
+
+        /// <summary>A timer's tick (tick true) is not work: a loop whose only actions are ticks is idle.</summary>
+        public void PostDelayed(Action action, TimeSpan delay, bool tick)
         {
             lock (_gate)
             {
-                _queue.Add((_clock.ElapsedMilliseconds + (long)delay.TotalMilliseconds, _seq++), action);
+                _queue.Add((_clock.ElapsedMilliseconds + (long)delay.TotalMilliseconds, _seq), action);
+                if (tick)
+                    _ticks.Add(_seq);
+                _seq++;
                 Monitor.PulseAll(_gate);
             }
         }
@@ -72,6 +79,7 @@ namespace Android.OS
                 while (true)
                 {
                     Action action = null;
+                    var tick = false;
                     lock (_gate)
                     {
                         var now = _clock.ElapsedMilliseconds;
@@ -80,6 +88,7 @@ namespace Android.OS
                         {
                             action = next.Value;
                             _queue.Remove(next.Key);
+                            tick = _ticks.Remove(next.Key.Seq);
                         }
                         if (action == null)
                         {
@@ -95,7 +104,8 @@ namespace Android.OS
                         }
                     }
                     action();
-                    lastWork = _clock.ElapsedMilliseconds;
+                    if (!tick)
+                        lastWork = _clock.ElapsedMilliseconds;
                 }
             }
             finally

@@ -33,10 +33,23 @@ namespace Launcher
 {
     public class Phone
     {
-        // The services and characteristics of the probes the app's drivers know, for `probe NAME UUID`.
+        // The services and characteristics of the probes the app's drivers know, for `probe NAME UUID`
+        // (the first name that NAME starts with, so Blue2 comes after Blue2-DIR and Blue2-MFT).
+        const string Blue2Dxx = "180f:2a19=50,6435908B-982E-4761-9EAA-BBB072119496:6435952A-982E-4761-9EAA-BBB072119496," +
+            "64354DDF-982E-4761-9EAA-BBB072119496:6435FA3E-982E-4761-9EAA-BBB072119496=01,64354DDF-982E-4761-9EAA-BBB072119496:6435D55B-982E-4761-9EAA-BBB072119496=14," +
+            "64354DDF-982E-4761-9EAA-BBB072119496:64352455-982E-4761-9EAA-BBB072119496,64354DDF-982E-4761-9EAA-BBB072119496:64353D6C-982E-4761-9EAA-BBB072119496";
+        const string Blue2 = "F2B32C77-EA68-464B-9CD7-A22CBFFB98BD";
+        const string Thermapen = "45544942-4C55-4554-4845-524DB87AD700";
         static readonly Dictionary<string, string> KnownProbes = new Dictionary<string, string>
         {
-            ["Blue2-DIR"] = "180f:2a19=50,6435908B-982E-4761-9EAA-BBB072119496:6435952A-982E-4761-9EAA-BBB072119496",
+            ["Blue2-DIR"] = Blue2Dxx,
+            ["Blue2-MFT"] = Blue2Dxx + ",643533F2-982E-4761-9EAA-BBB072119496:64352456-982E-4761-9EAA-BBB072119496",
+            ["Blue2"] = $"180f:2a19=50,{Blue2}:78544003-4394-4FC2-8CFD-BE6A00AA701B,{Blue2}:28EF0770-3640-4565-A99B-D07CF6A9103F=43," +
+                $"{Blue2}:7d53f0b7-33aa-4939-98c6-39fcd1fa9b06=14,{Blue2}:4134a840-cbfa-455a-a3a9-6b78cc64dc72=01," +
+                $"{Blue2}:67586205-9CDE-4B5C-A565-57197E3B7319,{Blue2}:C717CBAE-241C-4856-9829-A26351BAE626",
+            ["Thermapen"] = $"180f:2a19=50,{Thermapen}:45544942-4C55-4554-4845-524DB87AD701,{Thermapen}:45544942-4C55-4554-4845-524DB87AD705," +
+                $"{Thermapen}:45544942-4C55-4554-4845-524DB87AD709=0001001400",
+            ["QsrHandle"] = "180f:2a19=50,51535248-414E-444C-4500-000000000000:51535248-414E-444C-4500-000000000001",
             ["Oil-Tester"] = "fee0:fee1",
         };
 
@@ -113,9 +126,15 @@ namespace Launcher
                     return () => Console.Write(_inBackground ? "(the home screen: the app is in the background)\n" : Screen());
                 case "tap":
                     return Touch(() => Tap(rest));
+                case "hold":
+                    return Touch(() => Hold(rest));
                 case "type":
-                case "pick":
                     return Touch(Field(args, i => i.Type != null, false));
+                case "pick":
+                    // A time (21:30) goes to a time picker, any other value to the other inputs: a
+                    // date and time question shows a date and a time picker under one name.
+                    var isTime = Regex.IsMatch(args.LastOrDefault() ?? "", @"^\d{1,2}:\d{2}$");
+                    return Touch(Field(args, i => i.Type != null && i.Field is TimePicker == isTime, false));
                 case "toggle":
                     return Touch(Field(args.Append("").ToArray(), i => i.Field is Switch, true));
                 case "back":
@@ -256,10 +275,22 @@ namespace Launcher
             }
             var screen = Launcher.Screen.Read();
             var item = screen.Find(text, i => i.Tap != null, i => i.Texts);
+            Launcher.Screen.Held = null;
             if (item != null)
                 item.Tap();
             else
                 Console.WriteLine(screen.Find(text, i => true, i => i.Texts) != null ? $"? {text} does nothing when tapped" : $"? no {text} on the screen");
+        }
+
+        /// <summary>A long press on a list row: its context actions show until the next tap.</summary>
+        static void Hold(string text)
+        {
+            var screen = Launcher.Screen.Read();
+            var row = screen.Find(text, i => i.Actions != null, i => i.Texts);
+            if (row != null)
+                Launcher.Screen.Held = row.Actions;
+            else
+                Console.WriteLine(screen.Find(text, i => true, i => i.Texts) != null ? $"? {text} has no actions on a long press" : $"? no {text} on the screen");
         }
 
         static void Answer(string text)

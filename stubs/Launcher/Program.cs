@@ -21,7 +21,7 @@ namespace Launcher
             {
                 phone.Start();
                 if (!Console.IsInputRedirected)
-                    Console.WriteLine("Commands: screen, tap, type, back, menu, home, wait, answer, scan, photo, probe, notify, drop, " +
+                    Console.WriteLine("Commands: screen, tap, hold, type, back, menu, home, wait, answer, scan, photo, probe, notify, drop, " +
                                       "bluetooth, offline, online, permission, restrict, token, pick, toggle, quit");
                 string line;
                 while ((line = Prompt()) != null && line.Trim() != "quit")

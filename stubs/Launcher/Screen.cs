@@ -1,8 +1,9 @@
 // Stand-in for the phone's screen: reads what the Forms app shows (the open dialogs, the top page
 // with its title and toolbar, the side menu when it is open) into lines of text, and remembers for
 // each shown thing what touching it does, as Forms' Android renderers would: a button's click, a
-// toolbar item's activation, a list row's tap (SelectedItem, ItemTapped), a tap gesture, and the
-// inputs (entry, editor, search bar, switch, picker, date and time pickers) found by their names.
+// toolbar item's activation, a list row's tap (SelectedItem, ItemTapped) and long press (its
+// context actions), a tap gesture, and the inputs (entry, editor, search bar, switch, picker, date
+// and time pickers) found by their names.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,12 +25,16 @@ namespace Launcher
         public Action<string> Type;
         public View Field;
         public string[] Names = new string[0];
+        /// <summary>A list row's context actions (shown on a long press).</summary>
+        public IList<MenuItem> Actions;
     }
 
     public class Screen
     {
         public readonly List<Shown> Items = new List<Shown>();
         public readonly List<WebView> WebViews = new List<WebView>();
+        /// <summary>The context actions of the row held down, shown until one is tapped or another touch.</summary>
+        public static IList<MenuItem> Held;
         string _lastLabel;
 
         public static Screen Read()
@@ -57,6 +62,12 @@ namespace Launcher
                 screen.Add("toolbar: " + string.Join(" | ", (masterDetail != null ? new[] { "(menu)" } : new string[0]).Concat(toolbar.Select(t => t.Text))));
             foreach (var item in toolbar)
                 screen.Items.Add(new Shown { Texts = new[] { item.Text }, Tap = item.IsEnabled ? ((IMenuItemController)item).Activate : null });
+            // A long press on a row shows its context actions in the action bar.
+            if (Held != null)
+            {
+                screen.Add("context actions: " + string.Join(" | ", Held.Select(m => m.Text)));
+                screen.Items.AddRange(Held.Select(m => new Shown { Texts = new[] { m.Text }, Tap = ((IMenuItemController)m).Activate }));
+            }
             if (masterDetail?.IsPresented == true)
             {
                 screen.Add("-- side menu --");
@@ -162,6 +173,9 @@ namespace Launcher
                 case Image image:
                     if (image.Source is FileImageSource file && !string.IsNullOrEmpty(file.File))
                         Add($"({System.IO.Path.GetFileNameWithoutExtension(file.File)})", tap);
+                    else if (image.Source is StreamImageSource picture)
+                        using (var data = picture.Stream(System.Threading.CancellationToken.None).Result)
+                            Add($"(picture, {data.Length} bytes)", tap);
                     return;
                 case WebView web:
                     WebViews.Add(web);
@@ -234,7 +248,8 @@ namespace Launcher
         {
             var parts = CellParts(cell);
             Items.AddRange(parts.Items.Where(p => p.Tap != null || p.Field != null).Select(p => new Shown { Texts = p.Texts, Tap = p.Tap, Type = p.Type, Field = p.Field, Names = p.Names }));
-            Items.Add(new Shown { Line = "• " + parts.Line(), Texts = parts.Items.SelectMany(p => p.Texts).ToArray(), Tap = cell.IsEnabled ? tap : null });
+            Items.Add(new Shown { Line = "• " + parts.Line(), Texts = parts.Items.SelectMany(p => p.Texts).ToArray(), Tap = cell.IsEnabled ? tap : null,
+                                  Actions = cell.HasContextActions ? cell.ContextActions : null });
         }
 
         /// <summary>What a cell (a list's text cell, or a view cell) shows.</summary>

@@ -172,7 +172,8 @@ namespace Xamarin.Essentials
 
     /// <summary>
     /// The camera and the photo library give the picture file the launcher named last, copied as a
-    /// new file; with none named the person cancelled and the result is null.
+    /// new file; with none named the person cancelled and the result is null. Both need the
+    /// camera/storage permission (Plugin.Permissions' answer).
     /// </summary>
     public static class MediaPicker
     {
@@ -190,6 +191,8 @@ namespace Xamarin.Essentials
 
         static FileResult Take()
         {
+            if (CrossPermissions.Answer != Plugin.Permissions.Abstractions.PermissionStatus.Granted)
+                throw new PermissionException("Camera permission was not granted");
             var path = System.Threading.Interlocked.Exchange(ref _next, null);
             if (path == null || !File.Exists(path))
                 return null;

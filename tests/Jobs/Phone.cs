@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 namespace CalsaRo.Tests.Jobs
@@ -21,6 +22,10 @@ namespace CalsaRo.Tests.Jobs
         readonly Process _server;
         readonly string _dataDir = Path.Combine(Path.GetTempPath(), "calsaro-phone-" + Guid.NewGuid().ToString("N"));
         public readonly string Server;
+        readonly StringBuilder _serverLog = new StringBuilder();
+
+        /// <summary>The requests the server has received so far, one "Request starting HTTP/1.1 POST URL ..." each.</summary>
+        public string ServerLog { get { lock (_serverLog) return _serverLog.ToString(); } }
 
         public Phone()
         {
@@ -28,9 +33,11 @@ namespace CalsaRo.Tests.Jobs
             listener.Start();
             Server = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
             listener.Stop();
-            _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Dll("CalsaRoServer")}\" --urls {Server}")
-                                    { UseShellExecute = false, RedirectStandardOutput = true });
-            _server.OutputDataReceived += (s, e) => { };
+            var server = new ProcessStartInfo("dotnet", $"\"{Dll("CalsaRoServer")}\" --urls {Server}") { UseShellExecute = false, RedirectStandardOutput = true };
+            // The web server's own log of each request it receives, kept for ServerLog.
+            server.Environment["Logging__LogLevel__Microsoft.AspNetCore.Hosting.Diagnostics"] = "Information";
+            _server = Process.Start(server);
+            _server.OutputDataReceived += (s, e) => { lock (_serverLog) _serverLog.AppendLine(e.Data); };
             _server.BeginOutputReadLine();
             using var http = new HttpClient();
             for (var tries = 0; ; tries++)
@@ -44,10 +51,13 @@ namespace CalsaRo.Tests.Jobs
             }
         }
 
-        /// <summary>One launch of the app: the commands, one a line; returns all the launcher printed.</summary>
-        public string Run(string script)
+        /// <summary>
+        /// One launch of the app: the commands, one a line; returns all the launcher printed.
+        /// Fresh: on a phone with no app data (as another phone would be).
+        /// </summary>
+        public string Run(string script, bool fresh = false)
         {
-            var start = new ProcessStartInfo("dotnet", $"\"{Dll("Launcher")}\"")
+            var start = new ProcessStartInfo("dotnet", $"\"{Dll("Launcher")}\"" + (fresh ? " --fresh" : ""))
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
             };
@@ -60,6 +70,13 @@ namespace CalsaRo.Tests.Jobs
             var output = launcher.StandardOutput.ReadToEnd();
             launcher.WaitForExit();
             return output + error.Result;
+        }
+
+        /// <summary>The server goes down (it stays down for the rest of the test).</summary>
+        public void StopServer()
+        {
+            _server.Kill(true);
+            _server.WaitForExit();
         }
 
         public void Dispose()

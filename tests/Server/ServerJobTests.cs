@@ -49,7 +49,7 @@ namespace CalsaRo.Tests.Server
             var result = await Candidates(await SignIn("alice", "alice123"), HarbourRoad);
 
             Assert.Equal(ChecklistsDataSourceRefreshStatus.DownloadedOk, result.RefreshStatus);
-            Assert.Equal(new[] { "Closing checks", "Opening checks" }, result.ChecklistModels.Select(c => c.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Closing checks", "Fryer oil check", "Opening checks" }, result.ChecklistModels.Select(c => c.Name).OrderBy(n => n));
             Assert.All(result.ChecklistModels, c => Assert.Contains(result.ModulesAndCategories, m => m.Id == c.ModuleId && m.ParentId == null));
         }
 
@@ -60,7 +60,7 @@ namespace CalsaRo.Tests.Server
             var checklist = await Open(user, HighStreet, "Food safety probes");
 
             Assert.Equal(new[] { "Hot holding", "Chilled" }, checklist.QuestionareWorkFlow.Steps.Values.Select(s => s.Name));
-            Assert.IsType<OilQualityQuestionareQuestion>(Question<QuestionareQuestion>(checklist.QuestionareWorkFlow, "Fryer oil"));
+            Assert.IsType<TemperatureProbeQuestionareQuestion>(Question<QuestionareQuestion>(checklist.QuestionareWorkFlow, "Hot hold temp"));
             var listed = (await Candidates(user, HighStreet)).ChecklistModels.Single(c => c.Name == "Food safety probes");
             Assert.Equal(Guid.Parse(checklist.LiveHeaderId), listed.LiveId);
         }
@@ -145,7 +145,7 @@ namespace CalsaRo.Tests.Server
         {
             var user = await SignIn("alice", "alice123");
             var wf = (await Open(user, HighStreet, "Food safety probes")).QuestionareWorkFlow;
-            var (step, question) = (wf.CurrentStep.Id, Question<QuestionareQuestion>(wf, "Fryer oil").Id);
+            var (step, question) = (wf.CurrentStep.Id, Question<QuestionareQuestion>(wf, "Hot hold temp").Id);
             var photos = ServiceLocator.Current.GetInstance<IPhotoManager>();
             var jpeg = new byte[] { 0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9 };
             photos.SavePhoto(jpeg, wf.LiveHeaderId, step, question);
@@ -221,7 +221,6 @@ namespace CalsaRo.Tests.Server
         static QuestionareWorkFlow HotHolding(QuestionareWorkFlow wf)
         {
             Question<FreeTextQuestionareQuestion>(wf, "Hot hold temp").ProposedAnswer = "75";
-            Question<FreeTextQuestionareQuestion>(wf, "Fryer oil").ProposedAnswer = "14";
             wf.Next();
             return wf;
         }

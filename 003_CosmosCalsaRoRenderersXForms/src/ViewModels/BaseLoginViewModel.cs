@@ -19,7 +19,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
         public const string ServerWebAuthLogin = "ServerWebAuthLogin";
 
         /// <summary>
-        /// Minutes without user interaction after which the session ends.
+        /// Minutes without user interaction after which the session ends, unless the group's
+        /// AppConfig sets its own.
         /// </summary>
         public const int IdleSessionTimeoutMinutes = 15;
 
@@ -94,7 +95,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                 appSettings.GroupAppConfigs = groupAppConfigs;
             }
 
-            Mvx.IoCProvider.Resolve<IApplication>().StartTrackingSession(IdleSessionTimeoutMinutes);
+            Mvx.IoCProvider.Resolve<IApplication>().StartTrackingSession(appConfig?.IdleSessionTimeoutMinutes ?? IdleSessionTimeoutMinutes);
 
             await RegisterPushDevice(appSettings);
 

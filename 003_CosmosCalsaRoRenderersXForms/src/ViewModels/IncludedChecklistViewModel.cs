@@ -28,6 +28,9 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 
         public bool ShowDisclosureArrow => Status != IncludeChecklistQuestionareQuestionItemStatus.Finished;
 
+        /// <summary>A child has no schedule of its own: the cell shows no due time or repeat mark.</summary>
+        public bool ShowExpiry => false;
+
         /// <summary>
         /// A finished child shows a full bar; one in progress shows its local progress, never less
         /// than 0.04 so the bar is seen; one not started shows none.

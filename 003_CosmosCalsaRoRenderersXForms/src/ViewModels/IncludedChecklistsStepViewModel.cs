@@ -132,8 +132,9 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                     var parentPublishedId = parentWorkflow.PublishedHeaderId;
 
                     // A parent that only lives on the device has no server copy to attach a child
-                    // to, so it always goes straight to the offline start.
-                    if (!parentWorkflow.LiveLocally)
+                    // to, and without a network the server can't be asked, so both go straight to
+                    // the offline start.
+                    if (!parentWorkflow.LiveLocally && Xamarin.Essentials.Connectivity.NetworkAccess == Xamarin.Essentials.NetworkAccess.Internet)
                     {
                         _log.Debug($"Will call StartIncluded");
 

@@ -9,5 +9,9 @@ namespace Cosmos.CalsaRo.Api.Models
         public bool UseChecklistPrecaching { get; set; }
         public bool ShowTemperatureMonitoring { get; set; }
         public string SupportEmailAddress { get; set; }
+        /// <summary>
+        /// Minutes without user interaction before the session ends; unset keeps the app's default.
+        /// </summary>
+        public int? IdleSessionTimeoutMinutes { get; set; }
     }
 }
