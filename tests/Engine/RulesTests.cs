@@ -45,5 +45,25 @@ namespace CalsaRo.Tests.Engine
             Assert.Equal("Kitchen", wf.CurrentStep.Name);
             Assert.Equal(new[] { "Kitchen clean: An answer is required", "Staff on shift: Specified value is below minimum allowed value" }, messages);
         }
+
+        [Fact]
+        public void AFollowUpResultKeepsItsChecklistsAndTypeThroughXml()
+        {
+            var result = new Cosmos.Questionare.QuestionareResults.IncludeFollowupQuestionareResult("Follow up") { FollowUpType = 2 };
+            result.AddActivatedChecklistId(3);
+            result.AddActivatedChecklistId(7);
+            var text = new System.Text.StringBuilder();
+            using (var writer = System.Xml.XmlWriter.Create(text))
+            {
+                writer.WriteStartElement("Result");
+                result.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            var read = new Cosmos.Questionare.QuestionareResults.IncludeFollowupQuestionareResult();
+            read.ReadXml(System.Xml.XmlReader.Create(new System.IO.StringReader(text.ToString())));
+            Assert.True(read.Activated);
+            Assert.Equal(new[] { 3, 7 }, read.ActivatedChecklistIds);
+            Assert.Equal(2, read.FollowUpType);
+        }
     }
 }

@@ -82,9 +82,6 @@ namespace Cosmos.Questionare.QuestionareResults
         {
             base.DoReadXml(reader);
 
-            // Steps into the first child element; the attributes below are read from that element.
-            reader.ReadStartElement();
-
             string value = reader.GetAttribute("Activated");
             if (value != null) this.Activated = bool.Parse(value);
             value = reader.GetAttribute("ActivatedChecklistIds");
@@ -99,8 +96,7 @@ namespace Cosmos.Questionare.QuestionareResults
 
             writer.WriteAttributeString("Activated", this.Activated.ToString());
             writer.WriteAttributeString("ActivatedChecklistIds", this.ActivatedChecklistIdsAsString);
-            // Written as "FollowUpTypes" but read as "FollowUpType".
-            writer.WriteAttributeString("FollowUpTypes", this.FollowUpType.ToString());
+            writer.WriteAttributeString("FollowUpType", this.FollowUpType.ToString());
         }
 
         /// <summary>
