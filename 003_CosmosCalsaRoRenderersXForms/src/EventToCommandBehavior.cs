@@ -30,8 +30,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
         protected override void OnAttachedTo(View visualElement)
         {
             base.OnAttachedTo(visualElement);
-            _eventInfo = visualElement.GetType().GetRuntimeEvent(EventName)
-                         ?? throw new ArgumentException($"EventToCommandBehavior: no event '{EventName}' on {visualElement.GetType().Name}");
+            _eventInfo = visualElement.GetType().GetRuntimeEvent(EventName);
             _handler = Delegate.CreateDelegate(_eventInfo.EventHandlerType, this,
                 typeof(EventToCommandBehavior).GetTypeInfo().GetDeclaredMethod(nameof(OnEvent)));
             _eventInfo.AddEventHandler(visualElement, _handler);

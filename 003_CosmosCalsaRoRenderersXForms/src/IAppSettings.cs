@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Cosmos.CalsaRo.Api.Models;
 
@@ -26,6 +25,5 @@ namespace Cosmos.CalsaRo.Renderers.XForms
         bool UseServerHostedLogin { get; set; }
         string Version { get; }
         string NotificationDeviceToken { get; set; }
-        Guid AssociatedProbeDeviceId { get; set; }
     }
 }

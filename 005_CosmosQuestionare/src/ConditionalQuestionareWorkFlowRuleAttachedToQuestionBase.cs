@@ -15,43 +15,11 @@ namespace Cosmos.Questionare
 
         public ConditionalQuestionareWorkFlowRuleAttachedToQuestionBase()
         {
-            _operatorType = ConditionalStepRuleComparisonType.Equals;
         }
 
         public ConditionalQuestionareWorkFlowRuleAttachedToQuestionBase(string inName)
             : base(inName)
         {
-            _operatorType = ConditionalStepRuleComparisonType.Equals;
-        }
-
-        public Guid AttachedToQuestion
-        {
-            get { return _attachedToQuestion; }
-            set
-            {
-                _attachedToQuestion = value;
-                RaisePropertyChangedEvent("AttachedToQuestion");
-            }
-        }
-
-        public ConditionalStepRuleComparisonType OperatorType
-        {
-            get { return _operatorType; }
-            set
-            {
-                _operatorType = value;
-                RaisePropertyChangedEvent("OperatorType");
-            }
-        }
-
-        public bool UseAnd
-        {
-            get { return _useAnd; }
-            set
-            {
-                _useAnd = value;
-                RaisePropertyChangedEvent("UseAnd");
-            }
         }
 
         protected override void DoReadXml(XmlReader reader)

@@ -24,11 +24,6 @@ namespace Cosmos.Questionare
             set { DetailHtml = value; }
         }
 
-        public override bool RequiresAnswerInput
-        {
-            get { return false; }
-        }
-
         public override string AnswerAsString
         {
             get { return string.Empty; }

@@ -10,25 +10,6 @@ namespace Cosmos.Questionare
     {
         protected string _variableName;
 
-        public QuestionareWorkFlowConditionalVariableRule()
-        {
-        }
-
-        public QuestionareWorkFlowConditionalVariableRule(string inName)
-            : base(inName)
-        {
-        }
-
-        public string VariableName
-        {
-            get { return _variableName; }
-            set
-            {
-                _variableName = value;
-                RaisePropertyChangedEvent("VariableName");
-            }
-        }
-
         /// <summary>
         /// No values passes; a variable that does not resolve fails.
         /// </summary>
@@ -49,28 +30,28 @@ namespace Cosmos.Questionare
             switch (_operatorType)
             {
                 case ConditionalStepRuleComparisonType.Equals:
-                    ret = Compare(variable, v => variable.IsAnswerEqualTo(v, false));
+                    ret = Compare(v => variable.IsAnswerEqualTo(v, false));
                     break;
                 case ConditionalStepRuleComparisonType.NotEqualTo:
-                    ret = !Compare(variable, v => variable.IsAnswerEqualTo(v, false));
+                    ret = !Compare(v => variable.IsAnswerEqualTo(v, false));
                     break;
                 case ConditionalStepRuleComparisonType.LessThan:
-                    ret = Compare(variable, v => variable.IsAnswerLessThan(v, false));
+                    ret = Compare(v => variable.IsAnswerLessThan(v, false));
                     break;
                 case ConditionalStepRuleComparisonType.GreaterThan:
-                    ret = Compare(variable, v => variable.IsAnswerGreaterThan(v, false));
+                    ret = Compare(v => variable.IsAnswerGreaterThan(v, false));
                     break;
                 case ConditionalStepRuleComparisonType.LessThanOrEqualTo:
-                    ret = Compare(variable, v => variable.IsAnswerLessThan(v, false) || variable.IsAnswerEqualTo(v, false));
+                    ret = Compare(v => variable.IsAnswerLessThan(v, false) || variable.IsAnswerEqualTo(v, false));
                     break;
                 case ConditionalStepRuleComparisonType.GreaterThanOrEqualTo:
-                    ret = Compare(variable, v => variable.IsAnswerGreaterThan(v, false) || variable.IsAnswerEqualTo(v, false));
+                    ret = Compare(v => variable.IsAnswerGreaterThan(v, false) || variable.IsAnswerEqualTo(v, false));
                     break;
             }
             return new QuestionareWorkFlowRuleResult(ret);
         }
 
-        private bool Compare(IVariable inVariable, System.Func<string, bool> inTest)
+        private bool Compare(System.Func<string, bool> inTest)
         {
             foreach (string value in _values)
             {

@@ -20,13 +20,6 @@ namespace Cosmos.Questionare
             value.Initialise(_step);
         }
 
-        public override void Insert(int inIndex, QuestionareWorkFlowController inValue)
-        {
-            base.Insert(inIndex, inValue);
-            inValue.List = this;
-            inValue.Initialise(_step);
-        }
-
         public QuestionareWorkFlowController CreateInstance(string inTypeName)
         {
             return new QuestionareWorkFlowController();

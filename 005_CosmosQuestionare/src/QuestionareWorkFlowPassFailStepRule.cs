@@ -8,15 +8,6 @@ namespace Cosmos.Questionare
     /// </summary>
     public class QuestionareWorkFlowPassFailStepRule : ConditionalQuestionareWorkFlowRuleAttachedToQuestionBase
     {
-        public QuestionareWorkFlowPassFailStepRule()
-        {
-        }
-
-        public QuestionareWorkFlowPassFailStepRule(string inName)
-            : base(inName)
-        {
-        }
-
         public override QuestionareWorkFlowRuleResult Run(IQuestionareWorkFlow inWorkFlow, WorkFlowRuleStage inStage)
         {
             if (!inWorkFlow.HasCurrentStep)

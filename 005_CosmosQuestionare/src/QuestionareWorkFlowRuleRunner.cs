@@ -45,8 +45,7 @@ namespace Cosmos.Questionare
         }
 
         /// <summary>
-        /// Reads the position from the Runner element and leaves the reader on that element's last
-        /// node.
+        /// Reads the position from the (empty) Runner element and leaves the reader on it.
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
@@ -54,15 +53,6 @@ namespace Cosmos.Questionare
             if (!string.IsNullOrEmpty(value))
             {
                 _nextControllerIndex = int.Parse(value, CultureInfo.InvariantCulture);
-            }
-            if (!reader.IsEmptyElement)
-            {
-                int depth = reader.Depth;
-                reader.Read();
-                while (reader.NodeType != XmlNodeType.EndElement || reader.Depth != depth)
-                {
-                    reader.Skip();
-                }
             }
         }
 

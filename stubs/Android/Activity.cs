@@ -24,20 +24,16 @@ namespace Android.App
 
     public enum Result
     {
-        Canceled = 0,
-        Ok = -1
     }
 
     public class Activity : Context
     {
         readonly Dictionary<int, View> _views = new Dictionary<int, View>();
 
-        public Intent Intent { get; set; } = new Intent(Intent.ActionMain);
+        public Intent Intent { get; } = new Intent();
 
         /// <summary>Set when the app asked to go to the background (MoveTaskToBack); cleared when it resumes.</summary>
         public bool IsTaskMovedToBack { get; internal set; }
-
-        public bool IsFinishing { get; private set; }
 
         protected virtual void OnCreate(Bundle savedInstanceState)
         {
@@ -78,7 +74,6 @@ namespace Android.App
 
         public void Finish()
         {
-            IsFinishing = true;
             Console.WriteLine($"[Android] {GetType().Name} finished");
         }
 
@@ -93,7 +88,6 @@ namespace Android.App
                     continue;
                 var viewId = AppPackage.Id("id", id.Substring(5));
                 _views[viewId] = e.Name.LocalName.EndsWith("WebView") ? new Webkit.WebView(this) : new View(this);
-                _views[viewId].Id = viewId;
             }
         }
 
@@ -137,8 +131,6 @@ namespace Android.App
 
         public bool Indeterminate { get; set; }
 
-        public bool IsShowing { get; private set; }
-
         public void SetTitle(int titleId)
         {
             _title = _context.Resources.GetString(titleId);
@@ -146,13 +138,11 @@ namespace Android.App
 
         public void Show()
         {
-            IsShowing = true;
             Console.WriteLine($"[Android] progress dialog: {_title}");
         }
 
         public void Dismiss()
         {
-            IsShowing = false;
             Console.WriteLine($"[Android] progress dialog closed: {_title}");
         }
     }

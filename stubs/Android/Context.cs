@@ -16,25 +16,16 @@ namespace Android.App
 {
     public class Application : Content.Context
     {
-        static string _packageDir, _dataDir;
-
         public static Content.Context Context { get; } = new Application();
 
-        // The launcher and tests use this: where the app's package is (the android/ folder of the output by default).
-        public static string PackageDir
-        {
-            get => _packageDir ?? Path.Combine(AppContext.BaseDirectory, "android");
-            set => _packageDir = value;
-        }
+        /// <summary>Where the app's package is: the android/ folder of the program's output.</summary>
+        internal static string PackageDir => Path.Combine(AppContext.BaseDirectory, "android");
 
-        // The launcher and tests use this: the app's data folder (ANDROID_APP_DATA, else a folder
+        // The launcher uses this: the app's data folder (ANDROID_APP_DATA, else a folder
         // named after the package under the user's local application data).
-        public static string DataDir
-        {
-            get => _dataDir ?? Environment.GetEnvironmentVariable("ANDROID_APP_DATA") ??
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppPackage.Manifest.Package);
-            set => _dataDir = value;
-        }
+        public static string DataDir => Path.GetFullPath(Environment.GetEnvironmentVariable("ANDROID_APP_DATA") ?? Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            AppPackage.Manifest.Package));
 
         /// <summary>
         /// The app's own files folder (DATADIR/files), which .NET on Android calls the personal
@@ -82,14 +73,6 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object
     {
-        public const string ActionMain = "android.intent.action.MAIN";
-
-        public Intent(string action)
-        {
-            Action = action;
-        }
-
-        public string Action { get; }
     }
 
     public class RestrictionsManager : Java.Lang.Object
@@ -150,15 +133,10 @@ namespace Android.Content.PM
 {
     public enum Permission
     {
-        Denied = -1,
-        Granted = 0
     }
 
     public enum LaunchMode
     {
-        Multiple,
-        SingleTop,
-        SingleTask,
         SingleInstance
     }
 
@@ -171,25 +149,17 @@ namespace Android.Content.PM
 
     public class PackageInfo : Java.Lang.Object
     {
-        public string PackageName { get; internal set; }
         public string VersionName { get; internal set; }
         public int VersionCode { get; internal set; }
     }
 
     public class PackageManager : Java.Lang.Object
     {
-        /// <summary>The app's own package, from its AndroidManifest.xml.</summary>
+        /// <summary>The app's own package (the only one the app asks for), from its AndroidManifest.xml.</summary>
         public PackageInfo GetPackageInfo(string packageName, int flags)
         {
             var manifest = AppPackage.Manifest;
-            if (packageName != manifest.Package)
-                throw new NameNotFoundException(packageName);
-            return new PackageInfo { PackageName = manifest.Package, VersionName = manifest.VersionName, VersionCode = manifest.VersionCode };
-        }
-
-        public class NameNotFoundException : Exception
-        {
-            public NameNotFoundException(string name) : base(name) { }
+            return new PackageInfo { VersionName = manifest.VersionName, VersionCode = manifest.VersionCode };
         }
     }
 }

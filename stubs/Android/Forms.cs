@@ -3,11 +3,9 @@
 // FormsAppCompatActivity hosts the Forms application and passes the activity's lifecycle on to it.
 // No native views exist off a phone: the renderer types are there for the Droid head to build on.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -19,21 +17,18 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
-        public static bool IsInitialized { get; private set; }
-
-        // The launcher uses this: the addresses the app asked the phone to open (Device.OpenUri).
-        public static List<Uri> OpenedUris { get; } = new List<Uri>();
+        static bool _initialized;
 
         /// <summary>Sets the headless platform; later calls change nothing.</summary>
         public static void Init(global::Android.Content.Context activity, Bundle bundle)
         {
-            if (IsInitialized)
+            if (_initialized)
                 return;
             Device.PlatformServices = new HeadlessPlatformServices();
             Device.Info = new HeadlessDeviceInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, HeadlessSystemResources>();
-            IsInitialized = true;
+            _initialized = true;
         }
 
         class HeadlessPlatformServices : IPlatformServices
@@ -91,12 +86,7 @@ namespace Xamarin.Forms
             // Only images loaded from the web (none in this app) are cached there.
             public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("no isolated storage here");
 
-            public void OpenUriAction(Uri uri)
-            {
-                lock (OpenedUris)
-                    OpenedUris.Add(uri);
-                Console.WriteLine($"[Android] open {uri}");
-            }
+            public void OpenUriAction(Uri uri) => Console.WriteLine($"[Android] open {uri}");
 
             public void QuitApplication() => Console.WriteLine("[Android] the app quit");
         }
@@ -140,7 +130,6 @@ namespace Xamarin.Forms.Platform.Android
 {
     public interface IVisualElementRenderer
     {
-        VisualElement Element { get; }
     }
 
     public interface IImageSourceHandler : IRegisterable
@@ -150,12 +139,8 @@ namespace Xamarin.Forms.Platform.Android
 
     public static class Platform
     {
-        static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> Renderers = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
-
-        public static IVisualElementRenderer GetRenderer(VisualElement bindable) =>
-            Renderers.TryGetValue(bindable, out var renderer) ? renderer : null;
-
-        public static void SetRenderer(VisualElement bindable, IVisualElementRenderer value) => Renderers.AddOrUpdate(bindable, value);
+        /// <summary>No page gets a renderer off a phone.</summary>
+        public static IVisualElementRenderer GetRenderer(VisualElement bindable) => null;
     }
 
     /// <summary>Drawables and bitmaps by resource name (the app ships none, so these find nothing).</summary>
@@ -218,15 +203,7 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
         {
         }
 
-        public NavigationPage Element { get; private set; }
-
-        VisualElement IVisualElementRenderer.Element => Element;
-
-        public void SetElement(VisualElement element)
-        {
-            Element = (NavigationPage)element;
-            Platform.SetRenderer(element, this);
-        }
+        public NavigationPage Element { get; }
 
         protected virtual void UpdateMenuItemIcon(global::Android.Content.Context context, global::Android.Views.IMenuItem menuItem, ToolbarItem toolBarItem)
         {
@@ -237,14 +214,6 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
     {
         public MasterDetailPageRenderer(global::Android.Content.Context context) : base(context)
         {
-        }
-
-        public VisualElement Element { get; private set; }
-
-        public void SetElement(VisualElement element)
-        {
-            Element = element;
-            Platform.SetRenderer(element, this);
         }
     }
 }

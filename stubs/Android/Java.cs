@@ -9,11 +9,6 @@ namespace Java.Lang
     {
         public void Dispose()
         {
-            Dispose(true);
-        }
-
-        protected virtual void Dispose(bool disposing)
-        {
         }
     }
 }

@@ -32,13 +32,6 @@ namespace Android.OS
         /// <summary>True on the thread that runs (or last ran) the loop.</summary>
         public bool IsCurrentThread => Environment.CurrentManagedThreadId == _threadId;
 
-        /// <summary>Makes the calling thread the main thread for good, with the loop's SynchronizationContext.</summary>
-        public static void PrepareMainLooper()
-        {
-            MainLooper._threadId = Environment.CurrentManagedThreadId;
-            SynchronizationContext.SetSynchronizationContext(MainLooper._context);
-        }
-
         public void Post(Action action) => PostDelayed(action, TimeSpan.Zero);
 
         public void PostDelayed(Action action, TimeSpan delay) => PostDelayed(action, delay, false);

@@ -1,6 +1,6 @@
 // Stand-in for MvvmCross.Forms' Android platform (MvxFormsAppCompatActivity, MvxFormsAndroidSetup):
-// the activity's OnCreate makes Forms ready, has the setup register the app's services and the
-// Forms presenter, initialises the MvvmCross app and creates the Forms application; the app's
+// the activity's OnCreate makes Forms ready, has the setup register the Forms presenter (the app's
+// setup makes it), initialises the MvvmCross app and creates the Forms application; the app's
 // Startup and its registered app start (which shows the first view model's page) then run on the
 // main thread, once OnCreate has returned.
 using Android.OS;
@@ -11,7 +11,7 @@ using Xamarin.Forms;
 
 namespace MvvmCross.Forms.Platforms.Android.Core
 {
-    public class MvxFormsAndroidSetup<TApplication, TFormsApplication>
+    public abstract class MvxFormsAndroidSetup<TApplication, TFormsApplication>
         where TApplication : class, IMvxApplication, new()
         where TFormsApplication : Application, new()
     {
@@ -19,32 +19,19 @@ namespace MvvmCross.Forms.Platforms.Android.Core
 
         public TFormsApplication FormsApplication { get; private set; }
 
-        /// <summary>Services and presenter first, then the app, then the Forms application.</summary>
-        public virtual void Initialize()
+        /// <summary>The presenter first, then the app, then the Forms application.</summary>
+        public void Initialize()
         {
-            InitializeFirstChance();
             var presenter = CreateFormsPagePresenter(new MvxFormsAndroidViewPresenter());
             Mvx.IoCProvider.RegisterSingleton<IMvxFormsPagePresenter>(() => presenter);
             Mvx.IoCProvider.RegisterSingleton<IMvxViewPresenter>(() => presenter);
             App = new TApplication();
             App.Initialize();
-            InitializeLastChance();
             FormsApplication = new TFormsApplication();
             presenter.FormsApplication = FormsApplication;
         }
 
-        /// <summary>Registers the platform's services, before the app initialises.</summary>
-        protected virtual void InitializeFirstChance()
-        {
-        }
-
-        /// <summary>Runs after the app has initialised.</summary>
-        protected virtual void InitializeLastChance()
-        {
-        }
-
-        protected virtual IMvxFormsPagePresenter CreateFormsPagePresenter(IMvxFormsViewPresenter viewPresenter) =>
-            new MvxFormsPagePresenter(viewPresenter);
+        protected abstract IMvxFormsPagePresenter CreateFormsPagePresenter(IMvxFormsViewPresenter viewPresenter);
 
         class MvxFormsAndroidViewPresenter : IMvxFormsViewPresenter
         {

@@ -1,9 +1,7 @@
 // Stand-in for Android's shared preferences (ISharedPreferences, Android.Preferences.PreferenceManager):
 // each preferences file lives in the app's data folder as shared_prefs/NAME.xml, in Android's own
-// format, and is written on every Apply.
-using System;
+// format, and is written on every Apply. The app stores strings only.
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -15,14 +13,12 @@ namespace Android.Content
         bool Contains(string key);
         string GetString(string key, string defValue);
         float GetFloat(string key, float defValue);
-        bool GetBoolean(string key, bool defValue);
         ISharedPreferencesEditor Edit();
     }
 
     public interface ISharedPreferencesEditor
     {
         ISharedPreferencesEditor PutString(string key, string value);
-        ISharedPreferencesEditor PutBoolean(string key, bool value);
         void Apply();
     }
 
@@ -37,18 +33,8 @@ namespace Android.Content
             _path = path;
             if (!File.Exists(path))
                 return;
-            foreach (var e in XDocument.Load(path).Root.Elements())
-            {
-                var value = (string)e.Attribute("value");
-                _values[(string)e.Attribute("name")] = e.Name.LocalName switch
-                {
-                    "string" => e.Value,
-                    "boolean" => bool.Parse(value),
-                    "float" => float.Parse(value, CultureInfo.InvariantCulture),
-                    "int" => int.Parse(value, CultureInfo.InvariantCulture),
-                    _ => long.Parse(value, CultureInfo.InvariantCulture)
-                };
-            }
+            foreach (var e in XDocument.Load(path).Root.Elements("string"))
+                _values[(string)e.Attribute("name")] = e.Value;
         }
 
         /// <summary>One instance per file, as on Android, so every reader sees every write at once.</summary>
@@ -71,11 +57,9 @@ namespace Android.Content
 
         public string GetString(string key, string defValue) => (string)Get(key) ?? defValue;
 
+        // A value of another type throws, as Android's ClassCastException does.
         public float GetFloat(string key, float defValue) => (float?)Get(key) ?? defValue;
 
-        public bool GetBoolean(string key, bool defValue) => (bool?)Get(key) ?? defValue;
-
-        // A value of another type throws, as Android's ClassCastException does.
         object Get(string key)
         {
             lock (_values)
@@ -95,10 +79,7 @@ namespace Android.Content
                     else
                         _values[change.Key] = change.Value;
                 }
-                var map = new XElement("map", _values.Select(v => v.Value is string s
-                    ? new XElement("string", new XAttribute("name", v.Key), s)
-                    : new XElement(v.Value is bool ? "boolean" : v.Value is float ? "float" : v.Value is int ? "int" : "long",
-                        new XAttribute("name", v.Key), new XAttribute("value", Convert.ToString(v.Value, CultureInfo.InvariantCulture).ToLowerInvariant()))));
+                var map = new XElement("map", _values.Select(v => new XElement("string", new XAttribute("name", v.Key), v.Value)));
                 Directory.CreateDirectory(Path.GetDirectoryName(_path));
                 new XDocument(new XDeclaration("1.0", "utf-8", "yes"), map).Save(_path);
             }
@@ -115,11 +96,7 @@ namespace Android.Content
             }
 
             // A null value removes the key, as on Android.
-            public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
-
-            public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
-
-            ISharedPreferencesEditor Put(string key, object value)
+            public ISharedPreferencesEditor PutString(string key, string value)
             {
                 _changes[key] = value;
                 return this;
@@ -149,7 +126,7 @@ namespace Android.Preferences
         public static void SetDefaultValues(Context context, int resId, bool readAgain)
         {
             var done = context.GetSharedPreferences(HasSetDefaultValues, FileCreationMode.Private);
-            if (!readAgain && done.GetBoolean(HasSetDefaultValues, false))
+            if (!readAgain && done.Contains(HasSetDefaultValues))
                 return;
             var prefs = GetDefaultSharedPreferences(context);
             var editor = prefs.Edit();
@@ -157,15 +134,11 @@ namespace Android.Preferences
             {
                 var key = AppPackage.AndroidAttribute(e, "key");
                 var value = AppPackage.AndroidAttribute(e, "defaultValue");
-                if (key == null || value == null || prefs.Contains(key))
-                    continue;
-                if (e.Name.LocalName.EndsWith("CheckBoxPreference") || e.Name.LocalName.EndsWith("SwitchPreference"))
-                    editor.PutBoolean(key, bool.Parse(value));
-                else
+                if (key != null && value != null && !prefs.Contains(key))
                     editor.PutString(key, value);
             }
             editor.Apply();
-            done.Edit().PutBoolean(HasSetDefaultValues, true).Apply();
+            done.Edit().PutString(HasSetDefaultValues, "true").Apply();
         }
     }
 }

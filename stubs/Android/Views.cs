@@ -1,10 +1,9 @@
 // Stand-in for the Android views, graphics and AndroidX widgets that the Droid head names
 // (Android.Views, Android.Graphics(.Drawables), Android.Util, Android.Webkit, AndroidX): nothing is
-// drawn off a phone, so these only hold what is set on them; a web view writes the address it
-// loads to the program's output and tells its client the page started and finished; the cookie
-// manager keeps the web views' cookies.
+// drawn off a phone, so these draw nothing and keep nothing that is not read back; a web view
+// writes the address it loads to the program's output and tells its client the page started and
+// finished; the cookie manager keeps the web views' cookies.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Android.Content;
 using Android.Content.Res;
@@ -28,14 +27,9 @@ namespace Android.Views
     {
         public View(Context context)
         {
-            Context = context;
         }
 
-        public Context Context { get; }
-
-        public int Id { get; set; }
-
-        public bool HasOnClickListeners { get; protected set; }
+        public bool HasOnClickListeners { get; }
 
         protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh)
         {
@@ -51,19 +45,16 @@ namespace Android.Views
         }
     }
 
+    /// <summary>No child view is ever added.</summary>
     public class ViewGroup : View
     {
-        readonly List<View> _children = new List<View>();
-
         public ViewGroup(Context context) : base(context)
         {
         }
 
-        public int ChildCount => _children.Count;
+        public int ChildCount => 0;
 
-        public View GetChildAt(int index) => index < _children.Count ? _children[index] : null;
-
-        public void AddView(View child) => _children.Add(child);
+        public View GetChildAt(int index) => null;
     }
 }
 
@@ -71,12 +62,6 @@ namespace Android.Graphics
 {
     public struct Color
     {
-        public Color(int argb)
-        {
-            Argb = argb;
-        }
-
-        public int Argb { get; }
     }
 
     public class PorterDuff : Java.Lang.Object
@@ -89,18 +74,15 @@ namespace Android.Graphics
 
     public class Bitmap : Java.Lang.Object
     {
-        internal Bitmap(string path)
+        internal Bitmap()
         {
-            Path = path;
         }
-
-        internal string Path { get; }
     }
 
     public static class BitmapFactory
     {
         /// <summary>The picture in the file, or null when there is no such file.</summary>
-        public static Bitmap DecodeFile(string pathName) => File.Exists(pathName) ? new Bitmap(pathName) : null;
+        public static Bitmap DecodeFile(string pathName) => File.Exists(pathName) ? new Bitmap() : null;
     }
 }
 
@@ -108,13 +90,10 @@ namespace Android.Graphics.Drawables
 {
     public class Drawable : Java.Lang.Object
     {
-        public Color? ColorFilter { get; private set; }
-
         public Drawable Mutate() => this;
 
         public void SetColorFilter(Color color, PorterDuff.Mode mode)
         {
-            ColorFilter = color;
         }
     }
 
@@ -130,7 +109,7 @@ namespace Android.Graphics.Drawables
 
     public class ColorDrawable : Drawable
     {
-        public Color Color { get; set; }
+        public Color Color { get; }
     }
 }
 
@@ -193,8 +172,6 @@ namespace Android.Webkit
         {
         }
 
-        public string Url { get; private set; }
-
         public void SetWebViewClient(WebViewClient client)
         {
             _client = client;
@@ -202,7 +179,6 @@ namespace Android.Webkit
 
         public void LoadUrl(string url)
         {
-            Url = url;
             Console.WriteLine($"[Android] web view loads {url}");
             OS.Looper.MainLooper.Post(() => _client.OnPageStarted(this, url, null));
             OS.Looper.MainLooper.Post(() => _client.OnPageFinished(this, url));
@@ -218,11 +194,8 @@ namespace AndroidX.AppCompat.Widget
         {
         }
 
-        public Android.Views.View.IOnClickListener NavigationOnClickListener { get; private set; }
-
         public void SetNavigationOnClickListener(Android.Views.View.IOnClickListener listener)
         {
-            NavigationOnClickListener = listener;
         }
     }
 }
@@ -235,11 +208,8 @@ namespace AndroidX.DrawerLayout.Widget
         {
         }
 
-        public bool IsDrawerOpen { get; private set; }
-
         public void OpenDrawer(int gravity)
         {
-            IsDrawerOpen = true;
         }
     }
 }

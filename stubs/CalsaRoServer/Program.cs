@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -15,7 +14,6 @@ using Cosmos.CalsaRo.Api.Models;
 using Cosmos.CalsaRo.Renderers.SmartCore.Netstandard;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -26,13 +24,10 @@ var app = builder.Build();
 var state = ServerState.Load(Path.Combine(AppContext.BaseDirectory, "data"));
 var S = state.Lock;
 
-// The group is the path segment, or for the /api/v1 shape the first label of the host name.
-string GroupOf(HttpContext ctx)
-{
-    if (ctx.Request.RouteValues.TryGetValue("group", out var g)) return g?.ToString().ToLowerInvariant();
-    var host = ctx.Request.Host.Host;
-    return host.Contains('.') && !IPAddress.TryParse(host, out _) ? host.Split('.')[0].ToLowerInvariant() : "dev";
-}
+// The group is the path segment. The /api/v1 shape names it only in the host name, which
+// CALSARO_SERVER replaces, so it is served as the "dev" group.
+string GroupOf(HttpContext ctx) =>
+    ctx.Request.RouteValues.TryGetValue("group", out var g) ? g?.ToString().ToLowerInvariant() : "dev";
 
 // Basic (user:password) or the key handed out at sign-in; null when neither is valid.
 SeedUser Caller(HttpRequest req)
@@ -60,11 +55,8 @@ foreach (var prefix in new[] { "/v1/groups/{group}", "/api/v1" })
 {
     var open = app.MapGroup(prefix).AddEndpointFilter(async (ctx, next) =>
         state.Seed.Groups.ContainsKey(GroupOf(ctx.HttpContext)) ? await next(ctx) : Results.NotFound());
-    var api = app.MapGroup(prefix).AddEndpointFilter(async (ctx, next) =>
-    {
-        if (!state.Seed.Groups.ContainsKey(GroupOf(ctx.HttpContext))) return Results.NotFound();
-        return Caller(ctx.HttpContext.Request) == null ? Results.Unauthorized() : await next(ctx);
-    });
+    var api = open.MapGroup("").AddEndpointFilter(async (ctx, next) =>
+        Caller(ctx.HttpContext.Request) == null ? Results.Unauthorized() : await next(ctx));
 
     open.MapGet("application/appconfig", (HttpContext ctx) => state.Seed.Groups[GroupOf(ctx)]);
 
@@ -76,7 +68,6 @@ foreach (var prefix in new[] { "/v1/groups/{group}", "/api/v1" })
 
     api.MapGet("users/{key}", (string key) => state.FindUser(key) is { } u ? Results.Ok(u.User) : Results.NotFound());
     api.MapGet("users/{key}/stores", (string key) => state.FindUser(key) is { } u ? Results.Ok(state.StoresOf(u.User)) : Results.NotFound());
-    api.MapGet("stores", () => state.Seed.Stores);
 
     api.MapGet("checklists/candidates", (HttpRequest req) =>
     {
@@ -232,14 +223,14 @@ foreach (var prefix in new[] { "/v1/groups/{group}", "/api/v1" })
         lock (S)
         {
             if (state.FindRun(liveid) == null) return Results.NotFound();
-            state.Photos[(liveid, step, question)] = (file.ContentType ?? req.Headers["ImageType"].ToString(), data.ToArray());
+            state.Photos[(liveid, step, question)] = (file.ContentType, data.ToArray());
             return Results.Ok(Photos(liveid));
         }
     });
 
     api.MapPost("pushdevices/register", (PushDeviceRegisterRequest body) => { lock (S) state.Devices[body.DeviceToken] = body; return new PushDevice(); });
     api.MapPost("pushdevices/storeregister", (PushDeviceRegisterRequest body) => { lock (S) state.Devices[body.DeviceToken] = body; return Results.Ok(); });
-    api.MapPost("pushdevices/unregister", (PushDeviceRegisterRequest body) => { lock (S) state.Devices.Remove(body.DeviceToken ?? ""); return Results.Ok(); });
+    api.MapPost("pushdevices/unregister", (PushDeviceRegisterRequest body) => { lock (S) state.Devices.Remove(body.DeviceToken); return Results.Ok(); });
 
     // "2.3.1 (57)": the part before the build number is compared with the server's own version.
     api.MapGet("application/version", (HttpRequest req) => new AppVersion
@@ -273,11 +264,9 @@ foreach (var prefix in new[] { "/v1/groups/{group}", "/api/v1" })
         if (user == null || store == null) return Results.NotFound();
         lock (S) return Results.Ok(state.Cacheable(user, store, held));
     }
-    api.MapGet("checklists/cacheablecandidates", (HttpRequest req) => Cacheable(req, new Dictionary<Guid, DateTime?>()));
     api.MapPost("checklists/cacheablecandidates", (HttpRequest req, List<Guid> ids) => Cacheable(req, ids.Distinct().ToDictionary(id => id, id => (DateTime?)null)));
     api.MapPost("checklists/cacheablecandidates2", (HttpRequest req, CacheableCandidatesRequest body) =>
-        Cacheable(req, (body.CurrentlyCached ?? new List<CachedPublishedChecklist>()).GroupBy(c => c.PublishedHeaderId)
-            .ToDictionary(g => g.Key, g => (DateTime?)g.Max(c => c.DateCached.ToUniversalTime()))));
+        Cacheable(req, body.CurrentlyCached.ToDictionary(c => c.PublishedHeaderId, c => (DateTime?)c.DateCached.ToUniversalTime())));
     api.MapGet("checklists/precache/{pubid:guid}", (Guid pubid, HttpRequest req) =>
         state.FindChecklist(pubid) is { } c ? Results.Ok(state.Precache(c, Q(req, "user"), Q(req, "store"))) : Results.NotFound());
 }
@@ -294,25 +283,21 @@ List<Photo> Photos(Guid liveId) => state.Photos.Keys.Where(k => k.Item1 == liveI
     .Select(k => new Photo { LiveId = k.Item1, StepId = k.Item2, QuestionId = k.Item3, ContentType = state.Photos[k].ContentType }).ToList();
 
 // The hosted sign-in page (single sign-on). A user and password it holds end on
-// /App/Account/Complete?authresponse=<URL-encoded AuthResponse JSON>, whose page shows the same JSON.
-string Page(string body) => $"<!DOCTYPE html><html><head><title>Sign in</title></head><body>{body}</body></html>";
-string LoginForm(string group, string error) => Page(
-    $"<h1>Sign in{(string.IsNullOrEmpty(group) ? "" : " to " + WebUtility.HtmlEncode(group))}</h1>" +
+// /App/Account/Complete?authresponse=<URL-encoded AuthResponse JSON>, where the app's web view stops.
+string LoginPage(string error) => "<!DOCTYPE html><html><head><title>Sign in</title></head><body><h1>Sign in</h1>" +
     (error == null ? "" : $"<p id=\"error\">{error}</p>") +
-    $"<form method=\"post\" action=\"/App/Account/Login\"><input type=\"hidden\" name=\"group\" value=\"{WebUtility.HtmlEncode(group)}\" />" +
+    "<form method=\"post\" action=\"/App/Account/Login\">" +
     "<label>User name <input type=\"text\" name=\"username\" /></label><label>Password <input type=\"password\" name=\"password\" /></label>" +
-    "<button type=\"submit\">Sign in</button></form>");
-app.MapGet("/App/Account/Login", (HttpRequest req) => Results.Content(LoginForm(req.Query["group"], null), "text/html"));
+    "<button type=\"submit\">Sign in</button></form></body></html>";
+app.MapGet("/App/Account/Login", () => Results.Content(LoginPage(null), "text/html"));
 app.MapPost("/App/Account/Login", async (HttpRequest req) =>
 {
     var form = await req.ReadFormAsync();
     var u = state.CheckPassword(form["username"], form["password"]);
-    if (u == null) return Results.Content(LoginForm(form["group"], "Invalid user name or password."), "text/html");
+    if (u == null) return Results.Content(LoginPage("Invalid user name or password."), "text/html");
     string json;
     lock (S) json = JsonSerializer.Serialize(SignedAuth(u));
     return Results.Redirect("/App/Account/Complete?authresponse=" + Uri.EscapeDataString(json));
 });
-app.MapGet("/App/Account/Complete", (HttpRequest req) =>
-    Results.Content(Page($"<pre id=\"authresponse\">{WebUtility.HtmlEncode(req.Query["authresponse"])}</pre>"), "text/html"));
 
 app.Run();

@@ -26,12 +26,13 @@ namespace CalsaRoServer
         public List<int> StoreIds { get; set; } = new List<int>();
         public Guid ModuleId { get; set; }
         public Guid? CategoryId { get; set; }
-        public CandidateCategory Category { get; set; }
         public bool CanCancel { get; set; } = true;
         public DateTime DatePublishedUtc { get; set; }
         public string Xml;
         public string Name;
         public string Language;
+        /// <summary>Its category in the module, with the module as the parent.</summary>
+        public CandidateCategory Category;
         /// <summary>Runs allowed per store day and user (its Recurring rule; once without one); -1 is unlimited.</summary>
         public int RecurCount;
         /// <summary>Its questionnaire carries a publishing policy, so the app may cache it offline.</summary>
@@ -87,6 +88,8 @@ namespace CalsaRoServer
                 var recurring = q.Element("Publishing")?.Element("Rules")?.Element("Recurring");
                 c.RecurCount = recurring == null ? 1 : (int)recurring.Attribute("RecurType") == 1 ? (int)recurring.Attribute("RecurCount") : -1;
                 c.Xml = ToXml(doc);
+                var module = state.Seed.Modules.Single(m => m.Id == c.ModuleId);
+                c.Category = Category(module.ChildCategories.Single(k => k.Id == c.CategoryId), Category(module, null));
             }
             var now = DateTime.UtcNow;
             foreach (var a in state.Seed.Assets)
@@ -101,6 +104,11 @@ namespace CalsaRoServer
             return state;
         }
 
+        static CandidateCategory Category(TemplateCategory t, CandidateCategory parent) => new CandidateCategory
+        {
+            Name = t.Name, Description = "", Sequence = t.Sequence, ForeColor = t.ForeColor, BackColor = t.BackColor, Parent = parent
+        };
+
         /// <summary>One line, no whitespace between tags, starting with the declaration the app's writer uses.</summary>
         public static string ToXml(XDocument doc) => XmlDeclaration + doc.Root.ToString(SaveOptions.DisableFormatting);
 
@@ -112,10 +120,9 @@ namespace CalsaRoServer
             return data;
         }
 
+        /// <summary>By the user's id or, as the app sends it with a save or finish, its UserGuid.</summary>
         public SeedUser FindUser(string key) =>
-            Seed.Users.FirstOrDefault(u => int.TryParse(key, out var id) ? u.User.Id == id
-                : Guid.TryParse(key, out var g) ? u.User.UserGuid == g
-                : string.Equals(u.User.Username, key, StringComparison.OrdinalIgnoreCase));
+            Seed.Users.FirstOrDefault(u => int.TryParse(key, out var id) ? u.User.Id == id : Guid.TryParse(key, out var g) && u.User.UserGuid == g);
 
         public SeedUser CheckPassword(string username, string password) =>
             Seed.Users.FirstOrDefault(u => string.Equals(u.User.Username, username, StringComparison.OrdinalIgnoreCase) && u.Password == password);
@@ -175,7 +182,7 @@ namespace CalsaRoServer
                     resp.OtherChecklists.Add(new ChecklistStartedByOtherUser
                     {
                         ChecklistName = other.Name, UserFullName = FindUser(other.UserId.ToString())?.User.FullName, LiveDateUtc = other.LiveDateUtc,
-                        LiveId = other.LiveId, Progress = (byte)other.Progress, MajorCategoryName = c.Category?.Parent?.Name, MajorCategoryId = c.ModuleId
+                        LiveId = other.LiveId, Progress = (byte)other.Progress, MajorCategoryName = c.Category.Parent.Name, MajorCategoryId = c.ModuleId
                     });
             }
             return resp;
@@ -216,7 +223,7 @@ namespace CalsaRoServer
         /// <summary>The template an "Include Checklists" item of a questionnaire names.</summary>
         public SeedChecklist IncludedTemplate(string parentXml, Guid stepId, Guid questionId, Guid itemId)
         {
-            var item = XDocument.Parse(Unzip(parentXml)).Descendants("Step").Where(s => (Guid?)s.Attribute("Id") == stepId)
+            var item = XDocument.Parse(parentXml).Descendants("Step").Where(s => (Guid?)s.Attribute("Id") == stepId)
                 .SelectMany(s => s.Elements("Questions").Elements()).Where(q => (Guid?)q.Attribute("Id") == questionId)
                 .SelectMany(q => q.Descendants("IncludeItem")).FirstOrDefault(i => (Guid?)i.Attribute("Id") == itemId);
             var templateId = (int?)item?.Attribute("QuestionareTemplateId");
@@ -255,7 +262,7 @@ namespace CalsaRoServer
             return new CacheableCandidatesResponse
             {
                 CacheableCandidates = offline.Where(c => !held.TryGetValue(c.PublishedId, out var cached) || cached == null || cached < c.DatePublishedUtc)
-                    .Select(c => new CacheableCandidate { PublishedId = c.PublishedId, Name = c.Name, ModuleId = c.ModuleId, CategoryId = c.CategoryId, Sequence = c.Category?.Sequence ?? 0 })
+                    .Select(c => new CacheableCandidate { PublishedId = c.PublishedId, Name = c.Name, ModuleId = c.ModuleId, CategoryId = c.CategoryId, Sequence = c.Category.Sequence })
                     .ToList(),
                 ArchivedPublishedIds = held.Keys.Where(id => offline.All(c => c.PublishedId != id)).ToList(),
                 Modules = Seed.Modules

@@ -2,8 +2,7 @@
 // MainActivity, and calls its lifecycle through Instrumentation as the system does, and runs the
 // main thread's loop), its touch screen (Screen.cs: what shows, taps, typing, the back key) and the
 // device inputs that the other stand-ins take (dialog answers, barcodes, photos, Bluetooth probes,
-// the network, permissions, app restrictions, the push token). Execute runs one command and
-// returns what the phone wrote meanwhile.
+// the network, permissions, app restrictions, the push token). Execute runs one command.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,7 +11,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -55,25 +53,15 @@ namespace Launcher
 
         static int _requests;
         readonly Instrumentation _system = new Instrumentation();
-        readonly string _dataDir;
-        readonly Output _output;
         bool _inBackground;
-
-        public Phone(string dataDir, TextWriter echo = null)
-        {
-            _dataDir = Path.GetFullPath(dataDir);
-            _output = new Output(echo);
-            Console.SetOut(_output);
-        }
 
         public Activity Activity { get; private set; }
 
-        /// <summary>Starts the app as tapping its icon does (create, then resume); returns what it wrote.</summary>
-        public string Start()
+        /// <summary>Starts the app as tapping its icon does (create, then resume).</summary>
+        public void Start()
         {
-            // The app's data folder (preferences, files), and where version tracking keeps its launches.
-            Android.App.Application.DataDir = _dataDir;
-            VersionTracking.FilePath = Path.Combine(_dataDir, "files", "versiontracking.txt");
+            // Where version tracking keeps its launches: the app's files, in its data folder.
+            VersionTracking.FilePath = Path.Combine(Android.App.Application.DataDir, "files", "versiontracking.txt");
             // Requests under way keep the phone busy (see Settle); offline, none gets out (see Network).
             System.Diagnostics.ActivitySource.AddActivityListener(new System.Diagnostics.ActivityListener
             {
@@ -91,16 +79,14 @@ namespace Launcher
                 _system.CallActivityOnCreate(Activity, null);
                 _system.CallActivityOnResume(Activity);
             });
-            return _output.Take();
         }
 
         /// <summary>What the screen shows now.</summary>
         public string Screen() => Launcher.Screen.Read().ToString();
 
-        /// <summary>Runs one command, lets the app settle, and returns what the phone wrote meanwhile.</summary>
-        public string Execute(string line)
+        /// <summary>Runs one command and lets the app settle.</summary>
+        public void Execute(string line)
         {
-            _output.Take();
             var words = Regex.Matches(line.Trim(), "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
             var rest = words.Length > 1 ? line.Trim().Substring(line.Trim().IndexOf(' ') + 1).Trim() : "";
             Action action;
@@ -114,7 +100,6 @@ namespace Launcher
             }
             action();
             Settle();
-            return _output.Take();
         }
 
         /// <summary>The action a command stands for; its arguments are read here, before anything runs.</summary>
@@ -387,50 +372,6 @@ namespace Launcher
                 var port = ((IPEndPoint)listener.LocalEndpoint).Port;
                 listener.Stop();
                 return new Uri($"http://127.0.0.1:{port}/");
-            }
-        }
-
-        /// <summary>The console as the phone writes to it: kept for Execute to return, and echoed if asked.</summary>
-        class Output : TextWriter
-        {
-            readonly StringBuilder _text = new StringBuilder();
-            readonly TextWriter _echo;
-
-            public Output(TextWriter echo)
-            {
-                _echo = echo;
-            }
-
-            public override Encoding Encoding => Encoding.UTF8;
-
-            public override void Write(char value)
-            {
-                lock (_text)
-                {
-                    _text.Append(value);
-                    _echo?.Write(value);
-                }
-            }
-
-            public override void Write(string value)
-            {
-                lock (_text)
-                {
-                    _text.Append(value);
-                    _echo?.Write(value);
-                }
-            }
-
-            public override void Flush() => _echo?.Flush();
-
-            public string Take()
-            {
-                lock (_text)
-                {
-                    var text = _text.ToString();
-                    _text.Clear();
-                    return text;
-                }
             }
         }
     }

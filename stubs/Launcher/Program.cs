@@ -11,12 +11,10 @@ namespace Launcher
     {
         static int Main(string[] args)
         {
-            var dataDir = Environment.GetEnvironmentVariable("ANDROID_APP_DATA") ?? Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
-                Android.App.Application.Context.PackageName);
+            var dataDir = Android.App.Application.DataDir;
             if (args.Contains("--fresh") && Directory.Exists(dataDir))
                 Directory.Delete(dataDir, true);
-            var phone = new Phone(dataDir, Console.Out);
+            var phone = new Phone();
             try
             {
                 phone.Start();

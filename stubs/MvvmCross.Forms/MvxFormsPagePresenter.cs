@@ -1,9 +1,10 @@
 // Stand-in for MvvmCross.Forms (library not served here): the presenter that puts each view
-// model's page on the Forms application's page stack as the page's presentation attribute says:
-// the main page, the master or detail of a master/detail page, a push onto a navigation page, or a
-// modal; NoHistory replaces instead of stacking. With no platform renderers to do it, the
-// presenter also tells the page on top that it appears (and the one it covers that it disappears),
-// and calls ViewDestroy on the view model of every page that leaves the stack, however it left.
+// model's page on the Forms application's page stack as the page's presentation attribute says: a
+// modal, or where the app's subclass places master/detail pages and pushes onto navigation pages
+// (ShowMasterDetailPage, PushOrReplacePage); NoHistory replaces instead of stacking. With no
+// platform renderers to do it, the presenter also tells the page on top that it appears (and the
+// one it covers that it disappears), and calls ViewDestroy on the view model of every page that
+// leaves the stack, however it left.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,7 +45,7 @@ namespace MvvmCross.Forms.Presenters
         }
     }
 
-    public class MvxFormsPagePresenter : IMvxFormsPagePresenter
+    public abstract class MvxFormsPagePresenter : IMvxFormsPagePresenter
     {
         private IDictionary<Type, MvxPresentationAttributeAction> _actions;
         private Application _formsApplication;
@@ -53,7 +54,7 @@ namespace MvvmCross.Forms.Presenters
         private readonly List<Page> _removedPages = new List<Page>();
         private readonly ConditionalWeakTable<Page, object> _destroyedPages = new ConditionalWeakTable<Page, object>();
 
-        public MvxFormsPagePresenter(IMvxFormsViewPresenter platformPresenter)
+        protected MvxFormsPagePresenter(IMvxFormsViewPresenter platformPresenter)
         {
         }
 
@@ -181,42 +182,10 @@ namespace MvvmCross.Forms.Presenters
                 await FormsApplication.MainPage.Navigation.PopModalAsync(animated);
         }
 
-        public virtual async Task<bool> ShowMasterDetailPage(Type view, MvxMasterDetailPagePresentationAttribute attribute, MvxViewModelRequest request)
-        {
-            var page = await CloseAndCreatePage(view, request, attribute);
-            if (attribute.Position == MasterDetailPosition.Root)
-            {
-                await PushOrReplacePage(FormsApplication.MainPage, page, attribute);
-                return true;
-            }
-            var host = GetPageOfType<MasterDetailPage>();
-            if (host == null)
-            {
-                host = CreateMasterDetailPage();
-                host.Master = CreateContentPage().Build(master => master.Title = attribute.Title ?? nameof(MvxMasterDetailPage));
-                host.Detail = CreateContentPage();
-                await ReplacePageRoot(FormsApplication.MainPage, host, attribute);
-            }
-            await PushOrReplacePage(attribute.Position == MasterDetailPosition.Master ? host.Master : host.Detail, page, attribute);
-            return true;
-        }
+        public abstract Task<bool> ShowMasterDetailPage(Type view, MvxMasterDetailPagePresentationAttribute attribute, MvxViewModelRequest request);
 
-        /// <summary>
-        /// Puts the page in or on top of rootPage (the main page when null): wrapped pages are
-        /// pushed onto the navigation page found there, or replace rootPage inside a new one when
-        /// there is none or the page keeps no history; other pages replace rootPage.
-        /// </summary>
-        public virtual async Task PushOrReplacePage(Page rootPage, Page page, MvxPagePresentationAttribute attribute)
-        {
-            rootPage ??= FormsApplication.MainPage;
-            var navigation = GetPageOfType<NavigationPage>(rootPage);
-            if (!attribute.WrapInNavigationPage)
-                await ReplacePageRoot(rootPage, page, attribute);
-            else if (navigation == null || attribute.NoHistory)
-                await ReplacePageRoot(rootPage, CreateNavigationPage(page), attribute);
-            else
-                await navigation.PushAsync(page, attribute.Animated);
-        }
+        /// <summary>Puts the page in or on top of rootPage (the main page when null).</summary>
+        public abstract Task PushOrReplacePage(Page rootPage, Page page, MvxPagePresentationAttribute attribute);
 
         /// <summary>
         /// The first page of the type found from rootPage (the main page when null) down through

@@ -27,14 +27,11 @@ namespace MvvmCross.Commands
     {
         void RaiseCanExecuteChanged();
         void Execute();
-        bool CanExecute();
     }
 
     public interface IMvxCommand<T> : ICommand
     {
-        void RaiseCanExecuteChanged();
         void Execute(T parameter);
-        bool CanExecute(T parameter);
     }
 
     public interface IMvxAsyncCommand : IMvxCommand
@@ -45,7 +42,6 @@ namespace MvvmCross.Commands
     public interface IMvxAsyncCommand<T> : IMvxCommand<T>
     {
         Task ExecuteAsync(T parameter);
-        void Cancel();
     }
 
     public abstract class MvxCommandBase
@@ -79,49 +75,35 @@ namespace MvvmCross.Commands
     public class MvxCommand : MvxCommandBase, IMvxCommand
     {
         private readonly Action _execute;
-        private readonly Func<bool> _canExecute;
 
-        public MvxCommand(Action execute, Func<bool> canExecute = null)
+        public MvxCommand(Action execute)
         {
             _execute = execute;
-            _canExecute = canExecute;
         }
 
-        public bool CanExecute() => _canExecute?.Invoke() ?? true;
+        public bool CanExecute() => true;
 
-        public bool CanExecute(object parameter) => CanExecute();
+        public bool CanExecute(object parameter) => true;
 
-        public void Execute()
-        {
-            if (CanExecute())
-                _execute();
-        }
+        public void Execute() => _execute();
 
-        public void Execute(object parameter) => Execute();
+        public void Execute(object parameter) => _execute();
     }
 
     public class MvxCommand<T> : MvxCommandBase, IMvxCommand<T>
     {
         private readonly Action<T> _execute;
-        private readonly Func<T, bool> _canExecute;
 
-        public MvxCommand(Action<T> execute, Func<T, bool> canExecute = null)
+        public MvxCommand(Action<T> execute)
         {
             _execute = execute;
-            _canExecute = canExecute;
         }
 
-        public bool CanExecute(T parameter) => _canExecute?.Invoke(parameter) ?? true;
+        public bool CanExecute(object parameter) => true;
 
-        public bool CanExecute(object parameter) => CanExecute(Cast<T>(parameter));
+        public void Execute(T parameter) => _execute(parameter);
 
-        public void Execute(T parameter)
-        {
-            if (CanExecute(parameter))
-                _execute(parameter);
-        }
-
-        public void Execute(object parameter) => Execute(Cast<T>(parameter));
+        public void Execute(object parameter) => _execute(Cast<T>(parameter));
     }
 
     public abstract class MvxAsyncCommandBase : MvxCommandBase
@@ -213,24 +195,17 @@ namespace MvvmCross.Commands
     public class MvxAsyncCommand<T> : MvxAsyncCommandBase, IMvxAsyncCommand<T>
     {
         private readonly Func<T, Task> _execute;
-        private readonly Func<T, bool> _canExecute;
 
-        public MvxAsyncCommand(Func<T, Task> execute, Func<T, bool> canExecute = null, bool allowConcurrentExecutions = false)
-            : base(allowConcurrentExecutions)
+        public MvxAsyncCommand(Func<T, Task> execute)
+            : base(false)
         {
             _execute = execute;
-            _canExecute = canExecute;
         }
 
-        public bool CanExecute(T parameter) => MayStart && (_canExecute?.Invoke(parameter) ?? true);
+        public bool CanExecute(object parameter) => MayStart;
 
-        public bool CanExecute(object parameter) => CanExecute(Cast<T>(parameter));
-
-        public async Task ExecuteAsync(T parameter)
-        {
-            if (CanExecute(parameter))
-                await Run(token => _execute(parameter));
-        }
+        // Run starts nothing while an execution is running.
+        public Task ExecuteAsync(T parameter) => Run(token => _execute(parameter));
 
         public async void Execute(T parameter) => await ExecuteAsync(parameter);
 

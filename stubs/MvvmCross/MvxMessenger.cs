@@ -1,7 +1,7 @@
 // Stand-in for MvvmCross.Plugin.Messenger (library not served here): a message hub that delivers
-// each published message to the live subscriptions for its type. Weak subscriptions hold the
-// handler's target weakly, so a collected subscriber stops receiving and stops counting. The tag
-// names the subscriber for a reader; nothing here counts by it.
+// each published message, on the main thread, to the live subscriptions for its type. Subscriptions
+// hold the handler's target weakly, so a collected subscriber stops receiving and stops counting.
+// The tag names the subscriber for a reader; nothing here counts by it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,18 +13,14 @@ namespace MvvmCross.Plugin.Messenger
 {
     public enum MvxReference
     {
-        Weak,
-        Strong
+        Weak
     }
 
     public abstract class MvxMessage
     {
         protected MvxMessage(object sender)
         {
-            Sender = sender;
         }
-
-        public object Sender { get; }
     }
 
     public sealed class MvxSubscriptionToken : IDisposable
@@ -45,7 +41,6 @@ namespace MvvmCross.Plugin.Messenger
 
     public interface IMvxMessenger
     {
-        MvxSubscriptionToken Subscribe<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage;
         MvxSubscriptionToken SubscribeOnMainThread<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage;
         void Publish<TMessage>(TMessage message) where TMessage : MvxMessage;
         bool HasSubscriptionsFor<TMessage>() where TMessage : MvxMessage;
@@ -55,21 +50,13 @@ namespace MvvmCross.Plugin.Messenger
     {
         private readonly Dictionary<Type, List<Subscription>> _subscriptions = new Dictionary<Type, List<Subscription>>();
 
-        public MvxSubscriptionToken Subscribe<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage
-            => Add(typeof(TMessage), new Subscription(deliveryAction, reference, false));
-
         public MvxSubscriptionToken SubscribeOnMainThread<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage
-            => Add(typeof(TMessage), new Subscription(deliveryAction, reference, true));
+            => Add(typeof(TMessage), new Subscription(deliveryAction));
 
         public void Publish<TMessage>(TMessage message) where TMessage : MvxMessage
         {
             foreach (var subscription in Live(message.GetType()))
-            {
-                if (subscription.OnMainThread)
-                    MvxMainThread.Post(() => subscription.Deliver(message));
-                else
-                    subscription.Deliver(message);
-            }
+                MvxMainThread.Post(() => subscription.Deliver(message));
         }
 
         public bool HasSubscriptionsFor<TMessage>() where TMessage : MvxMessage => Live(typeof(TMessage)).Count > 0;
@@ -106,36 +93,26 @@ namespace MvvmCross.Plugin.Messenger
 
         private class Subscription
         {
-            private readonly Delegate _strong;
+            // Null for a static handler, which has no target.
             private readonly WeakReference _target;
             private readonly MethodInfo _method;
 
-            public Subscription(Delegate action, MvxReference reference, bool onMainThread)
+            public Subscription(Delegate action)
             {
-                OnMainThread = onMainThread;
-                if (reference == MvxReference.Strong || action.Target == null)
-                {
-                    _strong = action;
-                }
-                else
-                {
-                    _target = new WeakReference(action.Target);
-                    _method = action.Method;
-                }
+                _target = action.Target == null ? null : new WeakReference(action.Target);
+                _method = action.Method;
             }
 
-            public bool OnMainThread { get; }
-
-            public bool IsAlive => _strong != null || _target.IsAlive;
+            public bool IsAlive => _target == null || _target.IsAlive;
 
             public void Deliver(MvxMessage message)
             {
-                var target = _strong?.Target ?? _target?.Target;
-                if (_strong == null && target == null)
+                var target = _target?.Target;
+                if (_target != null && target == null)
                     return;
                 try
                 {
-                    (_strong?.Method ?? _method).Invoke(target, new object[] { message });
+                    _method.Invoke(target, new object[] { message });
                 }
                 catch (TargetInvocationException e)
                 {

@@ -14,7 +14,7 @@ namespace MvvmCross.ViewModels
     {
         public MvxBundle(IDictionary<string, string> data)
         {
-            Data = data ?? new Dictionary<string, string>();
+            Data = data;
         }
 
         public IDictionary<string, string> Data { get; }
@@ -41,14 +41,7 @@ namespace MvvmCross.ViewModels
     {
         public MvxPresentationHint(MvxBundle body)
         {
-            Body = body ?? new MvxBundle(null);
         }
-
-        public MvxPresentationHint(IDictionary<string, string> hints) : this(new MvxBundle(hints))
-        {
-        }
-
-        public MvxBundle Body { get; }
     }
 }
 

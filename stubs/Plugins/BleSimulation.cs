@@ -1,7 +1,7 @@
 // Stand-in for Plugin.BluetoothLE (library not served here): CrossBleAdapter.Current is a simulated
 // adapter. The launcher makes probes appear (name, uuid, services and characteristics with their
-// values); scans report them, connecting and GATT reads/writes work on them, writes are recorded,
-// and bytes the launcher sends on a characteristic reach subscribers that enabled notifications.
+// values); scans report them, connecting and GATT reads/writes work on them, and bytes the launcher
+// sends on a characteristic reach subscribers that enabled notifications.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,12 +41,6 @@ namespace Plugin.BluetoothLE
         {
             _adapter.SetStatus(on ? AdapterStatus.PoweredOn : AdapterStatus.PoweredOff);
         }
-
-        // The launcher uses this: every characteristic write the app made, oldest first.
-        public static IReadOnlyList<(Guid Device, Guid Service, Guid Characteristic, byte[] Data)> Writes
-        {
-            get { lock (_adapter.Writes) return _adapter.Writes.ToList(); }
-        }
     }
 
     internal class SimulatedAdapter : IAdapter
@@ -54,8 +48,6 @@ namespace Plugin.BluetoothLE
         readonly BehaviorSubject<AdapterStatus> _status = new BehaviorSubject<AdapterStatus>(AdapterStatus.PoweredOn);
         readonly List<SimulatedDevice> _devices = new List<SimulatedDevice>();
         int _scans;
-
-        internal readonly List<(Guid, Guid, Guid, byte[])> Writes = new List<(Guid, Guid, Guid, byte[])>();
 
         public AdapterStatus Status => _status.Value;
 
@@ -159,7 +151,7 @@ namespace Plugin.BluetoothLE
             Adapter = adapter;
             Name = name;
             Uuid = uuid;
-            _services = services.ToDictionary(s => s.Key, s => new SimulatedService(this, s.Key, s.Value));
+            _services = services.ToDictionary(s => s.Key, s => new SimulatedService(this, s.Value));
         }
 
         internal SimulatedAdapter Adapter { get; }
@@ -228,16 +220,14 @@ namespace Plugin.BluetoothLE
 
     internal class SimulatedService : IGattService
     {
-        public SimulatedService(SimulatedDevice device, Guid uuid, IDictionary<Guid, byte[]> characteristics)
+        public SimulatedService(SimulatedDevice device, IDictionary<Guid, byte[]> characteristics)
         {
             Device = device;
-            Uuid = uuid;
-            Characteristics = characteristics.ToDictionary(c => c.Key, c => new SimulatedCharacteristic(this, c.Key, c.Value));
+            Characteristics = characteristics.ToDictionary(c => c.Key, c => new SimulatedCharacteristic(this, c.Value));
         }
 
         public SimulatedDevice SimDevice => (SimulatedDevice)Device;
         public IDevice Device { get; }
-        public Guid Uuid { get; }
         internal Dictionary<Guid, SimulatedCharacteristic> Characteristics { get; }
 
         public IObservable<IGattCharacteristic> GetKnownCharacteristics(params Guid[] characteristicIds)
@@ -258,14 +248,12 @@ namespace Plugin.BluetoothLE
         readonly SimulatedService _service;
         byte[] _value;
 
-        public SimulatedCharacteristic(SimulatedService service, Guid uuid, byte[] value)
+        public SimulatedCharacteristic(SimulatedService service, byte[] value)
         {
             _service = service;
-            Uuid = uuid;
             _value = value ?? new byte[0];
         }
 
-        public Guid Uuid { get; }
         public IGattService Service => _service;
         internal bool Notifying { get; set; }
 
@@ -279,9 +267,6 @@ namespace Plugin.BluetoothLE
             return _service.SimDevice.WhenUp(() =>
             {
                 _value = (byte[])value.Clone();
-                var writes = _service.SimDevice.Adapter.Writes;
-                lock (writes)
-                    writes.Add((_service.SimDevice.Uuid, _service.Uuid, Uuid, (byte[])value.Clone()));
                 return Observable.Return(new CharacteristicGattResult(this, value));
             });
         }

@@ -1,6 +1,6 @@
 // Stand-in for Xamarin.Essentials (the served package throws on plain .NET for every device feature
-// the app calls): version tracking kept in a file, connectivity, device info, geolocation and the
-// camera/photo library through MediaPicker, each fed by the host or the launcher.
+// the app calls): version tracking kept in a file, connectivity, device info, geolocation (which has
+// no fix here) and the camera/photo library through MediaPicker, each fed by the host or the launcher.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -132,14 +132,7 @@ namespace Xamarin.Essentials
 
     public class Location
     {
-        public Location(double latitude, double longitude)
-        {
-            Latitude = latitude;
-            Longitude = longitude;
-        }
-
         public double Latitude { get; }
-        public double Longitude { get; }
     }
 
     public class PermissionException : UnauthorizedAccessException
@@ -149,15 +142,12 @@ namespace Xamarin.Essentials
 
     public static class Geolocation
     {
-        // The launcher uses this: where the phone is; null while it has no fix.
-        public static Location Position { get; set; }
-
-        /// <summary>Needs the location permission (Plugin.Permissions' answer).</summary>
+        /// <summary>Needs the location permission (Plugin.Permissions' answer); null: no fix.</summary>
         public static Task<Location> GetLocationAsync(GeolocationRequest request)
         {
             if (CrossPermissions.Answer != Plugin.Permissions.Abstractions.PermissionStatus.Granted)
                 throw new PermissionException("Location permission was not granted");
-            return Task.FromResult(Position);
+            return Task.FromResult<Location>(null);
         }
     }
 

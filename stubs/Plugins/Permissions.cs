@@ -15,8 +15,7 @@ namespace Plugin.Permissions.Abstractions
     public enum PermissionStatus
     {
         Denied,
-        Granted,
-        Unknown
+        Granted
     }
 
     public interface IPermissions

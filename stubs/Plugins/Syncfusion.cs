@@ -1,5 +1,5 @@
-// Stand-in for Syncfusion.Licensing and Syncfusion.SfChart.XForms (libraries not served here). The
-// licence key is kept as given and nothing validates it, so the product stays unlicensed. No chart
+// Stand-in for Syncfusion.Licensing and Syncfusion.SfChart.XForms (libraries not served here).
+// Nothing validates the licence key, so the product stays unlicensed. No chart
 // is drawn by any page yet: SfChart is an empty placeholder view so the namespace exists.
 using Xamarin.Forms;
 
@@ -7,11 +7,8 @@ namespace Syncfusion.Licensing
 {
     public static class SyncfusionLicenseProvider
     {
-        static string _key;
-
         public static void RegisterLicense(string key)
         {
-            _key = key;
             Serilog.Log.Information("Syncfusion licence key registered; it is not validated here, so the product stays unlicensed");
         }
     }

@@ -48,10 +48,9 @@ namespace Acr.UserDialogs
 
     public class ActionSheetOption
     {
-        public ActionSheetOption(string text, Action action = null)
+        public ActionSheetOption(string text)
         {
             Text = text;
-            Action = action;
         }
 
         public string Text { get; }
@@ -61,13 +60,13 @@ namespace Acr.UserDialogs
     public class ActionSheetConfig
     {
         public string Title { get; set; }
-        public IList<ActionSheetOption> Options { get; set; } = new List<ActionSheetOption>();
+        public IList<ActionSheetOption> Options { get; } = new List<ActionSheetOption>();
         public ActionSheetOption Cancel { get; set; }
         public ActionSheetOption Destructive { get; set; }
 
         public ActionSheetConfig SetTitle(string title) { Title = title; return this; }
-        public ActionSheetConfig SetCancel(string text, Action action = null) { Cancel = new ActionSheetOption(text, action); return this; }
-        public ActionSheetConfig SetDestructive(string text, Action action = null) { Destructive = new ActionSheetOption(text, action); return this; }
+        public ActionSheetConfig SetCancel(string text) { Cancel = new ActionSheetOption(text); return this; }
+        public ActionSheetConfig SetDestructive(string text) { Destructive = new ActionSheetOption(text); return this; }
     }
 
     public class ProgressDialogConfig

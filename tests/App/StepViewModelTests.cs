@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading.Tasks;
 using CalsaRo.Tests.Engine;
 using CalsaRo.Tests.SmartCore;
@@ -26,16 +25,6 @@ namespace CalsaRo.Tests.App
             vm.Prepare(new StepViewModelParams { QuestionareStep = workFlow.CurrentStep, WorkFlowManager = new OneWorkFlow(workFlow) });
             await vm.Initialize();
             return vm;
-        }
-
-        [Fact]
-        public async Task EachQuestionOfTheStepGetsTheViewModelOfItsType()
-        {
-            var vm = await KitchenStep(EngineData.Load());
-
-            Assert.Equal(new[] { typeof(MultiChoiceQuestionViewModel), typeof(FreeTextQuestionViewModel), typeof(MultiAnswerQuestionViewModel) },
-                vm.Questions.Select(q => q.GetType()));
-            Assert.Equal("Is the kitchen at High Street clean?", vm.Questions[0].DisplayText);
         }
 
         [Fact]

@@ -1,17 +1,15 @@
 using System;
 using System.IO;
-using System.Text;
-using System.Xml;
-using System.Xml.Serialization;
 using Cosmos.CalsaRo.Core.IoC;
+using Cosmos.CalsaRo.Renderers.XForms;
 using Cosmos.Questionare;
 using Cosmos.Questionare.Utility;
 
 namespace CalsaRo.Tests.Engine
 {
     /// <summary>
-    /// Reads and writes a workflow the way the app's ZipHelper does, starting from the
-    /// questionnaire the server stand-in serves.
+    /// Reads and writes a workflow through the app's ZipHelper (writing gives the unzipped XML),
+    /// starting from the questionnaire the server stand-in serves.
     /// </summary>
     static class EngineData
     {
@@ -30,21 +28,11 @@ namespace CalsaRo.Tests.Engine
 
         public static QuestionareWorkFlow Load() => Read(OpeningXml());
 
-        public static QuestionareWorkFlow Read(string xml)
-        {
-            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-            using (var reader = XmlReader.Create(new StringReader(xml), settings))
-                return (QuestionareWorkFlow)new XmlSerializer(typeof(QuestionareWorkFlow)).Deserialize(reader);
-        }
+        static readonly ZipHelper Zip = new ZipHelper();
 
-        public static string Write(QuestionareWorkFlow workFlow)
-        {
-            var sb = new StringBuilder();
-            using (var writer = XmlWriter.Create(new StringWriter(sb)))
-            using (new SerializationContext(writer, null, workFlow.CompatibilityLevel))
-                new XmlSerializer(typeof(QuestionareWorkFlow)).Serialize(writer, workFlow);
-            return sb.ToString();
-        }
+        public static QuestionareWorkFlow Read(string xml) => Zip.WorkFlowFromString(xml);
+
+        public static string Write(QuestionareWorkFlow workFlow) => Zip.UnzipString(Zip.WorkFlowToString(workFlow));
 
         public static T Question<T>(this QuestionareWorkFlow workFlow, string name) where T : QuestionareQuestion
         {

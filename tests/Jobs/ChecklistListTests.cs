@@ -1,8 +1,3 @@
-using System;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json;
 using Xunit;
 
@@ -18,15 +13,6 @@ namespace CalsaRo.Tests.Jobs
         // Signing in again (the group code is remembered), against the cached password when offline.
         const string SignInAgain = "type User name alice\ntype Password alice123\ntap Sign in\n";
         const string FinishClosingChecks = "tap Closing checks\ntype Takings counted by Sam\ntap Next\ntap Done\n";
-
-        /// <summary>The server's candidate of that name for alice at High Street.</summary>
-        static JsonElement Candidate(Phone phone, string name)
-        {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:alice123")));
-            var json = http.GetStringAsync(phone.Server + "/v1/groups/demo/checklists/candidates?user=42&store=1").Result;
-            return JsonDocument.Parse(json).RootElement.GetProperty("Candidates").EnumerateArray().First(c => c.GetProperty("Name").GetString() == name);
-        }
 
         [Fact]
         public void ChooseTheStore()
@@ -74,10 +60,10 @@ namespace CalsaRo.Tests.Jobs
             phone.Run(Phone.SignIn);
             var output = phone.Run("offline\n" + SignInAgain + "tap Daily operations\ntap Closing checks\nscreen");
             Assert.Contains("== Close down | Close down ==", output);
-            Assert.Equal(JsonValueKind.Null, Candidate(phone, "Closing checks").GetProperty("LiveId").ValueKind);
+            Assert.Equal(JsonValueKind.Null, phone.Candidate("Closing checks").GetProperty("LiveId").ValueKind);
             // Back online, the next launch tells the server of the checklist started offline.
             phone.Run(Phone.SignIn);
-            Assert.Equal(JsonValueKind.String, Candidate(phone, "Closing checks").GetProperty("LiveId").ValueKind);
+            Assert.Equal(JsonValueKind.String, phone.Candidate("Closing checks").GetProperty("LiveId").ValueKind);
         }
 
         [Fact]
@@ -89,7 +75,7 @@ namespace CalsaRo.Tests.Jobs
             var after = output.Split("> tap Remove")[1];
             Assert.Contains("0\nIn progress", after);
             Assert.DoesNotContain("## In progress", after);
-            Assert.Equal(JsonValueKind.Null, Candidate(phone, "Closing checks").GetProperty("LiveId").ValueKind);
+            Assert.Equal(JsonValueKind.Null, phone.Candidate("Closing checks").GetProperty("LiveId").ValueKind);
         }
 
         [Fact]
@@ -100,7 +86,7 @@ namespace CalsaRo.Tests.Jobs
             Assert.Contains("1\nUnsent\n", output);
             Assert.Contains("[Progress] Sending... 100%", output);
             Assert.DoesNotContain("Unsent", output.Split("> tap Refresh")[1]);
-            Assert.Equal(1, Candidate(phone, "Closing checks").GetProperty("RecurRemain").GetInt32());
+            Assert.Equal(1, phone.Candidate("Closing checks").GetProperty("RecurRemain").GetInt32());
         }
 
         [Fact]

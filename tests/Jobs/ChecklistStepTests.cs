@@ -1,9 +1,4 @@
 using System;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
-using System.Text.Json;
 using Cosmos.CalsaRo.Renderers.XForms;
 using Xunit;
 
@@ -26,12 +21,8 @@ namespace CalsaRo.Tests.Jobs
         /// <summary>The questionnaire the server keeps for alice's open run of that checklist at High Street.</summary>
         static string OnServer(Phone phone, string name)
         {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:alice123")));
-            var candidates = JsonDocument.Parse(http.GetStringAsync(phone.Server + "/v1/groups/demo/checklists/candidates?user=42&store=1").Result).RootElement;
-            var liveId = candidates.GetProperty("Candidates").EnumerateArray().First(c => c.GetProperty("Name").GetString() == name).GetProperty("LiveId").GetString();
-            var live = JsonDocument.Parse(http.GetStringAsync($"{phone.Server}/v1/groups/demo/checklists/live/{liveId}").Result).RootElement;
-            return new ZipHelper().UnzipString(live.GetProperty("ChecklistData").GetString());
+            var liveId = phone.Candidate(name).GetProperty("LiveId").GetString();
+            return new ZipHelper().UnzipString(phone.Get($"/v1/groups/demo/checklists/live/{liveId}").GetProperty("ChecklistData").GetString());
         }
 
         [Fact]

@@ -2,9 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 
 namespace CalsaRo.Tests.Jobs
@@ -71,6 +74,18 @@ namespace CalsaRo.Tests.Jobs
             launcher.WaitForExit();
             return output + error.Result;
         }
+
+        /// <summary>What the server answers alice's GET of the path (JSON).</summary>
+        public JsonElement Get(string path)
+        {
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:alice123")));
+            return JsonDocument.Parse(http.GetStringAsync(Server + path).Result).RootElement;
+        }
+
+        /// <summary>The server's candidate of that name for alice at High Street.</summary>
+        public JsonElement Candidate(string name) =>
+            Get("/v1/groups/demo/checklists/candidates?user=42&store=1").GetProperty("Candidates").EnumerateArray().First(c => c.GetProperty("Name").GetString() == name);
 
         /// <summary>The server goes down (it stays down for the rest of the test).</summary>
         public void StopServer()

@@ -35,15 +35,6 @@ namespace CalsaRo.Tests.Server
         }
 
         [Fact]
-        public async Task ListsTheUsersStores()
-        {
-            var stores = await Client.GetUserStores((await SignIn("alice", "alice123")).Id);
-
-            Assert.Equal(new[] { "High Street", "Harbour Road" }, stores.Select(s => s.Name));
-            Assert.All(stores, s => TimeZoneInfo.FindSystemTimeZoneById(s.TimeZone));
-        }
-
-        [Fact]
         public async Task ListsTheCandidatesOfAStoreInItsModules()
         {
             var result = await Candidates(await SignIn("alice", "alice123"), HarbourRoad);

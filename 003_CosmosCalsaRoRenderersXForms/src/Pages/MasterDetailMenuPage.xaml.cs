@@ -15,8 +15,6 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
     [MvxMasterDetailPagePresentation(MasterDetailPosition.Master, Title = "Menu")]
     public partial class MasterDetailMenuPage : MvxContentPage<MasterDetailMenuViewModel>
     {
-        private MasterDetailMenuViewModel _viewModel;
-
         public MasterDetailMenuPage()
         {
             InitializeComponent();
@@ -25,10 +23,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
         protected override void OnViewModelSet()
         {
             base.OnViewModelSet();
-            if (_viewModel != null)
-                _viewModel.PropertyChanged -= ViewModelPropertyChanged;
-            _viewModel = ViewModel;
-            _viewModel.PropertyChanged += ViewModelPropertyChanged;
+            ViewModel.PropertyChanged += ViewModelPropertyChanged;
         }
 
         /// <summary>

@@ -34,22 +34,9 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
         public IList<Store> UsersStores { get; protected set; }
 
         /// <summary>
-        /// The app version for the page footer; empty when there are no settings.
+        /// The app version for the page footer.
         /// </summary>
-        public string VersionString
-        {
-            get
-            {
-                try
-                {
-                    return "Version " + Mvx.IoCProvider.Resolve<IAppSettings>().Version;
-                }
-                catch (Exception)
-                {
-                    return string.Empty;
-                }
-            }
-        }
+        public string VersionString => "Version " + Mvx.IoCProvider.Resolve<IAppSettings>().Version;
 
         /// <summary>
         /// The group's config from the server, or null when it cannot be had (no group code, no
@@ -66,7 +53,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                 if (appConfig != null)
                 {
                     var appSettings = Mvx.IoCProvider.Resolve<IAppSettings>();
-                    var groupAppConfigs = appSettings.GroupAppConfigs ?? new Dictionary<string, AppConfig>();
+                    var groupAppConfigs = appSettings.GroupAppConfigs;
                     groupAppConfigs[groupCode] = appConfig;
                     appSettings.GroupAppConfigs = groupAppConfigs;
                 }
@@ -80,20 +67,14 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
         }
 
         /// <summary>
-        /// Keeps the user name (the login page's default) and the group's config, starts
-        /// idle-session tracking, registers the device for push notifications and opens the side
-        /// menu with the home screen as its detail.
+        /// Keeps the user name (the login page's default), starts idle-session tracking with the
+        /// group's config (AttemptAppConfigFetch has kept that config), registers the device for
+        /// push notifications and opens the side menu with the home screen as its detail.
         /// </summary>
         protected async Task OnLoginSuccess(AppConfig appConfig)
         {
             var appSettings = Mvx.IoCProvider.Resolve<IAppSettings>();
             appSettings.Username = User.Username ?? string.Empty;
-            if (appConfig != null)
-            {
-                var groupAppConfigs = appSettings.GroupAppConfigs ?? new Dictionary<string, AppConfig>();
-                groupAppConfigs[User.GroupCode] = appConfig;
-                appSettings.GroupAppConfigs = groupAppConfigs;
-            }
 
             Mvx.IoCProvider.Resolve<IApplication>().StartTrackingSession(appConfig?.IdleSessionTimeoutMinutes ?? IdleSessionTimeoutMinutes);
 

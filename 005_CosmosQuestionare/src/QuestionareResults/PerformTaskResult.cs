@@ -1,9 +1,7 @@
-using System.Xml;
-
 namespace Cosmos.Questionare.QuestionareResults
 {
     /// <summary>
-    /// A task for the server to perform, named by TaskName, once the checklist is finished.
+    /// A task for the server to perform once the checklist is finished.
     /// </summary>
     public class PerformTaskResult : QuestionareResult
     {
@@ -13,23 +11,6 @@ namespace Cosmos.Questionare.QuestionareResults
             : base()
         {
             this._resultType = PerformTaskResult.ResultType;
-        }
-
-        public string TaskName { get; set; }
-
-        protected override void DoReadXml(XmlReader reader)
-        {
-            base.DoReadXml(reader);
-            TaskName = reader.GetAttribute("TaskName");
-        }
-
-        public override void WriteXml(XmlWriter writer)
-        {
-            base.WriteXml(writer);
-            if (TaskName != null)
-            {
-                writer.WriteAttributeString("TaskName", TaskName);
-            }
         }
     }
 }

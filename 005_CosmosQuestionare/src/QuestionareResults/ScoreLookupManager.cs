@@ -19,11 +19,6 @@ namespace Cosmos.Questionare.QuestionareResults
             _lookups = new ScoreLookupList();
         }
 
-        public ScoreLookupList Lookups
-        {
-            get { return _lookups; }
-        }
-
         /// <summary>
         /// The first band holding the score, or null.
         /// </summary>

@@ -4,7 +4,7 @@ namespace Cosmos.Questionare.QuestionareResults
 {
     /// <summary>
     /// A message (mail or SMS) the server sends when the checklist is finished, if a Send
-    /// Communication action activated it. Subject and Body may hold variables.
+    /// Communication action activated it. Its Subject may hold variables.
     /// </summary>
     public class SendCommunicationResult : QuestionareResult
     {
@@ -17,9 +17,7 @@ namespace Cosmos.Questionare.QuestionareResults
         }
 
         public CommunicationType CommunicationType { get; set; }
-        public string Recipients { get; set; }
         public string Subject { get; set; }
-        public string Body { get; set; }
 
         protected override void DoReadXml(XmlReader reader)
         {
@@ -30,20 +28,7 @@ namespace Cosmos.Questionare.QuestionareResults
             value = reader.GetAttribute("CommunicationType");
             if (!string.IsNullOrEmpty(value))
                 CommunicationType = (CommunicationType)int.Parse(value);
-            Recipients = reader.GetAttribute("Recipients");
             Subject = reader.GetAttribute("Subject");
-            if (reader.IsEmptyElement)
-            {
-                return;
-            }
-            reader.ReadStartElement();
-            while (reader.NodeType != XmlNodeType.EndElement)
-            {
-                if (reader.Name == "Body")
-                    Body = ReadTextOrCDATASection(reader);
-                else
-                    reader.Skip();
-            }
         }
 
         public override void WriteXml(XmlWriter writer)
@@ -51,11 +36,7 @@ namespace Cosmos.Questionare.QuestionareResults
             base.WriteXml(writer);
             writer.WriteAttributeString("Activated", Activated.ToString());
             writer.WriteAttributeString("CommunicationType", ((int)CommunicationType).ToString());
-            writer.WriteAttributeString("Recipients", Recipients);
             writer.WriteAttributeString("Subject", Subject);
-            writer.WriteStartElement("Body");
-            writer.WriteCData(Body ?? string.Empty);
-            writer.WriteEndElement();
         }
     }
 }

@@ -13,18 +13,6 @@ namespace Cosmos.Questionare.Validators
         protected DateTime? _minValue = null;
         protected DateTime? _maxValue = null;
 
-        public DateTime? MinValue
-        {
-            get { return _minValue; }
-            set { _minValue = value; }
-        }
-
-        public DateTime? MaxValue
-        {
-            get { return _maxValue; }
-            set { _maxValue = value; }
-        }
-
         public decimal Score
         {
             get;

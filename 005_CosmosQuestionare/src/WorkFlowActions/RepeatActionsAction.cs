@@ -5,8 +5,7 @@ using System.Xml;
 namespace Cosmos.Questionare.WorkFlowActions
 {
     /// <summary>
-    /// Runs its own actions RepeatCount times; an action that is an IRepeatActionsSubAction is
-    /// told which round (Index) it is in.
+    /// Runs its own actions RepeatCount times.
     /// </summary>
     public class RepeatActionsAction : QuestionareWorkFlowAction
     {
@@ -20,28 +19,19 @@ namespace Cosmos.Questionare.WorkFlowActions
 
         public int RepeatCount { get; set; }
 
-        public QuestionareWorkFlowActionList Actions
-        {
-            get { return _actions; }
-        }
-
         public override QuestionareWorkFlowActionResult DoRun(IQuestionareWorkFlow inWorkFlow, WorkFlowRuleStage inStage, List<QuestionareWorkFlowRuleResult> inRuleResults)
         {
             for (int i = 0; i < RepeatCount; i++)
             {
-                RunActions(inWorkFlow, inStage, inRuleResults, i);
+                RunActions(inWorkFlow, inStage, inRuleResults);
             }
             return new QuestionareWorkFlowActionResult { ActionTaken = QuestionareWorkFlowActionTaken.None };
         }
 
-        protected void RunActions(IQuestionareWorkFlow inWorkFlow, WorkFlowRuleStage inStage, List<QuestionareWorkFlowRuleResult> inRuleResults, int inIndex)
+        protected void RunActions(IQuestionareWorkFlow inWorkFlow, WorkFlowRuleStage inStage, List<QuestionareWorkFlowRuleResult> inRuleResults)
         {
             foreach (QuestionareWorkFlowAction action in _actions.Values)
             {
-                if (action is IRepeatActionsSubAction)
-                {
-                    ((IRepeatActionsSubAction)action).Index = inIndex;
-                }
                 action.Run(inWorkFlow, inStage, inRuleResults);
             }
         }

@@ -22,14 +22,13 @@ namespace Cosmos.Questionare.WorkFlowActions
             {
                 return new QuestionareWorkFlowActionResult { ActionTaken = QuestionareWorkFlowActionTaken.Failed };
             }
-            int index = 0;
             list.Enumerate(delegate (object inItem)
             {
                 if (!string.IsNullOrEmpty(ItemVariableName))
                 {
                     ((VariableManager)questionare.VariableManager).SetVariable(ItemVariableName, Convert.ToString(inItem), DateTime.UtcNow);
                 }
-                RunActions(inWorkFlow, inStage, inRuleResults, index++);
+                RunActions(inWorkFlow, inStage, inRuleResults);
             });
             return new QuestionareWorkFlowActionResult { ActionTaken = QuestionareWorkFlowActionTaken.None };
         }

@@ -18,8 +18,6 @@ namespace Cosmos.Questionare.WorkFlowActions
 
         public Guid ItemId { get; set; }
 
-        public SetLoadingInstructionActionItemType ItemType { get; set; }
-
         public QuestionareItemLoadingInstruction Instruction { get; set; }
 
         public override QuestionareWorkFlowActionResult DoRun(IQuestionareWorkFlow inWorkFlow, WorkFlowRuleStage inStage, List<QuestionareWorkFlowRuleResult> inRuleResults)
@@ -46,9 +44,6 @@ namespace Cosmos.Questionare.WorkFlowActions
             string value = reader.GetAttribute("ItemId");
             if (!string.IsNullOrEmpty(value))
                 ItemId = new Guid(value);
-            value = reader.GetAttribute("ItemType");
-            if (!string.IsNullOrEmpty(value))
-                ItemType = (SetLoadingInstructionActionItemType)int.Parse(value);
             value = reader.GetAttribute("Instruction");
             if (!string.IsNullOrEmpty(value))
                 Instruction = (QuestionareItemLoadingInstruction)int.Parse(value);
@@ -58,7 +53,6 @@ namespace Cosmos.Questionare.WorkFlowActions
         {
             base.WriteXml(writer);
             writer.WriteAttributeString("ItemId", ItemId.ToString());
-            writer.WriteAttributeString("ItemType", ((int)ItemType).ToString());
             writer.WriteAttributeString("Instruction", ((int)Instruction).ToString());
         }
     }

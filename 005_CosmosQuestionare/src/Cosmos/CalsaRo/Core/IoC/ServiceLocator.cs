@@ -23,10 +23,6 @@ namespace Cosmos.CalsaRo.Core.IoC
 
         public T GetInstance<T>()
         {
-            if (_resolver == null)
-            {
-                throw new InvalidOperationException("The service locator has no container to resolve " + typeof(T).Name);
-            }
             return (T)_resolver(typeof(T));
         }
     }
