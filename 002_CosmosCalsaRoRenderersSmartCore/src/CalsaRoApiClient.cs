@@ -62,11 +62,17 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
             {
                 _baseUrl = $"https://{_serverGroup}.checklists.example/api/v1";
             }
+            _baseUrl = OnServer(_baseUrl);
+        }
 
-            // CALSARO_SERVER (e.g. http://127.0.0.1:5080) replaces the scheme, host and port.
+        /// <summary>
+        /// The address as it is, or, when CALSARO_SERVER is set (e.g. http://127.0.0.1:5080), with
+        /// its scheme, host and port replaced by that server's.
+        /// </summary>
+        public static string OnServer(string url)
+        {
             var server = Environment.GetEnvironmentVariable("CALSARO_SERVER");
-            if (!string.IsNullOrEmpty(server))
-                _baseUrl = new Uri(new Uri(server), new Uri(_baseUrl).AbsolutePath).ToString();
+            return string.IsNullOrEmpty(server) ? url : new Uri(new Uri(server), new Uri(url).AbsolutePath).ToString();
         }
 
         /// <summary>

@@ -158,18 +158,12 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                 _log.Error(e.Message);
             }
             
-            var loginUrl = "https://" + _groupCode + ".signin-portal.example/App/Account/Login";
-            // CALSARO_SERVER (e.g. http://127.0.0.1:5080) replaces the scheme, host and port.
-            var server = Environment.GetEnvironmentVariable("CALSARO_SERVER");
-            if (!string.IsNullOrEmpty(server))
-                loginUrl = new Uri(new Uri(server), new Uri(loginUrl).AbsolutePath).ToString();
-
             _log.Debug("Saml2LoginViewModel navigating to WebAuthViewModel with _groupCode=" + _groupCode);
             await NavigationService.Navigate<WebAuthViewModel, WebAuthViewModelParams>(
               new WebAuthViewModelParams
               {
                   GroupCode = _groupCode,
-                  LoginUrl = loginUrl,
+                  LoginUrl = CalsaRoApiClient.OnServer("https://" + _groupCode + ".signin-portal.example/App/Account/Login"),
                   CustomWebViewUserAgent = customWebUserAgent
               }
           );
