@@ -269,9 +269,11 @@ namespace Cosmos.CalsaRo.Renderers.XForms
             workFlow.Changed += HandleChanged;
             workFlow.Validation += HandleValidation;
             // A top-level checklist is sent from its finished page; an included one first hands
-            // its result to the parent item, then is sent here.
+            // its result to the parent item, then is sent here. Finish raises no Changed, so the
+            // finished workflow is saved here before anything reads the local row.
             workFlow.Finished += async delegate (object sender, EventArgs e)
             {
+                workFlowHandler.SaveLiveQuestionareToDatabase();
                 if (workFlowHandler is StandardWorkFlowHandler)
                 {
                     await _nav.Navigate<ChecklistFinishedViewModel, ChecklistFinishedViewModelParams>(new ChecklistFinishedViewModelParams { User = workFlowHandler.User, StoreId = workFlowHandler.StoreId, WorkFlowManager = this });

@@ -64,11 +64,20 @@ namespace CalsaRo.Tests.Jobs
         {
             using var phone = new Phone();
             var output = phone.Run(Phone.SignIn + "tap Audits\ntap Weekly unit audit\ntap Walk-in fridge\ntap Yes\ntap Exit\ntap Exit\nscreen\n" +
-                                   "tap Walk-in fridge\ntype Tap for manual entry 3\ntap Next\nscreen");
+                                   "tap Walk-in fridge\ntype Tap for manual entry 3\ntap Next\nscreen\n" +
+                                   "tap Chest freezer\ntype Tap for manual entry -18\ntap No\ntap Next\nscreen");
             // Left part-way it is in progress; resumed and finished, its parent shows it finished.
             Assert.Matches("## Available\n• Chest freezer.*\n## In progress\n• Walk-in fridge", output);
             Assert.Matches("## Available\n• Chest freezer.*\n## Finished\n• Walk-in fridge", output);
+            Assert.Contains("Weekly unit audit\nThe checklist has been sent", output);
+            // Each child arrives with its answers, and the parent with each child's result.
+            var sent = phone.Finished();
+            Assert.Equal(3, sent.Count);
             Assert.Matches(@"POST \S+/checklists/live/included/[0-9a-f-]+/finish ", phone.ServerLog);
+            Assert.Matches("IsFinished=\"True\".*<Answer><!\\[CDATA\\[3.0\\]\\]>.*SelectedIndex=\"0\"", sent[0]);
+            Assert.Matches("IsFinished=\"True\".*<Answer><!\\[CDATA\\[-18.0\\]\\]>.*SelectedIndex=\"1\"", sent[1]);
+            Assert.Matches("Text=\"Walk-in fridge\" Status=\"2\"[^>]*><ReportedResult [^>]*TotalNumberOfQuestionsAnswered=\"2\"", sent[2]);
+            Assert.Matches("Text=\"Chest freezer\" Status=\"2\"[^>]*><ReportedResult [^>]*NumberOfQuestionsFailed=\"1\"[^>]*TotalNumberOfQuestionsAnswered=\"2\"", sent[2]);
         }
 
         [Fact]
@@ -88,6 +97,11 @@ namespace CalsaRo.Tests.Jobs
             Assert.Contains("== Finished ==\ntoolbar: Done\n(checklist_done)\nFinished\nOpening checks\nThe checklist has been sent\n" +
                             "• (if_Contact) | E-mail | The results will be e-mailed | Subject: Chiller too warm at High Street\n", output);
             Assert.Matches(@"POST \S+/checklists/live/[0-9a-f-]+/finish\?", phone.ServerLog);
+            // The unit check's answer, given on its last step, and the chiller's activated e-mail reach the server.
+            var sent = phone.Finished();
+            Assert.Matches("IsFinished=\"True\".*<Answer><!\\[CDATA\\[3.0\\]\\]>", sent[0]);
+            Assert.Matches("IsFinished=\"True\".*Name=\"Chiller temp\".*?<Answer><!\\[CDATA\\[8.0\\]\\]>", sent[1]);
+            Assert.Matches("<SendCommunicationResult [^>]*Activated=\"True\"", sent[1]);
             // Done on the finished page goes back to the list, where the checklist (once a day) has gone.
             var list = output.Substring(output.LastIndexOf("> screen"));
             Assert.Contains("== Daily operations ==", list);

@@ -87,6 +87,7 @@ namespace CalsaRo.Tests.Jobs
             Assert.Contains("[Progress] Sending... 100%", output);
             Assert.DoesNotContain("Unsent", output.Split("> tap Refresh")[1]);
             Assert.Equal(1, phone.Candidate("Closing checks").GetProperty("RecurRemain").GetInt32());
+            Assert.Matches("IsFinished=\"True\".*<Answer><!\\[CDATA\\[Sam\\]\\]>", Assert.Single(phone.Finished()));
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using Cosmos.CalsaRo.Renderers.XForms;
 using Xunit;
 
 namespace CalsaRo.Tests.Jobs
@@ -19,11 +18,7 @@ namespace CalsaRo.Tests.Jobs
             $"tap {clean}\ntype How many staff are on shift? {staff}\ntap Floors\ntap Next\n";
 
         /// <summary>The questionnaire the server keeps for alice's open run of that checklist at High Street.</summary>
-        static string OnServer(Phone phone, string name)
-        {
-            var liveId = phone.Candidate(name).GetProperty("LiveId").GetString();
-            return new ZipHelper().UnzipString(phone.Get($"/v1/groups/demo/checklists/live/{liveId}").GetProperty("ChecklistData").GetString());
-        }
+        static string OnServer(Phone phone, string name) => phone.OnServer(phone.Candidate(name).GetProperty("LiveId").GetString());
 
         [Fact]
         public void StartAChecklist()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -8,7 +9,9 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
+using Cosmos.CalsaRo.Renderers.XForms;
 
 namespace CalsaRo.Tests.Jobs
 {
@@ -86,6 +89,14 @@ namespace CalsaRo.Tests.Jobs
         /// <summary>The server's candidate of that name for alice at High Street.</summary>
         public JsonElement Candidate(string name) =>
             Get("/v1/groups/demo/checklists/candidates?user=42&store=1").GetProperty("Candidates").EnumerateArray().First(c => c.GetProperty("Name").GetString() == name);
+
+        /// <summary>The questionnaire XML the server keeps for the run with that live id.</summary>
+        public string OnServer(string liveId) =>
+            new ZipHelper().UnzipString(Get($"/v1/groups/demo/checklists/live/{liveId}").GetProperty("ChecklistData").GetString());
+
+        /// <summary>The server's copy of each run the app has sent as finished, in the order they were first sent.</summary>
+        public List<string> Finished() =>
+            Regex.Matches(ServerLog, @"POST \S+/checklists/live/(?:included/)?([0-9a-f-]{36})/finish").Select(m => m.Groups[1].Value).Distinct().Select(OnServer).ToList();
 
         /// <summary>The server goes down (it stays down for the rest of the test).</summary>
         public void StopServer()

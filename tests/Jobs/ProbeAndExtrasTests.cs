@@ -24,10 +24,12 @@ namespace CalsaRo.Tests.Jobs
         public void RecordATemperatureWithABluetoothProbe(string name, string reading, string buttonPress)
         {
             using var phone = new Phone();
-            var output = phone.Run(OpenProbes + $"probe {name} {Probe}\nwait 4\n" +
-                                   $"notify {Probe} {reading}\nnotify {Probe} {reading}\nnotify {Probe} {buttonPress}\nwait 2\nscreen");
+            var capture = $"notify {Probe} {reading}\nnotify {Probe} {reading}\nnotify {Probe} {buttonPress}\nwait 2\n";
+            var output = phone.Run(OpenProbes + $"probe {name} {Probe}\nwait 4\n" + capture + "screen\n" + capture);
             Assert.Contains("[Loading] Captured 75.5", output);
             Assert.Contains("== Chilled | Chilled ==", output);
+            // The reading captured on the last step finishes the checklist and is sent with it.
+            Assert.Matches("IsFinished=\"True\".*Name=\"Display chiller temp\"[^>]*AnswerSource=\"probe\".*?<Answer><!\\[CDATA\\[75.5\\]\\]>", Assert.Single(phone.Finished()));
         }
 
         [Fact]
@@ -52,6 +54,7 @@ namespace CalsaRo.Tests.Jobs
                                    $"probe {name} {Probe}\nwait 4\nnotify {Probe} {reading}\ntap Capture\nwait 2\nscreen");
             Assert.Contains("[Loading] Captured 20.0", output);
             Assert.Contains("Fryer oil check\nThe checklist has been sent", output);
+            Assert.Matches("IsFinished=\"True\".*Name=\"Fryer oil\".*?<Answer><!\\[CDATA\\[20.0\\]\\]>", Assert.Single(phone.Finished()));
         }
 
         [Fact]
