@@ -12,7 +12,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
         bool UseSsoForLogin { get; set; }
         string Username { get; set; }
         string ProbeType { get; set; }
-        string TemperatureScale { get; }
+        string TemperatureScale { get; set; }
         float TemperatureStableDelta { get; }
         bool TemperatureProbeStayConnected { get; set; }
         /// <summary>

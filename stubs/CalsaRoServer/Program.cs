@@ -228,8 +228,8 @@ foreach (var prefix in new[] { "/v1/groups/{group}", "/api/v1" })
         }
     });
 
-    api.MapPost("pushdevices/register", (PushDeviceRegisterRequest body) => { lock (S) state.Devices[body.DeviceToken] = body; return new PushDevice(); });
-    api.MapPost("pushdevices/storeregister", (PushDeviceRegisterRequest body) => { lock (S) state.Devices[body.DeviceToken] = body; return Results.Ok(); });
+    api.MapPost("pushdevices/register", (PushDeviceRegisterRequest body) => RecordDevice(body));
+    api.MapPost("pushdevices/storeregister", (PushDeviceRegisterRequest body) => { RecordDevice(body); return Results.Ok(); });
     api.MapPost("pushdevices/unregister", (PushDeviceRegisterRequest body) => { lock (S) state.Devices.Remove(body.DeviceToken); return Results.Ok(); });
 
     // "2.3.1 (57)": the part before the build number is compared with the server's own version.
@@ -277,6 +277,14 @@ AuthResponse SignedAuth(SeedUser u)
     var resp = u == null ? new AuthResponse() : new AuthResponse { Authenticated = true, UserId = u.User.Id, Key = state.NewKey(u.User.Id) };
     resp.Signature = Security.Sign(resp);
     return resp;
+}
+
+// The latest registration of each device token, printed as it is recorded.
+PushDeviceRegisterRequest RecordDevice(PushDeviceRegisterRequest body)
+{
+    lock (S) state.Devices[body.DeviceToken] = body;
+    Console.WriteLine($"Push device {body.DeviceToken}: user {body.UserId}, group {body.GroupCode}, store {body.StoreId}, platform {body.Platform}");
+    return body;
 }
 
 List<Photo> Photos(Guid liveId) => state.Photos.Keys.Where(k => k.Item1 == liveId)

@@ -27,6 +27,8 @@ namespace CalsaRoServer
         public Guid ModuleId { get; set; }
         public Guid? CategoryId { get; set; }
         public bool CanCancel { get; set; } = true;
+        /// <summary>Published as a follow-up (1) or a retest (2) of another checklist; 0 when neither.</summary>
+        public int FollowUpType { get; set; }
         public DateTime DatePublishedUtc { get; set; }
         public string Xml;
         public string Name;
@@ -175,7 +177,7 @@ namespace CalsaRoServer
                     resp.Candidates.Add(new ChecklistCandidate
                     {
                         PublishedId = c.PublishedId, Name = c.Name, DatePublishedUtc = c.DatePublishedUtc, LiveId = run?.LiveId, LiveDateUtc = run?.LiveDateUtc,
-                        ScheduleEndDateUtc = end, Progress = run?.Progress ?? 0, RecurRemain = remain, CanCancel = c.CanCancel,
+                        ScheduleEndDateUtc = end, Progress = run?.Progress ?? 0, RecurRemain = remain, CanCancel = c.CanCancel, FollowUpType = c.FollowUpType,
                         ModuleId = c.ModuleId, CategoryId = c.CategoryId, Category = c.Category
                     });
                 foreach (var other in Runs.Where(r => r.PublishedId == c.PublishedId && r.StoreId == store.Id && r.UserId != user.Id && r.ParentLiveId == null && r.Status == "started"))

@@ -22,7 +22,7 @@ namespace CalsaRo.Tests.Engine
                 wf.Questionare.AllSteps().SelectMany(s => s.Questions.Values).Select(q => AvailableQuestionManager.Current.GetUniqueIdForType(q.GetType())));
             Assert.Equal("Is the kitchen at High Street clean?", wf.Question<QuestionareQuestion>("Kitchen clean").DisplayText);
             Assert.Equal(4, wf.Question<IncludeChecklistQuestionareQuestion>("Unit checks").Items.Values.Single().QuestionareTemplateId);
-            Assert.Equal(new[] { typeof(ScoreLookupManager), typeof(SendCommunicationResult), typeof(AdditionalCommentsResult) }, wf.Results.Values.Select(r => r.GetType()));
+            Assert.Equal(new[] { typeof(ScoreLookupManager), typeof(SendCommunicationResult), typeof(DynamicFollowUpQuestionare), typeof(AdditionalCommentsResult) }, wf.Results.Values.Select(r => r.GetType()));
         }
 
         [Fact]

@@ -95,7 +95,8 @@ namespace CalsaRo.Tests.Jobs
             using var phone = new Phone();
             var output = phone.Run(OpeningToUnits + "tap Unit check\n" + UnitCheck + "screen\ntap Done\nscreen");
             Assert.Contains("== Finished ==\ntoolbar: Done\n(checklist_done)\nFinished\nOpening checks\nThe checklist has been sent\n" +
-                            "• (if_Contact) | E-mail | The results will be e-mailed | Subject: Chiller too warm at High Street\n", output);
+                            "• (if_Contact) | E-mail | The results will be e-mailed | Subject: Chiller too warm at High Street\n" +
+                            "• (checklist_retest) | Follow-up | A follow-up checklist will be created | Name | Chiller follow-up | Available | ", output);
             Assert.Matches(@"POST \S+/checklists/live/[0-9a-f-]+/finish\?", phone.ServerLog);
             // The unit check's answer, given on its last step, and the chiller's activated e-mail reach the server.
             var sent = phone.Finished();

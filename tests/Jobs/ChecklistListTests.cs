@@ -30,7 +30,7 @@ namespace CalsaRo.Tests.Jobs
         {
             using var phone = new Phone();
             var output = phone.Run(Phone.SignIn + "screen");
-            Assert.Contains("== High Street ==\ntoolbar: (menu) | Refresh\n• Daily operations | 3 | Available | 0 | In progress\n• Audits | 1 | Available | 0 | In progress", output);
+            Assert.Contains("== High Street ==\ntoolbar: (menu) | Refresh\n• Daily operations | 5 | Available | 0 | In progress | 2 | Action required\n• Audits | 1 | Available | 0 | In progress", output);
         }
 
         [Fact]
@@ -48,7 +48,7 @@ namespace CalsaRo.Tests.Jobs
             using var phone = new Phone();
             var output = phone.Run(Phone.SignIn + "tap Daily operations\nscreen");
             Assert.Contains("== Daily operations ==", output);
-            Assert.Contains("0\nIn progress\n0\nAction required\n## Opening | Expires\n", output);
+            Assert.Matches("0\nIn progress\n2\nAction required\n## Follow-ups \\| Expires\n• Chiller follow-up .*\n## Retests \\| Expires\n• Hygiene retest .*\n## Opening \\| Expires\n", output);
             Assert.Contains("## Food safety | Expires\n• Food safety probes", output);
             Assert.DoesNotContain("Weekly unit audit", output);
         }

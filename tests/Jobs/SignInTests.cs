@@ -15,7 +15,7 @@ namespace CalsaRo.Tests.Jobs
             var output = phone.Run("type Group code demo\ntype User name alice\ntype Password wrong\ntap Sign in\ntap OK\n" +
                                    "type Password alice123\ntap Sign in\ntap OK\nscreen");
             Assert.Contains("> tap Sign in\n[Alert] Error: Incorrect user name or password [OK]", output);
-            Assert.Contains("== High Street ==\ntoolbar: (menu) | Refresh\n• Daily operations | 3 | Available", output);
+            Assert.Contains("== High Street ==\ntoolbar: (menu) | Refresh\n• Daily operations | 5 | Available", output);
         }
 
         [Fact]
@@ -50,7 +50,7 @@ namespace CalsaRo.Tests.Jobs
             // the group's config asks for it.
             Assert.Contains("== High Street ==\ntoolbar: (menu) | Refresh\n-- side menu --\nAlice Archer\nHigh Street\n", output);
             Assert.Contains("| Temperature monitoring\n", output);
-            Assert.Contains("-- end of side menu --\n• Daily operations | 3 | Available | 0 | In progress\n", output);
+            Assert.Contains("-- end of side menu --\n• Daily operations | 5 | Available | 0 | In progress | 2 | Action required\n", output);
         }
 
         [Fact]
@@ -71,7 +71,7 @@ namespace CalsaRo.Tests.Jobs
             var output = phone.Run(Phone.SignIn + "menu\ntap Sign out\nscreen\ntype Password alice123\ntap Sign in\nscreen");
             // The group code is kept (and hidden) and the user name filled in.
             Assert.Contains("> tap Sign out\n> screen\n== Sign in ==\ntoolbar: Privacy policy | Preferences\n(logo_brandm8)\n<User name: alice>\n<Password: >", output);
-            Assert.Contains("> screen\n== High Street ==\ntoolbar: (menu) | Refresh\n• Daily operations | 3 | Available | 0 | In progress\n• Audits | 1 | Available | 0 | In progress\n", output);
+            Assert.Contains("> screen\n== High Street ==\ntoolbar: (menu) | Refresh\n• Daily operations | 5 | Available | 0 | In progress | 2 | Action required\n• Audits | 1 | Available | 0 | In progress\n", output);
         }
 
         [Fact]
@@ -79,6 +79,7 @@ namespace CalsaRo.Tests.Jobs
         {
             using var phone = new Phone();
             phone.Run("token device-1\n" + Phone.SignIn + "menu\ntap Change location\ntap All locations\ntap Harbour Road");
+            Assert.Contains("Push device device-1: user 42, group demo, store 2, platform 1", phone.ServerLog);
             // Once for the user at sign-in, then at each store the user works at.
             Assert.Single(Regex.Matches(phone.ServerLog, @"Request starting HTTP/1\.1 POST \S+/v1/groups/demo/pushdevices/register "));
             Assert.Equal(2, Regex.Matches(phone.ServerLog, @"Request starting HTTP/1\.1 POST \S+/v1/groups/demo/pushdevices/storeregister ").Count);
@@ -97,12 +98,13 @@ namespace CalsaRo.Tests.Jobs
         public void Settings()
         {
             using var phone = new Phone();
-            var output = phone.Run("tap Preferences\nscreen\ntap Close\nrestrict group_code sso\nrestrict use_sso true\nhome\ntap Preferences\nscreen\ntap Close\n" +
+            var output = phone.Run("tap Preferences\nscreen\npick Temperature scale Fahrenheit\ntap Close\nrestrict group_code sso\nrestrict use_sso true\nhome\ntap Preferences\nscreen\ntap Close\n" +
                                    "screen\ntap Sign in\nscreen\ntap Privacy policy\nscreen");
             // The preference defaults, then what device management set.
             Assert.Contains("<Group code: >\nUse single sign-on\n<Use single sign-on: off>\nProbe type\n<Probe type: Bluetooth probe>\n" +
                             "Keep the probe connected\n<Keep the probe connected: off>", output);
             Assert.Contains("<Group code: sso>\nUse single sign-on\n<Use single sign-on: on>", output);
+            Assert.Contains("Temperature scale\n<Temperature scale: Fahrenheit>", output);
             // The group code is set, so the login page hides it; signing in goes to single sign-on.
             Assert.Contains("> screen\n== Sign in ==\ntoolbar: Privacy policy | Preferences\n(logo_brandm8)\n<User name: >", output);
             Assert.Contains("> tap Sign in\n> screen\n==  ==\ntoolbar: Privacy policy | Preferences\n(logo_brandm8)\n[ Sign in with single sign-on ]", output);

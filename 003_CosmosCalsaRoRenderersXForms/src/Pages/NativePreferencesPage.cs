@@ -20,6 +20,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
             var probeType = new Picker { Title = "Probe type", ItemsSource = new[] { "Bluetooth probe", "None" } };
             probeType.SelectedIndex = settings.ProbeType == "temperature_probetype_none" ? 1 : 0;
             var stayConnected = new Switch { IsToggled = settings.TemperatureProbeStayConnected };
+            var temperatureScale = new Picker { Title = "Temperature scale", ItemsSource = new[] { "Celsius", "Fahrenheit" } };
+            temperatureScale.SelectedIndex = settings.TemperatureScale == "temperature_scale_fahrenheit" ? 1 : 0;
 
             ToolbarItems.Add(new ToolbarItem(AppResource.Dlg_Close, null, async () =>
             {
@@ -27,6 +29,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
                 settings.UseSsoForLogin = useSso.IsToggled;
                 settings.ProbeType = probeType.SelectedIndex == 1 ? "temperature_probetype_none" : "temperature_probetype_ble";
                 settings.TemperatureProbeStayConnected = stayConnected.IsToggled;
+                settings.TemperatureScale = temperatureScale.SelectedIndex == 1 ? "temperature_scale_fahrenheit" : "temperature_scale_celcius";
                 await Navigation.PopModalAsync();
             }));
 
@@ -40,7 +43,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
                         new Label { Text = "Group code" }, groupCode,
                         new Label { Text = "Use single sign-on" }, useSso,
                         new Label { Text = "Probe type" }, probeType,
-                        new Label { Text = "Keep the probe connected" }, stayConnected
+                        new Label { Text = "Keep the probe connected" }, stayConnected,
+                        new Label { Text = "Temperature scale" }, temperatureScale
                     }
                 }
             };

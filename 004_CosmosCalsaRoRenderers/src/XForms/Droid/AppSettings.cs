@@ -67,6 +67,12 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Droid
         public string TemperatureScale
         {
             get => UserVisiblePreferences.GetString("temperature_scale", "temperature_scale_celcius");
+            set
+            {
+                var editor = UserVisiblePreferences.Edit();
+                editor.PutString("temperature_scale", value);
+                editor.Apply();
+            }
         }
         public float TemperatureStableDelta
         {
