@@ -289,8 +289,8 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
                 var checklistModel = new ChecklistModel(sc);
 
                 // ContainsKey throws on a null key, so a stored checklist with no live header id
-                // would throw here.
-                if (downloadedbyLiveId.ContainsKey(sc.LiveHeaderId))
+                // is treated as not in the source list.
+                if (sc.LiveHeaderId != null && downloadedbyLiveId.ContainsKey(sc.LiveHeaderId))
                 {
                     // This live checklist is from the server
                     Log.Information(
