@@ -59,14 +59,14 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
             // id is not a GUID.
             var dbChecklist = Checklist.GetByPublishedHeaderIdForUserAtStore(new Guid(checklist.PublishedHeaderId), this._user.Id, _storeId).FirstOrDefault(dbc => !dbc.Completed);
 
-            if (dbChecklist != null && checklist.QuestionareWorkFlow != null)
+            if (dbChecklist != null && dbChecklist.QuestionareWorkFlow != null)
             {
                 return true;
             }
 
-            // Here age is measured from CachedDate.
+            // Here age is measured from ValidatedDate, matching the loading rule.
             var ageLimit = DateTime.UtcNow.AddDays(-CachedAgeLimitDays);
-            var cachedChecklist = OfflineCandidate.GetAll(_user.Id, _storeId, _user.GroupCode).FirstOrDefault(x => x.PublishedId == new Guid(checklist.PublishedHeaderId) && x.CachedDate > ageLimit);
+            var cachedChecklist = OfflineCandidate.GetAll(_user.Id, _storeId, _user.GroupCode).FirstOrDefault(x => x.PublishedId == new Guid(checklist.PublishedHeaderId) && (x.ValidatedDate > ageLimit || x.ValidatedDate.Year == DateTime.MinValue.Year));
 
             return cachedChecklist != null;
         }
