@@ -53,6 +53,7 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
