@@ -185,6 +185,11 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
 								//mark it as finished so we don't do this 2x
 								offlineRegisteredWithServer = true;
                             }
+                            else
+                            {
+								trackerMessage = $"{nameof(client.StartOfflineLive)} returned {code.ToString()} when preparing to send children";
+								success = false;
+                            }
                         }
                         catch (Exception ex)
                         {
