@@ -136,6 +136,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms
         void PopulateList()
         {
             _layout.Children.Clear();
+            if (ItemsSource == null)
+                return;
             foreach (object item in ItemsSource)
             {
                 _layout.Children.Add(GetItemView(item));
