@@ -89,7 +89,9 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                    typeof(Microsoft.AppCenter.Analytics.Analytics), typeof(Microsoft.AppCenter.Crashes.Crashes));
             CrossFirebasePushNotification.Current.OnTokenRefresh += (s, p) =>
             {
-                IAppSettings appSettings = Mvx.IoCProvider.Resolve<IAppSettings>();
+                IAppSettings appSettings;
+                if(!Mvx.IoCProvider.TryResolve<IAppSettings>(out appSettings))
+                    return;
                 // Writes only when the token has actually changed.
                 if(appSettings.NotificationDeviceToken != p.Token)
                 {
@@ -205,7 +207,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
             client.ClearGlobalAuth();
 
             Type vmType = typeof(LoginViewModel);
-            if(appSettings?.UseServerHostedLogin == true)
+            if(appSettings?.UseSsoForLogin == true)
             {
                 vmType = typeof(ServerHostedLoginViewModel);
             }

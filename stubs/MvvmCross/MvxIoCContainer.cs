@@ -17,6 +17,7 @@ namespace MvvmCross.IoC
         void RegisterType<TFrom, TTo>() where TFrom : class where TTo : class, TFrom;
         T Resolve<T>() where T : class;
         object Resolve(Type type);
+        bool TryResolve<T>(out T resolved) where T : class;
     }
 
     internal class MvxIoCContainer : IMvxIoCProvider
@@ -57,6 +58,13 @@ namespace MvvmCross.IoC
         }
 
         public T Resolve<T>() where T : class => (T)Resolve(typeof(T));
+
+        public bool TryResolve<T>(out T resolved) where T : class
+        {
+            var found = TryResolve(typeof(T), out var instance);
+            resolved = (T)instance;
+            return found;
+        }
 
         public object Resolve(Type type)
         {
