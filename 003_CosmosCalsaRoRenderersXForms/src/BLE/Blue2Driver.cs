@@ -43,7 +43,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.BLE
         public async override Task<bool> BindTo(IDevice device, bool useFahrenheit, TimeSpan suggestedTimeout)
         {
             Log.Debug($"{nameof(Blue2Driver)} {nameof(BindTo)} {device.Uuid}");
-            _useFahrenheit = false;
+            _useFahrenheit = useFahrenheit;
             var batteryUuid = GuidExtension.UuidFromPartial(Convert.ToInt32(BATTERY_SERVICE_UUID, 16));
             var devinfoUuid = GuidExtension.UuidFromPartial(Convert.ToInt32(DEVICE_INFORMATION_SERVICE_UUID, 16));
 
