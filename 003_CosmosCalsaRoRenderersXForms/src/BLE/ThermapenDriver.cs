@@ -271,7 +271,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.BLE
                         _temperatureWatcher.Dispose();
                         _commandWatcher.Dispose();
                     };
-            }).Replay(1).RefCount();
+            }).Do(_ => { }, e => _probeEventOb = null).Replay(1).RefCount();
 
             return _probeEventOb;
         }
