@@ -68,6 +68,11 @@ namespace Cosmos.CalsaRo.Renderers.XForms
 
             if (IsInStack(page))
             {
+                if (page == Current())
+                {
+                    return popped;
+                }
+
                 // Only the first pop animates. The loop stops once the target is on top, or if a
                 // pop returns null.
                 current = await PopAsync(true);
