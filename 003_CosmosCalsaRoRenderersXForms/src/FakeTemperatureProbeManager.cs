@@ -62,6 +62,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                 }
             }
             catch (PermissionException) { }
+            catch (FeatureNotEnabledException) { }
 
             // Current and stable temperatures carry the same value.
             var readingData = new TemperatureProbeReadingEventArgs(new TemperatureProbeReadingData(TemperatureProbeReadingSource.Immediate)

@@ -140,6 +140,10 @@ namespace Xamarin.Essentials
         public PermissionException(string message) : base(message) { }
     }
 
+    public class FeatureNotEnabledException : InvalidOperationException
+    {
+    }
+
     public static class Geolocation
     {
         /// <summary>Needs the location permission (Plugin.Permissions' answer); null: no fix.</summary>
