@@ -41,9 +41,10 @@ namespace Cosmos.CalsaRo.Renderers.XForms {
                 // if le rootpage(?) is another modalpage then push it into that modal stack
                 if (rootPage == null)
                     rootPage = FormsApplication.MainPage;
-                // If no NavigationPage is found, the null-conditional yields a null task and
-                // awaiting it throws.
-                await GetPageOfType<NavigationPage>(rootPage)?.Navigation.PushModalAsync(
+                // If no NavigationPage is found, the modal is pushed on the root page's own
+                // navigation instead.
+                var nestedNav = GetPageOfType<NavigationPage>(rootPage);
+                await (nestedNav?.Navigation ?? rootPage.Navigation).PushModalAsync(
                           new NavigationPage(page),
                           attribute.Animated);
             } else {
