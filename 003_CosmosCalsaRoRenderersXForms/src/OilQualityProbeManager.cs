@@ -195,11 +195,11 @@ namespace Cosmos.CalsaRo.Renderers.XForms
             if (_lastConnectedDeviceId != Guid.Empty)
             {
                 // Disconnect any connected device that isn't the one we're after
-                if (IsConnected() && _currentDriver?.DeviceId != _lastConnectedDeviceId)
+                if (IsConnected())
                 {
-                    // A different device that will auto-reconnect is kept and told to capture
+                    // The remembered device, if it will auto-reconnect, is kept and told to capture
                     // instead of being replaced.
-                    if (_currentDriver?.WillAutoReconnect ?? false)
+                    if (_currentDriver?.DeviceId == _lastConnectedDeviceId && (_currentDriver?.WillAutoReconnect ?? false))
                     {
                         _log.Debug($"Already connected to device: Id {_lastConnectedDeviceId}");
                         await _currentDriver.AppDidCapture();
@@ -569,8 +569,11 @@ namespace Cosmos.CalsaRo.Renderers.XForms
 
                     // Turning auto-reconnect off first makes the disconnect that follows Close be
                     // reported as not reconnecting.
-                    _currentDriver.WillAutoReconnect = false;
-                    await _currentDriver.Close();
+                    if (_currentDriver != null)
+                    {
+                        _currentDriver.WillAutoReconnect = false;
+                        await _currentDriver.Close();
+                    }
                     return;
                 }
 
