@@ -49,6 +49,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
             {
                 ScannerView.ToggleTorch();
             }
+
+            ScannerView.IsScanning = false;
             
             base.OnDisappearing();
         }
