@@ -55,7 +55,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
                 nameof(ChecklistsMajorPanelViewModel.ChecklistsCount));
 
             ChecklistsNumber.SetBinding(VisualElement.IsVisibleProperty,
-                nameof(ChecklistsMajorPanelViewModel.IsBusy));
+                nameof(ChecklistsMajorPanelViewModel.IsBusy), BindingMode.OneWay, new InverseBooleanConverter());
 
             ChecklistsColourFrame.SetBinding(BoxView.ColorProperty,
                 nameof(ChecklistsMajorPanelViewModel.MainColour));
@@ -67,7 +67,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
                 nameof(ChecklistsMajorPanelViewModel.InProgressCount));
 
             InProgressNumber.SetBinding(VisualElement.IsVisibleProperty,
-                nameof(ChecklistsMajorPanelViewModel.IsBusy));
+                nameof(ChecklistsMajorPanelViewModel.IsBusy), BindingMode.OneWay, new InverseBooleanConverter());
 
             InProgressColourFrame.SetBinding(BoxView.ColorProperty,
                 nameof(ChecklistsMajorPanelViewModel.MainColour));
@@ -84,7 +84,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
                 nameof(ChecklistsMajorPanelViewModel.FollowupAllTypesCount));
 
             FollowupNumber.SetBinding(VisualElement.IsVisibleProperty,
-                nameof(ChecklistsMajorPanelViewModel.IsBusy));
+                nameof(ChecklistsMajorPanelViewModel.IsBusy), BindingMode.OneWay, new InverseBooleanConverter());
 
             FollowupColourFrame.SetBinding(BoxView.ColorProperty,
                 nameof(ChecklistsMajorPanelViewModel.MainColour));
@@ -101,7 +101,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Pages
                 nameof(ChecklistsMajorPanelViewModel.FinishedNotSentCount));
 
             FinishedNotSentNumber.SetBinding(VisualElement.IsVisibleProperty,
-                nameof(ChecklistsMajorPanelViewModel.IsBusy));
+                nameof(ChecklistsMajorPanelViewModel.IsBusy), BindingMode.OneWay, new InverseBooleanConverter());
 
             // Every tile's colour frame binds the same MainColour, so changing it recolours all
             // four tiles at once.
