@@ -37,6 +37,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
         private string _chosenValue;
         private bool _subscribedToProbeEvents = false;
         private decimal? _lastCaptureC;
+        private bool _lockedReadingCaptured;
         private ITemperatureProbeManager _probeManager;
         private IAppSettings _appSettings;
         private decimal? _currentTemp;
@@ -187,6 +188,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                 {
                     OnPropertyChanged(nameof(CanCapture));
                     OnPropertyChanged(nameof(ProbeValueColour));
+                    Device.BeginInvokeOnMainThread(() => CaptureCommand.ChangeCanExecute());
                 }
             }
         }
@@ -284,7 +286,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
 
                 // Once a reading is locked and has been captured, further captures are refused
                 // until Reset clears the lock.
-                if (ReadingLocked && _lastCaptureC.HasValue)
+                if (ReadingLocked && _lockedReadingCaptured)
                     return false;
 
                 return true;
@@ -503,6 +505,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
 
             ChosenValue = CurrentReading;
             _lastCaptureC = CurrentTemp;
+            _lockedReadingCaptured = ReadingLocked;
 
             SetProposedAnswer(_lastCaptureC, _currentTempSensorSourceType);
 
@@ -625,6 +628,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
             CurrentTemp = null;
 
             ReadingLocked = false;
+            _lockedReadingCaptured = false;
             IsProbeValueStable = false;
             ProbeHasError = false;
 
@@ -923,7 +927,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                     if (okToRecord)
                     {
                         // Locking here makes this the last reading taken. CanCapture still allows
-                        // one capture, and after that _lastCaptureC blocks any more.
+                        // one capture, and after that _lockedReadingCaptured blocks any more.
                         ReadingLocked = true;
                     }
 
