@@ -36,6 +36,7 @@ namespace MvvmCross.Commands
 
     public interface IMvxAsyncCommand : IMvxCommand
     {
+        Task ExecuteAsync(object parameter = null);
         void Cancel();
     }
 
@@ -183,7 +184,9 @@ namespace MvvmCross.Commands
 
         public bool CanExecute(object parameter) => CanExecute();
 
-        public async void Execute()
+        public async void Execute() => await ExecuteAsync();
+
+        public async Task ExecuteAsync(object parameter = null)
         {
             if (CanExecute())
                 await Run(_execute);

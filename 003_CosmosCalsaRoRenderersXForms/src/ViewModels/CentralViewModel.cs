@@ -92,6 +92,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 		private bool _awaitingFirstPicker;
 		private int _loadedStoreId;
 		private int _selectedStoreId;
+		private bool _resettingLocation;
 		private IDisposable _appPropertyObserver;
 		private MvvmCrossWorkflowManager _workflowManager;
 
@@ -162,7 +163,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 					
 					// Executing before IsRunning drops would pass through while the earlier run
 					// still holds IsBusy, and RefreshCommandCanExecute would then refuse it.
-					await Task.Run(()=> RefreshCommand.Execute());
+					await RefreshCommand.ExecuteAsync();
 				}
 			}
 		}
@@ -208,16 +209,20 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 		private async Task App_PropertyChanged(string propertyName, IApplication app)
 		{
 			// Only a change to a different store id triggers a reload; re-setting the same store
-			// is ignored, and a null store resets the id and stops observing further changes.
+			// is ignored, and a null store resets the id and, unless the store is only being
+			// replaced, stops observing further changes.
 			if (propertyName == nameof(IApplication.CurrentLocation))
 			{
 				if (app.CurrentLocation == null)
 				{
 					_selectedStoreId = 0;
-					// After this the view model no longer reacts to store changes until it is
-					// rebuilt.
-					_appPropertyObserver?.Dispose();
-					_appPropertyObserver = null;
+					// Unless the store is only being replaced, after this the view model no longer
+					// reacts to store changes until it is rebuilt.
+					if (!_resettingLocation)
+					{
+						_appPropertyObserver?.Dispose();
+						_appPropertyObserver = null;
+					}
 				}
 				else if (_selectedStoreId != app.CurrentLocation?.Id)
 				{
@@ -370,7 +375,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 			}
 
 			var app = Mvx.IoCProvider.Resolve<IApplication>();
-			var storeId = _selectedStoreId;
+			var storeId = app.CurrentLocation?.Id ?? 0;
 
 			// when the store has changed, blank the current list so user can see it's refreshed
 			IsBusy = true;
@@ -391,35 +396,41 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 				await InformServerOfOfflineChecksInProgress(cancellationToken);
 			}
 
-			if (ShouldDoCacheFill() && InitialLoading)
-			{
-				// The cache fill runs on its own token source so CancelLoadCommand and a store
-				// change can stop it independently of the refresh command's token.
-				_loadCts?.Cancel();
-				_loadCts = new CancellationTokenSource();
-				// After ConfigureAwait(false) the rest of this method may continue off the UI
-				// thread.
-				await FillOfflineCache(User.Id, storeId, User.GroupCode, _loadCts.Token).ConfigureAwait(false);
-			}
-
 			try
 			{
-				await RefreshMajorPanels(cancellationToken);
-				// Left true when the load is cancelled, so the next refresh repeats the
-				// initial-load steps.
-				InitialLoading = false;
+				if (ShouldDoCacheFill() && InitialLoading)
+				{
+					// The cache fill runs on its own token source so CancelLoadCommand and a store
+					// change can stop it independently of the refresh command's token.
+					_loadCts?.Cancel();
+					_loadCts = new CancellationTokenSource();
+					// After ConfigureAwait(false) the rest of this method may continue off the UI
+					// thread.
+					await FillOfflineCache(User.Id, storeId, User.GroupCode, _loadCts.Token).ConfigureAwait(false);
+				}
+
+				try
+				{
+					await RefreshMajorPanels(cancellationToken);
+					// Left true when the load is cancelled, so the next refresh repeats the
+					// initial-load steps.
+					InitialLoading = false;
+				}
+				catch (OperationCanceledException)
+				{
+					// The user went to another page and we don't want to load what they don't want now.
+				}
+
+				// Recorded even after cancellation, so the next refresh of this store will not clear
+				// the list.
+				_loadedStoreId = storeId;
 			}
-			catch (OperationCanceledException)
+			finally
 			{
-				// The user went to another page and we don't want to load what they don't want now.
+				IsBusy = false;
+
+				RefreshCommand.RaiseCanExecuteChanged();
 			}
-
-			// Recorded even after cancellation, so the next refresh of this store will not clear
-			// the list.
-			_loadedStoreId = storeId;
-			IsBusy = false;
-
-			RefreshCommand.RaiseCanExecuteChanged();
 
 			_log.Debug($"ExecuteRefreshCommand exit 2");
 		}
@@ -562,7 +573,9 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 			if (current!= null && Userstores.FirstOrDefault(s => s.Id == current.Id) == null)
 			{
 				// The current store is not amoung the store options the user now has
+				_resettingLocation = true;
 				app.CurrentLocation = null;
+				_resettingLocation = false;
 			}
 			
 			// Store choice order: most recently used store, then the user's default store, then
