@@ -592,9 +592,9 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 
 				try
 				{
-					// ConfigureAwait(false) means the code after this may run off the main thread,
-					// including the dialogs and ChecklistProcessing updates.
-					var serverChecklist = await apiClient.GetLive(checklistVm.LiveId.Value, false).ConfigureAwait(false);
+					// The code after this continues on the calling thread, including the dialogs
+					// and ChecklistProcessing updates.
+					var serverChecklist = await apiClient.GetLive(checklistVm.LiveId.Value, false);
 					if (serverChecklist?.Status == "finished")
 					{
 						// Hasn't synced before we tried to open here
@@ -741,6 +741,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 				return;
 			}
 			SetUIRefreshing();
+			try
+			{
 
 			var dsf = Mvx.IoCProvider.Resolve<SmartCore.Data.DataSources.IChecklistsDataSourceFactory>();
 			var networkAccess = Xamarin.Essentials.Connectivity.NetworkAccess;
@@ -875,6 +877,14 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 			EndUIRefreshing();
 			_refreshSemaphore.Release();
 			_log.Debug("Refresh semaphore released, all done");
+			}
+			catch
+			{
+				EndUIRefreshing();
+				_refreshSemaphore.Release();
+				_log.Debug("Refresh semaphore released after error");
+				throw;
+			}
 		}
 
 		private void SetUIRefreshing()
