@@ -165,6 +165,10 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                         catch (WebException webEx)
                         {
                             _log.Warning("WebException calling StartIncluded from server : " + webEx.Message);
+                            _hud.Dismiss();
+                            _log.Debug("Will try to start included offline");
+                            StartIncludedOffline(includedRequest, parentPublishedId, parentWorkflow.LiveHeaderId, checklistVm.QuestionId, checklistVm.IncludedItem, out checklist);
+                            return;
                         }
                         catch (Exception ex)
                         {
