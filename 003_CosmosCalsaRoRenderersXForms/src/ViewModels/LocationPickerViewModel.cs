@@ -175,7 +175,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 
         public async Task Close(int chosenStoreId)
         {
-            await NavigationService.Close(this);
+            await NavigationService.Close(this, chosenStoreId);
         }
 
 
