@@ -250,7 +250,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                               });
             
             // Check remote configuration to see whether we should show temperature monitoring...
-            if (appSettings.GroupAppConfigs.ContainsKey(User?.GroupCode))
+            if (User?.GroupCode != null && appSettings.GroupAppConfigs.ContainsKey(User.GroupCode))
             {
                 if (appSettings.GroupAppConfigs[User.GroupCode].ShowTemperatureMonitoring)
                 {
