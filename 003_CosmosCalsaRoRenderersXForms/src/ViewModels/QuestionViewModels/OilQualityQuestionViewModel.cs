@@ -114,7 +114,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels.QuestionViewModels
 
         public bool IsConnected { get => _connected; set => SetProperty(ref _connected, value); }
         public bool ProbeHasError { get => _probeError; set { if (SetProperty(ref _probeError, value)) { OnPropertyChanged(nameof(CanCapture)); OnPropertyChanged(nameof(ProbeValueColour)); } } }
-        public bool IsProbeValueStable { get => _probeValueStable; set { if (SetProperty(ref _probeValueStable, value)) { OnPropertyChanged(nameof(CanCapture)); OnPropertyChanged(nameof(ProbeValueColour)); } } }
+        public bool IsProbeValueStable { get => _probeValueStable; set { if (SetProperty(ref _probeValueStable, value)) { OnPropertyChanged(nameof(CanCapture)); OnPropertyChanged(nameof(ProbeValueColour)); Device.BeginInvokeOnMainThread(() => { CaptureCommand.ChangeCanExecute(); }); } } }
         public bool Nexting
         {
             get => _nexting;
