@@ -297,7 +297,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
             // Stays disabled until the end, so a second refresh cannot overlap this one.
             ChangeCanRefresh(false);
 
-            var tempAssetSource = new AssetsDataSource(_storeId);
+            var storeId = _storeId;
+            var tempAssetSource = new AssetsDataSource(storeId);
             tempAssetSource.AssetTypeFilter = _filterList;
 
             // always refresh in here
@@ -329,13 +330,19 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
             // Rebuilt after every load, so the current search text applies to the new data.
             RefreshUI();
 
-            _loadedStoreId = _storeId;
+            _loadedStoreId = storeId;
 
             IsBusy = false;
 
             // Set only after the assets are filled in, so ShowNoData reflects the finished load.
             DoneFirstLoadForStore = true;
             ChangeCanRefresh(true);
+
+            // The store changed while loading, so load the new one now.
+            if (_storeId != storeId && RefreshCommand.CanExecute(null))
+            {
+                RefreshCommand.Execute(null);
+            }
         }
 
         public void RefreshUI()
