@@ -91,6 +91,12 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                 _temperatureProbeManager.OnReadingObtained -= TemperatureReadingObtained;
                 // Disconnects whenever the page is left, so ViewAppeared connects again on return.
                 _temperatureProbeManager.Disconnect();
+
+                if (_connectDialog != null)
+                {
+                    _connectDialog.Hide();
+                    _connectDialog = null;
+                }
             }
         }
 
