@@ -515,8 +515,11 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                     tracker.Track("BleBindToFailure2", new Dictionary<string, string>() { { "DeviceId", device.Uuid.ToString() } });
                     // Without auto-reconnect, a later ConnectAsync treats this device as only
                     // partially connected and disconnects it before searching.
-                    _currentDriver.WillAutoReconnect = false;
-                    await _currentDriver.Close();
+                    if (_currentDriver != null)
+                    {
+                        _currentDriver.WillAutoReconnect = false;
+                        await _currentDriver.Close();
+                    }
                     return;
                 }
 
