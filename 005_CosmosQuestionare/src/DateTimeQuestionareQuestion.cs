@@ -417,14 +417,13 @@ namespace Cosmos.Questionare
             
             if (_answer != null && _answer.HasValue)
             {
-                // Written with the current culture rather than InvariantCulture, so a culture with
-                // different calendars or digits can produce text that ParseExact then rejects.
-                writer.WriteAttributeString("Answer", _answer.Value.ToString(DateTimeQuestionareQuestion.DateTimeFormat));
+                // Written with InvariantCulture, matching the format ParseExact expects on reading.
+                writer.WriteAttributeString("Answer", _answer.Value.ToString(DateTimeQuestionareQuestion.DateTimeFormat, CultureInfo.InvariantCulture));
             }
 
             if (_proposedAnswer != null && _proposedAnswer.HasValue)
             {
-                writer.WriteAttributeString("ProposedAnswer", _proposedAnswer.Value.ToString(DateTimeQuestionareQuestion.DateTimeFormat));
+                writer.WriteAttributeString("ProposedAnswer", _proposedAnswer.Value.ToString(DateTimeQuestionareQuestion.DateTimeFormat, CultureInfo.InvariantCulture));
             }
 
             if (!string.IsNullOrEmpty(_minimumDateValue))
@@ -678,8 +677,8 @@ namespace Cosmos.Questionare
         /// <param name="inParentScoreElements">The parent score of the result.</param>
         protected override void ConfigureReportResult(ReportedResult inResult, List<IReportedElement> inParentScoreElements)
         {
-            // Current-culture formatting, as in WriteAttributes; null when there is no answer.
-            inResult.Value = Answer.HasValue ? Answer.Value.ToString(DateTimeQuestionareQuestion.DateTimeFormat) : null;
+            // InvariantCulture, as in WriteAttributes; null when there is no answer.
+            inResult.Value = Answer.HasValue ? Answer.Value.ToString(DateTimeQuestionareQuestion.DateTimeFormat, CultureInfo.InvariantCulture) : null;
         }
         #endregion
     }
