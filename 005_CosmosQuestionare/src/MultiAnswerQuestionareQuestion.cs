@@ -115,8 +115,8 @@ namespace Cosmos.Questionare
                     return string.Empty;
 
                 case "Answer":
-                    // Both branches return the committed Answers text. When Answers is empty the
-                    // result is empty, whatever the proposed answers hold.
+                    // Returns the committed Answers text. When Answers is empty the proposed
+                    // answers text is returned instead.
                     if (this.Answers.Count == 0)
                     {
                         // Use the proposed answer
@@ -125,7 +125,7 @@ namespace Cosmos.Questionare
                             return String.Empty;
                         }
 
-                        return GetAnswersAsString();
+                        return this.ProposedAnswerStrings.Text;
                     }
                     return GetAnswersAsString();
             }
