@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Xml;
 
 namespace Cosmos.Questionare
@@ -216,7 +217,10 @@ namespace Cosmos.Questionare
             // whatever values they already have.
             if (!string.IsNullOrEmpty(inScore))
             {
-                this._score = decimal.Parse(inScore);
+                decimal parsedScore;
+                if (!decimal.TryParse(inScore, NumberStyles.Float, CultureInfo.InvariantCulture, out parsedScore))
+                    parsedScore = decimal.Parse(inScore);
+                this._score = parsedScore;
                 
                 string inAppendScoreToPossibleScore = reader.GetAttribute("AppendScoreToPossibleScore");
                 if (!string.IsNullOrEmpty(inAppendScoreToPossibleScore))
@@ -275,10 +279,9 @@ namespace Cosmos.Questionare
             writer.WriteAttributeString("Value", this._value);
             if (this.Score.HasValue)
             {
-                // The score is written with the current culture. decimal.Parse on reading also
-                // uses the current culture, so both sides need the same culture to read a score
-                // like 1.5 back.
-                writer.WriteAttributeString("Score", this.Score.ToString());
+                // The score is written with the invariant culture. Reading tries the invariant
+                // culture first and falls back to the current culture for older files.
+                writer.WriteAttributeString("Score", this.Score.Value.ToString(CultureInfo.InvariantCulture));
                 writer.WriteAttributeString("AppendScoreToPossibleScore", this._appendScoreToPossibleScore.ToString());
                 writer.WriteAttributeString("AppendScoreToActualScore", this._appendScoreToActualScore.ToString());
             }
