@@ -588,7 +588,7 @@ namespace Cosmos.Questionare
             {
                 int? answerIndex = Options.IndexForItem(Answer as MultiChoiceQuestionareOption);
                 if (answerIndex != null)
-                    selectedScore = answerIndex.Value - 1; //questions starts wioth 0th index
+                    selectedScore = answerIndex.Value + 1; //questions starts wioth 0th index
             }
             if (scoreEnabled)
             {
