@@ -113,7 +113,11 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
-            // Hash codes come from the rule itself, not from the ids compared in Equals.
+            // Hash codes come from the distinct ids compared in Equals, ignoring their order.
+            if (h.GetType() == typeof(SpecificConcepts))
+            {
+                return ((SpecificConcepts)h).ConceptIds.Distinct().Aggregate(0, (acc, id) => acc ^ id.GetHashCode());
+            }
             return h.GetHashCode();
         }
     }
