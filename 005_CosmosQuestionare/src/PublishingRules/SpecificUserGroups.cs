@@ -107,8 +107,18 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
-            // Two rules that compare equal can still get different hash codes, so hashed
-            // collections may keep both.
+            // Rules that compare equal get the same hash code, built from the distinct group ids
+            // and ShareCandidates.
+            if (h.GetType() == typeof(SpecificUserGroups))
+            {
+                SpecificUserGroups specificUserGroups = (SpecificUserGroups)h;
+                int hash = specificUserGroups.ShareCandidates ? 1 : 0;
+                foreach (Guid id in specificUserGroups.Ids.Distinct())
+                {
+                    hash ^= id.GetHashCode();
+                }
+                return hash;
+            }
             return h.GetHashCode();
         }
     }
