@@ -52,6 +52,11 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
+            if (h.GetType() == typeof(SpecificUserRole))
+            {
+                SpecificUserRole specificUserRole = (SpecificUserRole)h;
+                return specificUserRole.RoleId.GetHashCode() ^ (specificUserRole.RoleName?.GetHashCode() ?? 0);
+            }
             return h.GetHashCode();
         }
     }
