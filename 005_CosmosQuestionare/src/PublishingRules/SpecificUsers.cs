@@ -143,6 +143,13 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
+            if (h.GetType() == typeof(SpecificUsers))
+            {
+                SpecificUsers specificUsers = (SpecificUsers)h;
+                int idsHash = specificUsers.Ids.Distinct().Aggregate(0, (acc, id) => acc ^ id.GetHashCode());
+                int storeIdsHash = specificUsers.StoreIds.Distinct().Aggregate(0, (acc, id) => acc ^ id.GetHashCode());
+                return unchecked(idsHash * 31 + storeIdsHash);
+            }
             return h.GetHashCode();
         }
     }
