@@ -138,6 +138,18 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
+            if (h.GetType() == typeof(StoreVariable))
+            {
+                StoreVariable specificStoreVariable = (StoreVariable)h;
+                unchecked
+                {
+                    int hash = 17;
+                    hash = hash * 31 + (specificStoreVariable.LeftSideVariable == null ? 0 : specificStoreVariable.LeftSideVariable.GetHashCode());
+                    hash = hash * 31 + specificStoreVariable.OperatorType.GetHashCode();
+                    hash = hash * 31 + (specificStoreVariable.RightSideVariable == null ? 0 : specificStoreVariable.RightSideVariable.GetHashCode());
+                    return hash;
+                }
+            }
             return h.GetHashCode();
         }
 
