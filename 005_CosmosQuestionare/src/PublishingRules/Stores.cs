@@ -89,6 +89,10 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
+            if (h.GetType() == typeof(Stores))
+            {
+                return ((Stores)h).StoreIds.Distinct().Aggregate(0, (acc, id) => acc ^ id.GetHashCode());
+            }
             return h.GetHashCode();
         }
     }
