@@ -85,6 +85,15 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
+            if (h.GetType() == typeof(Users))
+            {
+                int hash = 17;
+                foreach (int id in ((Users)h).UserIds.OrderBy(ob => ob).Distinct())
+                {
+                    hash = unchecked(hash * 31 + id);
+                }
+                return hash;
+            }
             return h.GetHashCode();
         }
     }
