@@ -284,7 +284,11 @@ namespace Cosmos.Questionare.QuestionareResults
                 aEndTimeLocal = aStartTimeLocal.AddSeconds(delayPublishingOpenForSeconds + (delayPublishingOpenForDays * 24 * 60 * 60));
             }
             else if (-delayPublishingOpenForSeconds >= 100000 && -delayPublishingOpenForSeconds < 200000)
-            {   // relative time of day keeps the default end time
+            {   // end at the whole hour after the given time relative to the start
+                var localSeconds = Math.Abs((delayPublishingOpenForSeconds % 200000) % 100000);
+                var localEndDate = aStartTimeLocal.AddSeconds(localSeconds + (delayPublishingOpenForDays * 24 * 60 * 60));
+                aEndTimeLocal = new DateTime(localEndDate.Year, localEndDate.Month, localEndDate.Day,
+                localEndDate.Hour, 0, 0);
             }
             else if (-delayPublishingOpenForSeconds >= 200000 && -delayPublishingOpenForSeconds < 300000)
             {   // publish at exactly a specified time
