@@ -505,6 +505,19 @@ namespace Cosmos.Questionare
             Questionare newFakeQuestionare = (Questionare)xs2.Deserialize(tr);
 
             // The copy is the only step in the helper questionnaire, so it is at index 0.
+            QuestionareStep copy = newFakeQuestionare.Steps[0] as QuestionareStep;
+            if (inClear && copy != null)
+            {
+                copy.Clear();
+                foreach (IQuestionareStep child in copy.AllChildSteps())
+                {
+                    QuestionareStep childStep = child as QuestionareStep;
+                    if (childStep != null)
+                    {
+                        childStep.Clear();
+                    }
+                }
+            }
             return  newFakeQuestionare.Steps[0];
         }
 
