@@ -585,13 +585,22 @@ namespace Cosmos.Questionare
 			// Order matters: BeforeValidation can cancel first, then the step is validated, then
 			// BeforeChange can cancel. Each handler reports cancellation by returning true.
 			if (RaiseBeforeValidation(WorkFlowChangedType.Forward))
+			{
+				_isNexting = false;
 				return;
+			}
 
 			if (!Validate(CurrentStep))
+			{
+				_isNexting = false;
 				return;
+			}
 
 			if (RaiseBeforeChange(WorkFlowChangedType.Forward))
+			{
+				_isNexting = false;
 				return;
+			}
 
 			Log.Debug("Moving to next step");
 
@@ -678,9 +687,8 @@ namespace Cosmos.Questionare
 			// answers with RunOnFinish.
 			_isFinishing = true;
 
-			// A failed validation also pops the top of the step stack, and the flag is cleared so
-			// the workflow can keep navigating.
-			if (!ValidateAndManageStack(CurrentStep))
+			// On a failed validation the flag is cleared so the workflow can keep navigating.
+			if (!Validate(CurrentStep))
 			{
 				_isFinishing = false;
 				return;
