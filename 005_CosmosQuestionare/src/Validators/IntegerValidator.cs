@@ -70,9 +70,10 @@ namespace Cosmos.Questionare.Validators
 
         public override ValidationResult IsValid(string inValue)
         {
-            // Expression bounds are resolved on every call and written into _minValue/_maxValue,
-            // so a resolved variable replaces the fixed bound and stays in place for later calls
-            // and for WriteXml.
+            // Expression bounds are resolved on every call and override the fixed bounds for
+            // this call only; the fixed bounds are restored afterwards.
+            int? fixedMinValue = _minValue;
+            int? fixedMaxValue = _maxValue;
             if (_questionare != null)
             {
                 if (!string.IsNullOrEmpty(_minValueExpression))
@@ -81,8 +82,8 @@ namespace Cosmos.Questionare.Validators
                     if (variable != null)
                     {
                         int expVarIntValue = int.MinValue;
-                        // If the variable's value does not parse as an integer, the bound seen so
-                        // far is kept.
+                        // If the variable's value does not parse as an integer, the fixed bound
+                        // is used.
                         if (Utils.ParseInt(variable.Value, out expVarIntValue))
                         {
                             _minValue = expVarIntValue;
@@ -104,7 +105,15 @@ namespace Cosmos.Questionare.Validators
                 }
             }
 
-            return IsIntegersValid(inValue);
+            try
+            {
+                return IsIntegersValid(inValue);
+            }
+            finally
+            {
+                _minValue = fixedMinValue;
+                _maxValue = fixedMaxValue;
+            }
         }
 
         private ValidationResult IsIntegersValid(string inValue)
