@@ -140,7 +140,7 @@ namespace Cosmos.Questionare
       }
       reader.ReadStartElement();
       bool foundText = false;
-      // Unknown child elements are not consumed, so they would stop the loop from advancing.
+      // Unknown child elements and other nodes are skipped.
       while(reader.NodeType != XmlNodeType.EndElement)
       {
         switch(reader.Name)
@@ -158,6 +158,9 @@ namespace Cosmos.Questionare
             break;
           case "Variables":
             _variables.ReadXml(reader);
+            break;
+          default:
+            reader.Skip();
             break;
         }
       }
