@@ -400,9 +400,9 @@ namespace Cosmos.Questionare
 
                 if(navigateUp)
                 {
-                    // The minus is prepended to the stored Value of the resolved variable itself,
-                    // once for each lookup that uses the "-" form.
-                    aResolvedVar.Value = "-" + aResolvedVar.Value;
+                    // The minus is prepended to the Value of a copy, so the stored variable keeps
+                    // its own Value.
+                    aResolvedVar = new Variable(aResolvedVar.Name, "-" + aResolvedVar.Value, aResolvedVar.Text);
                 }
             }
 
@@ -487,9 +487,9 @@ namespace Cosmos.Questionare
             string result = inStringToParse;
             var theStart = 0;
 
-            // theStart advances only when a field cannot be resolved. A resolved field is removed
-            // from the text by the replace, so the next search starts again from the same
-            // position.
+            // theStart advances only when a field cannot be resolved and is retained. A resolved
+            // or discarded field is removed from the text by the replace, so the next search
+            // starts again from the same position.
             while (theStart < result.Length)
             {
                 //find next field
@@ -509,6 +509,7 @@ namespace Cosmos.Questionare
                         // Replace removes every occurrence of this field, not only the current
                         // one.
                         result = result.Replace(theVariableName, "");
+                        continue;
                     }
 
                     if(theEnd < result.Length)
