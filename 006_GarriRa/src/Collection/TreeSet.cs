@@ -146,17 +146,18 @@ namespace GarriRa.Collection
         {
             get
             {
-                // No sort happens before this read, so after Add the index may refer to an
-                // unsorted position.
+                // The list is sorted before this read, so the index refers to the sorted position.
+                if (!_sorted) DoSort();
                 return _listItems[index];
             }
             set
             {
                 if (index >= Count) throw new IndexOutOfRangeException();
                 int old = _listItems[index];
+                if (value != old && _hash.ContainsKey(value)) throw new ArgumentException();
                 _hash.Remove(old);
                 _listItems[index] = value;
-                // Throws if value is already in the set, after the old value has been removed and
+                // A value already in the set is rejected above, before the old value is removed and
                 // the slot overwritten.
                 _hash.Add(value, 1);
                 _sorted = false;
