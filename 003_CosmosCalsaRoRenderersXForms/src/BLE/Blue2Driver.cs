@@ -276,7 +276,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.BLE
                     }
                 };
 
-            }).Replay(1).RefCount();
+            }).Do(_ => { }, e => _probeEventOb = null).Replay(1).RefCount();
 
             return _probeEventOb;
         }

@@ -266,6 +266,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.BLE
                     }
                 };
             })
+            .Do(_ => { }, e => _probeEventOb = null)
             .Replay(1)
             .RefCount();
 

@@ -194,6 +194,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.BLE
                         _oilWatcher.Dispose();
                     };
                 })
+                .Do(_ => { }, e => _probeEventOb = null)
                 .Replay(1)
                 .RefCount();
             }

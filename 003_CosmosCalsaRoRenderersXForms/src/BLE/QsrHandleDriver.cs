@@ -116,6 +116,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.BLE
                     _measurementWatcher?.Dispose();
                 };
             })
+            .Do(_ => { }, e => _probeEventOb = null)
             .Replay(1)
             .RefCount();
 
