@@ -56,7 +56,10 @@ namespace Cosmos.Questionare.Validators
 
         public override ValidationResult IsValid(string inValue)
         {
-            // As in IntegerValidator, a resolved expression replaces the fixed bound.
+            // As in IntegerValidator, a resolved expression overrides the fixed bound for this
+            // call only.
+            decimal? minValue = _minValue;
+            decimal? maxValue = _maxValue;
             if (_questionare != null)
             {
                 decimal expValue;
@@ -65,7 +68,7 @@ namespace Cosmos.Questionare.Validators
                     var variable = _questionare.VariableManager.ResolveVariableName(_minValueExpression);
                     if (variable != null && Utils.ParseDecimal(variable.Value, out expValue))
                     {
-                        _minValue = expValue;
+                        minValue = expValue;
                     }
                 }
                 if (!string.IsNullOrEmpty(_maxValueExpression))
@@ -73,12 +76,12 @@ namespace Cosmos.Questionare.Validators
                     var variable = _questionare.VariableManager.ResolveVariableName(_maxValueExpression);
                     if (variable != null && Utils.ParseDecimal(variable.Value, out expValue))
                     {
-                        _maxValue = expValue;
+                        maxValue = expValue;
                     }
                 }
             }
 
-            if ((_minValue == null) && (_maxValue == null) && (string.IsNullOrEmpty(inValue)))
+            if ((minValue == null) && (maxValue == null) && (string.IsNullOrEmpty(inValue)))
                 return new ValidationResult(true, string.Empty);
 
             decimal value;
@@ -86,10 +89,10 @@ namespace Cosmos.Questionare.Validators
             if (Utils.ParseDecimal(inValue, out value) == false)
                 return new ValidationResult(false, "Specified value is not a valid number");
 
-            if ((_minValue != null) && (value < _minValue.Value))
+            if ((minValue != null) && (value < minValue.Value))
                 return new ValidationResult(false, "Specified value is below minimum allowed value");
 
-            if ((_maxValue != null) && (value > _maxValue.Value))
+            if ((maxValue != null) && (value > maxValue.Value))
                 return new ValidationResult(false, "Specified value is above maximum allowed value");
 
             return new ValidationResult(true, string.Empty);
