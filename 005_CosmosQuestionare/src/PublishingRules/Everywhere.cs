@@ -20,6 +20,10 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
+            if (h.GetType() == typeof(Everywhere))
+            {
+                return typeof(Everywhere).GetHashCode();
+            }
             return h.GetHashCode();
         }
     }

@@ -67,6 +67,11 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
+            if (h.GetType() == typeof(IncludedQuestionare))
+            {
+                IncludedQuestionare included = (IncludedQuestionare)h;
+                return included.ParentLiveQuestionareId.GetHashCode() ^ (included.HierachyId?.GetHashCode() ?? 0);
+            }
             return h.GetHashCode();
         }
     }

@@ -60,6 +60,11 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
+            if (h.GetType() == typeof(Recurring))
+            {
+                Recurring recurring = (Recurring)h;
+                return recurring.RecurType.GetHashCode() ^ recurring.RecurCount.GetHashCode();
+            }
             return h.GetHashCode();
         }
     }

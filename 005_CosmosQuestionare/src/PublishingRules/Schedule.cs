@@ -96,6 +96,10 @@ namespace Cosmos.Questionare.PublishingRules
 
         public int GetHashCode(IPublishingRule h)
         {
+            if (h.GetType() == typeof(Schedule))
+            {
+                return string.Join(",", ((Schedule)h).Schedules.Select(Key)).GetHashCode();
+            }
             return h.GetHashCode();
         }
 
