@@ -89,6 +89,9 @@ namespace CalsaRo.Tests.Engine
             Assert.Equal(new[] { "Kitchen", "Delivery", "Units" }, report.Reports.Select(r => r.Name));
             Assert.Equal(8, report.TotalNumberOfQuestions);
             Assert.Equal(1, report.NumberOfQuestionsFailed);
+            // "Yes", the first of two options that carry no score of their own, scores 1.
+            var kitchenCleanId = wf.Question<MultiChoiceQuestionareQuestion>("Kitchen clean").Id;
+            Assert.Equal(1, report.Reports[0].Reports.Single(r => r.SourceElementId == kitchenCleanId).TotalScore);
             // The finished workflow, with its scoring, reads back as it was written.
             string xml = EngineData.Write(wf);
             Assert.Equal(xml, EngineData.Write(EngineData.Read(xml)));

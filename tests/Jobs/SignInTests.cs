@@ -34,9 +34,12 @@ namespace CalsaRo.Tests.Jobs
             using var phone = new Phone();
             // Blank fields sign in with the group's single sign-on page; cancelling it is an error.
             var output = phone.Run("type Group code sso\ntap Sign in\ntap Sign in with single sign-on\ntap Cancel\ntap OK\n" +
-                                   "tap Sign in with single sign-on\ntype User name alice\ntype Password alice123\ntap Sign in\ntap OK\nscreen");
+                                   "tap Sign in with single sign-on\ntype User name alice\ntype Password alice123\ntap Sign in\ntap OK\nscreen\n" +
+                                   "menu\ntap Sign out\nscreen");
             Assert.Contains("> tap Cancel\n[Alert] Error: Unable to sign in [OK]", output);
             Assert.Contains("== High Street ==\ntoolbar: (menu) | Refresh\n• Daily operations |", output);
+            // Signing out returns to the single sign-on page.
+            Assert.Contains("> tap Sign out\n> screen\n==  ==\ntoolbar: Privacy policy | Preferences\n(logo_brandm8)\n[ Sign in with single sign-on ]", output);
             // The next launch opens on the single sign-on page.
             Assert.Contains("[ Sign in with single sign-on ]", phone.Run("screen"));
         }
