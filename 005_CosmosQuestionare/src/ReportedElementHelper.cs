@@ -20,11 +20,11 @@ namespace Cosmos.Questionare
 
             if (inSourceValue == null && inParentScoreElements != null)
             {
-                foreach (var aPŕntElement in inParentScoreElements)
+                foreach (var aParentElement in inParentScoreElements)
                 {
-                    if ((aPŕntElement.ScoringEnabled) != null)
+                    if ((aParentElement.ScoringEnabled) != null)
                     {
-                        tempScoringEnabled = aPŕntElement.ScoringEnabled.Value;
+                        tempScoringEnabled = aParentElement.ScoringEnabled.Value;
                         // Stop at the first parent that defines the setting so nearer entries are
                         // not overridden by later ones.
                         break;
@@ -48,11 +48,11 @@ namespace Cosmos.Questionare
             }
             else if (inParentScoreElements != null)
             {
-                foreach (var aPŕntElement in inParentScoreElements)
+                foreach (var aParentElement in inParentScoreElements)
                 {
-                    if ((aPŕntElement.DefaultQuestionScore) != null)
+                    if ((aParentElement.DefaultQuestionScore) != null)
                     {
-                        tempValue = aPŕntElement.DefaultQuestionScore.Value;
+                        tempValue = aParentElement.DefaultQuestionScore.Value;
                         break;
                     }
                 }
@@ -71,11 +71,11 @@ namespace Cosmos.Questionare
             }
             else if (inParentScoreElements != null)
             {
-                foreach (var aPŕntElement in inParentScoreElements)
+                foreach (var aParentElement in inParentScoreElements)
                 {
-                    if ((aPŕntElement.ScoreStartsAt) != null)
+                    if ((aParentElement.ScoreStartsAt) != null)
                     {
-                        tempValue = aPŕntElement.ScoreStartsAt.Value;
+                        tempValue = aParentElement.ScoreStartsAt.Value;
                         break;
                     }
                 }
