@@ -232,12 +232,12 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
 
 						// While finishing, a photo failure aborts the send before the checklist is
 						// sent. While saving, it is only logged.
-						var success2 = await SendPhotosToServer(photoRefs, progressDetail =>
+						var photosSent = await SendPhotosToServer(photoRefs, progressDetail =>
 						{
 							setProgressDetail.Invoke(progressDetail);
 						});
 
-						if (success2 == false)
+						if (photosSent == false)
                         {
                             Log.Error("problem sending the photos during the finish process");
                             throw new Exception("Failed finished checklist send due to photo send failure");
@@ -266,11 +266,11 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
                     else
                     {
                         //send the photos
-						var success3 = await SendPhotosToServer(photoRefs, progressDetail =>
+						var photosSent = await SendPhotosToServer(photoRefs, progressDetail =>
 						{
 							setProgressDetail.Invoke(progressDetail);
 						});
-						if (success3 == false)
+						if (photosSent == false)
                         {
 							Log.Warning("problem sending the photos during the save process");
                         }
@@ -425,10 +425,10 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
                 {
                     //send the photos
                     var photoRefs = PhotoManager.GetPhotosForChecklist(new Guid(details.ChildChecklist.LiveHeaderId));
-					var success4 = await SendPhotosToServer(photoRefs, progressDetail =>
+					var photosSent = await SendPhotosToServer(photoRefs, progressDetail =>
 					{
 					});
-					if (success4 == false)
+					if (photosSent == false)
                         return false;
 	
 	                return await client.FinishIncluded(new Guid(details.ChildChecklist.LiveHeaderId), new IncludedChecklistRequest
@@ -477,11 +477,11 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
                     var startCode = await client.StartOfflineIncluded(new Guid(details.ChildChecklist.LiveHeaderId), offlineRequest);
 
 					//send the photos
-					var photoRefs2 = PhotoManager.GetPhotosForChecklist(new Guid(details.ChildChecklist.LiveHeaderId));
-					var success5 = await SendPhotosToServer(photoRefs2, progressDetail =>
+					var photoRefs = PhotoManager.GetPhotosForChecklist(new Guid(details.ChildChecklist.LiveHeaderId));
+					var photosSent = await SendPhotosToServer(photoRefs, progressDetail =>
 					{
 					});
-					if (success5 == false)
+					if (photosSent == false)
                         return false;
                     
 					return await client.FinishOfflineIncluded(new Guid(details.ChildChecklist.LiveHeaderId), offlineRequest) == HttpStatusCode.OK;

@@ -348,42 +348,42 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                         break;
                     }
                 }
-                bool flag2 = false;
+                bool reachedStartingPoint = false;
                 List<StepViewModelParams> list = new List<StepViewModelParams>();
                 // Collects the activated steps other than the current one, in workflow order,
                 // skipping everything before the starting point when there is one.
-                foreach (QuestionareStep activatedStep2 in CurrentWorkflow.GetActivatedSteps())
+                foreach (QuestionareStep activatedStep in CurrentWorkflow.GetActivatedSteps())
                 {
-                    if (activatedStep2 == CurrentWorkflow.CurrentStep)
+                    if (activatedStep == CurrentWorkflow.CurrentStep)
                     {
                         continue;
                     }
                     if (startingPoint != null)
                     {
-                        if (activatedStep2 == startingPoint)
+                        if (activatedStep == startingPoint)
                         {
-                            flag2 = true;
+                            reachedStartingPoint = true;
                         }
-                        if (!flag2)
+                        if (!reachedStartingPoint)
                         {
                             continue;
                         }
                     }
                     StepViewModelParams item = new StepViewModelParams
                     {
-                        QuestionareStep = activatedStep2,
+                        QuestionareStep = activatedStep,
                         User = workFlowHandler.User,
                         StoreId = workFlowHandler.StoreId,
                         WorkFlowManager = this
                     };
-                    _log.Debug(string.Format("Found activated step {0}", activatedStep2.Name));
+                    _log.Debug(string.Format("Found activated step {0}", activatedStep.Name));
                     list.Add(item);
                 }
-                foreach (StepViewModelParams item2 in list)
+                foreach (StepViewModelParams stepParams in list)
                 {
                     bool hasIncludedChecklistQuestions = false;
 
-                    foreach (QuestionareQuestion q in item2.QuestionareStep.Questions.Values)
+                    foreach (QuestionareQuestion q in stepParams.QuestionareStep.Questions.Values)
                     {
                         if (q is IncludeChecklistQuestionareQuestion)
                         {
@@ -398,11 +398,11 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                     
                     if (!hasIncludedChecklistQuestions)
                     {
-                        await _nav.Navigate<StepViewModel, StepViewModelParams>(item2, nonAnimBundle);
+                        await _nav.Navigate<StepViewModel, StepViewModelParams>(stepParams, nonAnimBundle);
                     }
                     else
                     {
-                        await _nav.Navigate<IncludedChecklistsStepViewModel, StepViewModelParams>(item2, nonAnimBundle);
+                        await _nav.Navigate<IncludedChecklistsStepViewModel, StepViewModelParams>(stepParams, nonAnimBundle);
                     }
                 }
             }

@@ -367,15 +367,15 @@ namespace Cosmos.CalsaRo.Renderers.XForms
 
             // Captured before Close so the event can still name the device.
             string devicename = "";
-            string devicename2 = "";
+            string deviceId = "";
             if (_currentDriver != null)
             {
                 devicename = _currentDriver.DeviceName;
-                devicename2 = _currentDriver.DeviceId?.ToString() ?? "";
+                deviceId = _currentDriver.DeviceId?.ToString() ?? "";
                 await _currentDriver.Close();
 
                 // The event will (or rather should) provoke the form to show the probe being lost.
-                OnProbeDisconnected?.Invoke(new ProbeDisconnectedEventArgs(true, devicename, devicename2));
+                OnProbeDisconnected?.Invoke(new ProbeDisconnectedEventArgs(true, devicename, deviceId));
             }
             _currentDriver = null;
 

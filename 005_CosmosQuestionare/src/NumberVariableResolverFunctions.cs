@@ -39,21 +39,21 @@ namespace Cosmos.Questionare
 			// the number 5.
 			string value1 = inVariableManager.ResolveVariableName(parms[0])?.Value ?? parms[0];
 			string value2 = inVariableManager.ResolveVariableName(parms[1])?.Value ?? parms[1];
-				decimal retVal1;
-				retVal1 = 0;
-			decimal retVal2;
-				retVal2 = 0;
+				decimal number1;
+				number1 = 0;
+			decimal number2;
+				number2 = 0;
 			// Parsing uses the invariant culture, so "1.5" always means one and a half; an
 			// unparsable value logs and counts as 0.
-			if (!decimal.TryParse(value1.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out retVal1))
+			if (!decimal.TryParse(value1.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out number1))
 			{
 				Log.ErrorFormat("Attempted to resolve a number, but failed.. value is {0}", value1.Trim());
 			}
-			if (!decimal.TryParse(value2.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out retVal2))
+			if (!decimal.TryParse(value2.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out number2))
 			{
 				Log.ErrorFormat("Attempted to resolve a number, but failed.. value is {0}", value2.Trim());
 			}
-			return retVal1 + retVal2;
+			return number1 + number2;
 		}
 
 		public decimal Mult(string inParameterString,
@@ -72,19 +72,19 @@ namespace Cosmos.Questionare
 			}
 			string value1 = inVariableManager.ResolveVariableName(parms[0])?.Value ?? parms[0];
 			string value2 = inVariableManager.ResolveVariableName(parms[1])?.Value ?? parms[1];
-				decimal retVal1;
-				retVal1 = 0; 
-				decimal retVal2;
-				retVal2 = 0; 
-			if (!decimal.TryParse(value1.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out retVal1))
+				decimal number1;
+				number1 = 0; 
+				decimal number2;
+				number2 = 0; 
+			if (!decimal.TryParse(value1.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out number1))
 			{
 				Log.ErrorFormat("Attempted to resolve a number, but failed.. value is {0}", value1.Trim());
 			}
-			if (!decimal.TryParse(value2.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out retVal2))
+			if (!decimal.TryParse(value2.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out number2))
 			{
 				Log.ErrorFormat("Attempted to resolve a number, but failed.. value is {0}", value2.Trim());
 			}
-			return retVal1 * retVal2;
+			return number1 * number2;
 		}
 
 		public decimal Divide(string inParameterString,
@@ -103,22 +103,22 @@ namespace Cosmos.Questionare
 			}
 			string value1 = inVariableManager.ResolveVariableName(parms[0])?.Value ?? parms[0];
 			string value2 = inVariableManager.ResolveVariableName(parms[1])?.Value ?? parms[1];
-				decimal retVal1;
-				retVal1 = 0; 
-				decimal retVal2;
-				retVal2 = 0; 
-			if (!decimal.TryParse(value1.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out retVal1))
+				decimal number1;
+				number1 = 0; 
+				decimal number2;
+				number2 = 0; 
+			if (!decimal.TryParse(value1.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out number1))
 			{
 				Log.ErrorFormat("Attempted to resolve a number, but failed.. value is {0}", value1.Trim());
 			}
-			if (!decimal.TryParse(value2.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out retVal2))
+			if (!decimal.TryParse(value2.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out number2))
 			{
 				Log.ErrorFormat("Attempted to resolve a number, but failed.. value is {0}", value2.Trim());
 			}
 			// Division by zero, including a divisor that failed to parse, returns 0 instead of
 			// throwing.
-			if (retVal2 != 0)
-				return retVal1 / retVal2;
+			if (number2 != 0)
+				return number1 / number2;
 			return decimal.Zero;
 		}
 
@@ -138,19 +138,19 @@ namespace Cosmos.Questionare
 			}
 			string value1 = inVariableManager.ResolveVariableName(parms[0])?.Value ?? parms[0];
 			string value2 = inVariableManager.ResolveVariableName(parms[1])?.Value ?? parms[1];
-			decimal retVal1;
-				retVal1 = 0; 
-			decimal retVal2;
-				retVal2 = 0; 
-			if (!decimal.TryParse(value1.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out retVal1))
+			decimal number1;
+				number1 = 0; 
+			decimal number2;
+				number2 = 0; 
+			if (!decimal.TryParse(value1.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out number1))
 			{
 				Log.ErrorFormat("Attempted to resolve a number, but failed.. value is {0}", value1.Trim());
 			}
-			if (!decimal.TryParse(value2.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out retVal2))
+			if (!decimal.TryParse(value2.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out number2))
 			{
 				Log.ErrorFormat("Attempted to resolve a number, but failed.. value is {0}", value2.Trim());
 			}
-			return retVal1 - retVal2;
+			return number1 - number2;
 		}
 
         /// <summary>

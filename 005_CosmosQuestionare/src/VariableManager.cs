@@ -307,14 +307,14 @@ namespace Cosmos.Questionare
         public static List<string> SplitVariableParameters(string allparameters)
         {
             List<string> tmp = new List<string>();
-            string[] br1 = allparameters.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] pieces = allparameters.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
             string parameter = "";
-            foreach (var b1param in br1)
+            foreach (var piece in pieces)
             {
 
                 if (parameter != "")
-                    parameter += "|" + b1param;
-                else parameter += b1param;
+                    parameter += "|" + piece;
+                else parameter += piece;
 
                 if (parameter.Count(f => f == '(') -
                     parameter.Count(f => f == ')') ==

@@ -683,9 +683,9 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 				}
 			}
 			
-			var list = await dataSource.RefreshDataAsync(isTryingOnline, cancellationToken);
+			var refreshResult = await dataSource.RefreshDataAsync(isTryingOnline, cancellationToken);
 
-			if (cancellationToken.IsCancellationRequested || list?.RefreshStatus == ChecklistsDataSourceRefreshStatus.Cancelled)
+			if (cancellationToken.IsCancellationRequested || refreshResult?.RefreshStatus == ChecklistsDataSourceRefreshStatus.Cancelled)
 			{
 				throw new TaskCanceledException();
 			}
@@ -699,18 +699,18 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 			var backupRefresh = false;
 			// A local-only result while online is retried through the offline source, and the
 			// screen is marked offline either way.
-			if (list.RefreshStatus == ChecklistsDataSourceRefreshStatus.RefreshedLocalOnlyDueToServerOffline ||
-			    list.RefreshStatus == ChecklistsDataSourceRefreshStatus.RefreshedLocalOnlyDueToNoInternet)
+			if (refreshResult.RefreshStatus == ChecklistsDataSourceRefreshStatus.RefreshedLocalOnlyDueToServerOffline ||
+			    refreshResult.RefreshStatus == ChecklistsDataSourceRefreshStatus.RefreshedLocalOnlyDueToNoInternet)
 			{
 				backupRefresh = true;
 				if (isTryingOnline)
 				{
 					// It may have been a transient issue, let's retry via the back up source to see if we made our mind up too quick
 					dataSource = dataSourceFactory.GetChecklistsDataSource(false, User.Id, storeId.Value, tz, User.GroupCode);
-					list = await dataSource.RefreshDataAsync(false, cancellationToken);			
+					refreshResult = await dataSource.RefreshDataAsync(false, cancellationToken);			
 				}
 			}
-			else if (list.RefreshStatus == ChecklistsDataSourceRefreshStatus.RefreshedFromApi)
+			else if (refreshResult.RefreshStatus == ChecklistsDataSourceRefreshStatus.RefreshedFromApi)
 			{
 				backupRefresh = false;
 			}
@@ -722,13 +722,13 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 
 			// Without module data the result is grouped by category name, otherwise by module;
 			// with no checklist models the panel list is empty.
-			if (list.ChecklistModels != null && list.ModulesAndCategories == null)
+			if (refreshResult.ChecklistModels != null && refreshResult.ModulesAndCategories == null)
 			{
-				panels = MakePanelsFromResultV1(list, _log);
+				panels = MakePanelsFromResultV1(refreshResult, _log);
 			}
-			else if (list.ChecklistModels != null && list.ModulesAndCategories != null)
+			else if (refreshResult.ChecklistModels != null && refreshResult.ModulesAndCategories != null)
 			{
-				panels = MakePanelsFromResultV2(list);
+				panels = MakePanelsFromResultV2(refreshResult);
 			}
 
 			Items = new ObservableCollection<ChecklistsMajorPanelViewModel>(panels);

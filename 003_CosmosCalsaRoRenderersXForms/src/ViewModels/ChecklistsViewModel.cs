@@ -782,9 +782,9 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 			}
 			var datasource = dsf.GetChecklistsDataSource(networkAccessible, ((ReportUser)User).Id, StoreId, _storeTimeZone, User.GroupCode);
 
-			var result2 = await datasource.RefreshDataAsync(ignoreCache, cancellationToken);
+			var refreshResult = await datasource.RefreshDataAsync(ignoreCache, cancellationToken);
 			if (cancellationToken.IsCancellationRequested
-				|| (result2 != null && result2.RefreshStatus == ChecklistsDataSourceRefreshStatus.Cancelled))
+				|| (refreshResult != null && refreshResult.RefreshStatus == ChecklistsDataSourceRefreshStatus.Cancelled))
 			{
 				EndUIRefreshing();
 				_refreshSemaphore.Release();
@@ -797,15 +797,15 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 			var forceUpdateChecklists = true;
 
 			// Partial success switches to offline mode but still shows the data returned.
-			if (result2.RefreshStatus == ChecklistsDataSourceRefreshStatus.PartialSuccess)
+			if (refreshResult.RefreshStatus == ChecklistsDataSourceRefreshStatus.PartialSuccess)
 			{
 				OfflineMode = true;
 			}
-			else if (result2.RefreshStatus == ChecklistsDataSourceRefreshStatus.Failed)
+			else if (refreshResult.RefreshStatus == ChecklistsDataSourceRefreshStatus.Failed)
 			{
 				showUI = true;
 			}
-			else if (result2.RefreshStatus == ChecklistsDataSourceRefreshStatus.ReadFromStoreFailed)
+			else if (refreshResult.RefreshStatus == ChecklistsDataSourceRefreshStatus.ReadFromStoreFailed)
 			{
 				showUI = true;
 			}
@@ -841,7 +841,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 				{
 					// Second try using old data source
 					datasource = dsf.GetChecklistsDataSource(false, ((ReportUser)User).Id, StoreId, _storeTimeZone, User.GroupCode);
-					result2 = await datasource.RefreshDataAsync(false);
+					refreshResult = await datasource.RefreshDataAsync(false);
 				}
 			}
 
@@ -852,13 +852,13 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 				await SendFinishedChecklistsAsync();
 				// Store now contains up-to-date values so result.ChecklistModels is out of date
 				// Trigger off another refresh
-				result2 = await datasource.RefreshDataAsync(true, cancellationToken);
-				if (result2.RefreshStatus == ChecklistsDataSourceRefreshStatus.PartialSuccess
-					|| result2.RefreshStatus == ChecklistsDataSourceRefreshStatus.Failed)
+				refreshResult = await datasource.RefreshDataAsync(true, cancellationToken);
+				if (refreshResult.RefreshStatus == ChecklistsDataSourceRefreshStatus.PartialSuccess
+					|| refreshResult.RefreshStatus == ChecklistsDataSourceRefreshStatus.Failed)
 				{
 					OfflineMode = true;
 				}
-				else if (result2.RefreshStatus != ChecklistsDataSourceRefreshStatus.Cancelled)
+				else if (refreshResult.RefreshStatus != ChecklistsDataSourceRefreshStatus.Cancelled)
 				{
 					OfflineMode = false;
 				}
@@ -868,7 +868,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 			// from now on.
 			if (forceUpdateChecklists)
 			{
-				UpdateChecklists(result2);
+				UpdateChecklists(refreshResult);
 				_initialActionRequiredCount = null;
 				_initialInProgressCount = null;
 				_initialFinishedNotSentCount = null;

@@ -358,8 +358,8 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
             liveHeader.ChecklistData = offlineChild.ChecklistData;
             
             var zipHelper = MvvmCross.Mvx.IoCProvider.Resolve<IZipHelper>();
-            var jsonString = zipHelper.UnzipString(liveHeader.ChecklistData);
-            checklist = new Checklist(liveHeader, User.GroupCode, jsonString);
+            var workFlowString = zipHelper.UnzipString(liveHeader.ChecklistData);
+            checklist = new Checklist(liveHeader, User.GroupCode, workFlowString);
             checklist.ParentLiveHeaderId = parentLiveHeaderId.ToString();
             checklist.LastChanged = DateTime.UtcNow;
           

@@ -493,10 +493,10 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                         // The timeout grows by 2 s per try. With the default of 5 tries that is 2,
                         // 4, 6, 8 and 10 s, so 30 s of bind timeouts, plus a 1.5 s pause after
                         // each failed try.
-                        var timeoutMs = TimeSpan.FromSeconds(bindAttemptCount * 2);
+                        var timeout = TimeSpan.FromSeconds(bindAttemptCount * 2);
                         // Fahrenheit is chosen only when the setting equals this exact string. Any
                         // other value binds in Celsius.
-                        binded = await _currentDriver.BindTo(device, _appSettings.TemperatureScale == "temperature_scale_fahrenheit", timeoutMs);
+                        binded = await _currentDriver.BindTo(device, _appSettings.TemperatureScale == "temperature_scale_fahrenheit", timeout);
                     }
                     catch (Exception ex)
                     {

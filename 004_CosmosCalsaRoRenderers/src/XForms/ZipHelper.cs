@@ -46,22 +46,22 @@ namespace Cosmos.CalsaRo.Renderers.XForms
             }
             // Any other text must be valid Base64 holding a zlib stream, otherwise this or the
             // inflate below throws.
-            byte[] b_2_a_A = Convert.FromBase64String(inString);
+            byte[] compressedBytes = Convert.FromBase64String(inString);
 
             using (MemoryStream memoryStreamDecompressed = new MemoryStream())
             {
-                using (InflaterInputStream inflaterInputStream = new InflaterInputStream(new MemoryStream(b_2_a_A)))
+                using (InflaterInputStream inflaterInputStream = new InflaterInputStream(new MemoryStream(compressedBytes)))
                 {
-                    int readI = 1024;
-                    byte[] readB_A = new byte[1024];
+                    int bytesRead = 1024;
+                    byte[] buffer = new byte[1024];
                     while (true)
                     {
                         // A read of zero marks the end of the stream; each chunk can hold up to
                         // 1024 bytes.
-                        readI = inflaterInputStream.Read(readB_A, 0, readB_A.Length);
-                        if (readI > 0)
+                        bytesRead = inflaterInputStream.Read(buffer, 0, buffer.Length);
+                        if (bytesRead > 0)
                         {
-                            memoryStreamDecompressed.Write(readB_A, 0, readI);
+                            memoryStreamDecompressed.Write(buffer, 0, bytesRead);
                         }
                         else
                         {

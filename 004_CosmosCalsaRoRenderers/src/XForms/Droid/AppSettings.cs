@@ -247,19 +247,19 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Droid
         {
             get
             {
-                var id6 = UserVisiblePreferences.GetString("temperature_paired_id", string.Empty);
+                var storedId = UserVisiblePreferences.GetString("temperature_paired_id", string.Empty);
 
-                if (id6 != string.Empty)
+                if (storedId != string.Empty)
                 {
                     // Short stored ids are left-padded with zeros to 12 digits so they fill the
                     // final Guid group.
-                    if (id6.Length < 12)
-                        id6 = id6.PadLeft(12, '0');
+                    if (storedId.Length < 12)
+                        storedId = storedId.PadLeft(12, '0');
                     Guid idGuid;
                     Guid guid = Guid.Empty;
                     // Replaces the all-zero final 12-character group of the empty Guid string with
                     // the stored digits.
-                    if (Guid.TryParse(guid.ToString().Replace("000000000000", id6), out idGuid))
+                    if (Guid.TryParse(guid.ToString().Replace("000000000000", storedId), out idGuid))
                         return idGuid;
                 }
 
@@ -269,16 +269,16 @@ namespace Cosmos.CalsaRo.Renderers.XForms.Droid
             {
                 var editor = UserVisiblePreferences.Edit();
 
-                string id6 = null;
+                string storedId = null;
                 // Guid.Empty stores null, which reads back as Guid.Empty.
                 if (value != Guid.Empty)
                 {
                     // Bytes 10 to 15 of ToByteArray are in string order, matching the final group
                     // that the getter rebuilds.
-                    id6 = BitConverter.ToString(value.ToByteArray().Skip(10).Take(6).ToArray()).Replace("-", "");
+                    storedId = BitConverter.ToString(value.ToByteArray().Skip(10).Take(6).ToArray()).Replace("-", "");
                 }
 
-                editor.PutString("temperature_paired_id", id6);
+                editor.PutString("temperature_paired_id", storedId);
                 editor.Apply();
             }
         }
