@@ -51,7 +51,7 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
 					PublishedId = new Guid(checklist.PublishedHeaderId),
 					TemplateId = checklist.TemplateId,
 					FollowUpType = checklist.FollowUpType,
-					UserId = ((ReportUser)User).Id,
+					UserId = User.Id,
 					StoreId = StoreId,
 					GroupCode = User.GroupCode
 				}.Insert();
@@ -138,7 +138,7 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
                 { "LiveHeaderId", checklist.LiveHeaderId },
                 { "PublishedHeaderId", checklist.PublishedHeaderId },
                 { "ChecklistName", checklist.Name },
-                { "Username", ((ReportUser)User).Username }
+                { "Username", User.Username }
             });
 
             //get all the photo references
@@ -300,7 +300,7 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
                 {
                     { "LiveHeaderId", checklist.LiveHeaderId },
                     { "ChecklistName", checklist.Name },
-                    { "Username", ((ReportUser)User).Username },
+                    { "Username", User.Username },
                     { "Error", trackerMessage }
                 });
 

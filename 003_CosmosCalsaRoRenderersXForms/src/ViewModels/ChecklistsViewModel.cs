@@ -780,7 +780,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 				_log.Debug("Refresh semaphore released");
 				return;
 			}
-			var datasource = dsf.GetChecklistsDataSource(networkAccessible, ((ReportUser)User).Id, StoreId, _storeTimeZone, User.GroupCode);
+			var datasource = dsf.GetChecklistsDataSource(networkAccessible, User.Id, StoreId, _storeTimeZone, User.GroupCode);
 
 			var refreshResult = await datasource.RefreshDataAsync(ignoreCache, cancellationToken);
 			if (cancellationToken.IsCancellationRequested
@@ -840,7 +840,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 				if (OfflineMode && networkAccessible)
 				{
 					// Second try using old data source
-					datasource = dsf.GetChecklistsDataSource(false, ((ReportUser)User).Id, StoreId, _storeTimeZone, User.GroupCode);
+					datasource = dsf.GetChecklistsDataSource(false, User.Id, StoreId, _storeTimeZone, User.GroupCode);
 					refreshResult = await datasource.RefreshDataAsync(false);
 				}
 			}
@@ -932,7 +932,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
 			var dsf = Mvx.IoCProvider.Resolve<SmartCore.Data.DataSources.IChecklistsDataSourceFactory>();
 			var networkAccess = Xamarin.Essentials.Connectivity.NetworkAccess;
 			var networkAccessible = networkAccess == NetworkAccess.Internet;
-			var datasource = dsf.GetChecklistsDataSource(networkAccessible, ((ReportUser)User).Id, StoreId, _storeTimeZone, User.GroupCode);
+			var datasource = dsf.GetChecklistsDataSource(networkAccessible, User.Id, StoreId, _storeTimeZone, User.GroupCode);
 
 			// Failed background reads leave the current list and offline state untouched, so a
 			// timer tick never switches the screen to offline.

@@ -98,10 +98,9 @@ namespace Cosmos.CalsaRo.Renderers.XForms.ViewModels
                 emailBody.Append("Here's the device's local database, details follow.\n\n");
             }
 
-            // The cast assumes User is a ReportUser and throws otherwise; User must have been set
-            // in Prepare.
+            // User must have been set in Prepare.
             emailBody.AppendFormat("Logged in as: {0} ({1})\n",
-            ((ReportUser)User).Username, User.GroupCode);
+            User.Username, User.GroupCode);
 
             var appVersion = $"{VersionTracking.CurrentVersion} ({VersionTracking.CurrentBuild})";
 
