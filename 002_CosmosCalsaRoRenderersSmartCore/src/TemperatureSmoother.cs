@@ -96,7 +96,7 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
             var returnedReading = (float?)null;
 
             // Windows IR probe API will return NaN until after it has sent
-            // the first valid value. See TFS 55016 for details.
+            // the first valid value.
             if (!float.IsNaN(rawReading))
             {
                 var toleranceDelta = Math.Max((decimal)0.01, stableDelta);
