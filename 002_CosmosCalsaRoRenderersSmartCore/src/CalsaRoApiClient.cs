@@ -432,8 +432,8 @@ namespace Cosmos.CalsaRo.Renderers.SmartCore
                     var response = await client.SendAsync(httpRequestMessage, cancellationToken).ConfigureAwait(false);
                     if (response.IsSuccessStatusCode)
                     {
-                        var response2 = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                        return JsonConvert.DeserializeObject<LiveCandidatesResponse>(response2);
+                        var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                        return JsonConvert.DeserializeObject<LiveCandidatesResponse>(json);
                     }
                     else
                     {

@@ -610,8 +610,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                 }
                 else
                 {
-                    var answerSource = Question.AnswerSource;
-                    SetProposedAnswer(_lastCaptureC.Value, answerSource);
+                    SetProposedAnswer(_lastCaptureC.Value, Question.AnswerSource);
                 }
             }
             else
@@ -653,8 +652,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                 cleanedText = actualText;
                 // decimal.Parse uses the current culture. Any parse failure, including null text,
                 // is caught below and returns null.
-                decimal d = decimal.Parse(actualText);
-                return d;
+                return decimal.Parse(actualText);
             }
             catch
             {

@@ -31,8 +31,7 @@ namespace Cosmos.Questionare
                 string id = inXml.Substring(pos, endPos - pos);
                 // Every Id value has to be a GUID; any other value makes the Guid constructor
                 // throw FormatException.
-                Guid newGuid2 = new Guid(id);
-                uidList.Add(newGuid2);
+                uidList.Add(new Guid(id));
                 pos = endPos;
                 pos = inXml.IndexOf(" Id=\"", pos);
             }

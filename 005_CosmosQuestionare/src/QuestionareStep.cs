@@ -500,9 +500,8 @@ namespace Cosmos.Questionare
             // original's step and question ids.
             xml = CopyHelper.GenerateNewIds(xml);
 
-            XmlSerializer xs2 = new XmlSerializer(typeof(Questionare));
             TextReader tr = new StringReader(xml);
-            Questionare newFakeQuestionare = (Questionare)xs2.Deserialize(tr);
+            Questionare newFakeQuestionare = (Questionare)xs.Deserialize(tr);
 
             // The copy is the only step in the helper questionnaire, so it is at index 0.
             QuestionareStep copy = newFakeQuestionare.Steps[0] as QuestionareStep;

@@ -292,9 +292,7 @@ namespace Cosmos.Questionare
                 }
             }
 
-            var resultVar = ResolveVariableName(inRootPath);
-
-            return resultVar;
+            return ResolveVariableName(inRootPath);
 
         }
 

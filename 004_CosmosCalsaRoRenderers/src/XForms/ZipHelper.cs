@@ -70,8 +70,7 @@ namespace Cosmos.CalsaRo.Renderers.XForms
                     }
 
                     byte[] decompressedArrayByte = memoryStreamDecompressed.ToArray();
-                    string result = Encoding.UTF8.GetString(decompressedArrayByte, 0, decompressedArrayByte.Length);
-                    return result;
+                    return Encoding.UTF8.GetString(decompressedArrayByte, 0, decompressedArrayByte.Length);
                 }
             }
         }
