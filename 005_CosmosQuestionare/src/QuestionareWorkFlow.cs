@@ -224,7 +224,7 @@ namespace Cosmos.Questionare
 		private static TimeZoneInfo s_defaultContextTimeZone = TimeZoneInfo.Utc;
 		private bool _persistQuestionare = true;
 		private TimeZoneInfo _contextTimeZone = s_defaultContextTimeZone;
-		private int _compatibilityLevel = 6;
+		private int _compatibilityLevel = SerializationContext.LatestCompatibilityLevel;
 		public QuestionareWorkFlow()
 		{
 			_dateStarted = DateTime.Now;
@@ -264,7 +264,7 @@ namespace Cosmos.Questionare
 			: this()
 		{
 			// Levels are limited to 1–6. Files written without a CompatLevel load as level 1.
-			if (compatibilityLevel < 1 || compatibilityLevel > 6) // Add one as a new version is deployed
+			if (compatibilityLevel < 1 || compatibilityLevel > SerializationContext.LatestCompatibilityLevel) // Add one as a new version is deployed
 				throw new ArgumentException("Invalid compatibilityLevel, " + compatibilityLevel);
 
 			if (Math.Abs((dateStarted - DateTime.Now).TotalHours) > 24d)
